@@ -1,0 +1,28 @@
+using System;
+
+// This file is to deploy on all project.
+namespace SELNELIXFramework
+{
+    // 項目
+    public enum LogTypes
+    {
+        Enter,
+        Error,
+        Information,
+        Exception,
+        Exit,
+    }
+
+    // レベル
+    public enum LogLevels
+    {
+        /// <summary>
+        /// Order matters, because Log.Write keeps a message whose level is not above the configured
+        /// one. New levels must be placed in order of verbosity.
+        /// </summary>
+        None,
+        Normal,
+        Debug,
+        DeepDebug,
+    }
+}
