@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace PassageDrive.Tests
+{
+    /// <summary>
+    /// Gives every test run its own emulated registry and Windows folders before any test touches them.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "psgdtests-" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Directory.CreateDirectory(Root);
+            foreach (var name in new[] { "ProgramData", "SystemRoot", "ProgramFiles", "ProgramFiles(x86)", "windir" })
+            {
+                var dir = Path.Combine(Root, name.Replace("(", "").Replace(")", ""));
+                Directory.CreateDirectory(dir);
+                Environment.SetEnvironmentVariable(name, dir);
+            }
+            var registry = Path.Combine(Root, "registry");
+            Directory.CreateDirectory(registry);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+        }
+
+        /// <summary>A new empty folder under the run's root.</summary>
+        public static string NewFolder()
+        {
+            var dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
