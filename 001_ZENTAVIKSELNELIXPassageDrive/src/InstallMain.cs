@@ -2076,16 +2076,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     WorkspaceLocationItemData LocItem3 = new WorkspaceLocationItemData("仮想ディスク(不揮発)", 3);
                     P3_WorkspaceLocation.Add(LocItem3);
                 }
-                else if (ci.LCID == 2052)
-                {
-                    Lang = App.Language.Chinese;
-                    P6_ButtonNow_Title = "Reboot Now";
-                    P6_ButtonAfter_Title = "Reboot Later";
-                    P6_AutoInstallMessage = "Automatic installation is in progress…";
-                }
                 else
                 {
-                    Lang = App.Language.English;
+                    Lang = (ci.LCID == 2052) ? App.Language.Chinese : App.Language.English;
                     P6_ButtonNow_Title = "Reboot Now";
                     P6_ButtonAfter_Title = "Reboot Later";
                     P6_AutoInstallMessage = "Automatic installation is in progress…";
@@ -2242,7 +2235,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     {
                         // A drive letter is required for every location except local HDD, because
                         // ConfirmParameter reads P3_RAMDiskLetterListItem.Value in that case.
-                        if ((App.Params.WorkspaceLocation != App.DeployType_LocalHDD && P3_RAMDiskLetterListItem == null))
+                        if ((P3_WorkspaceLocationItem != 0 && P3_RAMDiskLetterListItem == null))
                         {
                             string strResource = null;
                             if (Lang == App.Language.Japanese)

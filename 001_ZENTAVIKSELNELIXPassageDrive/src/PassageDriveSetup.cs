@@ -621,7 +621,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				registryKey = Registry.LocalMachine.OpenSubKey(TextDefine.LocalMachineSetupPath);
 				if (registryKey != null)
 				{
-					string text = registryKey.GetValue(TextDefine.InstallPath, "").ToString();
+					string text = registryKey.GetValue(TextDefine.InstallDirName, "").ToString();
 					string text2 = registryKey.GetValue(TextDefine.InstallDate, "").ToString();
 					registryKey.Close();
 					registryKey = null;

@@ -64,10 +64,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     logger.WriteLog(App.LogLevels.Debug, String.Format("  Get Required Info / InitStatus({0}) / result({1})", InitStatus, ret));
                 }
 
-                // The per-run log file needs PathLog and ProcDateTime, so it can only be opened
-                // after GetRequiredInfo.
-                logger = new PassageDriveUpdate_Logger(PathLog, ProcDateTime);
-
                 logger.WriteLogTitle();
                 logger.WriteLog(App.LogLevels.Debug, "  Install Dir(" + PathInstallDir + ")");
                 logger.WriteLog(App.LogLevels.Debug, "  Backup Dir(" + PathBackupDir + ")");
@@ -560,6 +556,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             try
             {
                 PathLog = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentSystemRootTempPath);
+                logger = new PassageDriveUpdate_Logger(PathLog, ProcDateTime);
 
                 PathInstallDir = GetRegistryValueSZ(TextDefine.LocalMachinePassageDrivePath, TextDefine.InstallDirName);
                 // The backup directory sits beside the install directory, for example "...\Dir"

@@ -173,6 +173,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         static public string lnkActivateFileNameJP = "アクティベートツール.lnk";
         static public string ExeActivateFileName = "psgdactivate.exe";
 
+        /// <summary>
+        /// WorkspaceLocation values the updater compares against: NoCopy is the local HDD,
+        /// DriveCopy the virtual disk.
+        /// </summary>
+        public enum WorkspaceLocationMode
+        {
+            NoCopy = 0,
+            DriveCopy = 2,
+        }
+
         #endregion
 
         #region resource

@@ -427,9 +427,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     String _logFile = "fwpfsetup_InstallLog_" + _date + ".txt";
                     String _logFilePath = System.Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentSystemRootTempPath + @"\" + _logFile);
 
-                    // "*" or empty picks the highest free letter. A null _driveLetter throws at
-                    // CompareTo and is returned as -10000.
-                    if (_driveLetter.CompareTo("*") == 0 || String.IsNullOrEmpty(_driveLetter))
+                    // "*", null or empty picks the highest free letter.
+                    if (String.IsNullOrEmpty(_driveLetter) || _driveLetter.CompareTo("*") == 0)
                     {
                         _driveLetter = GetLastUnuseDriveLetter();
                     }

@@ -537,7 +537,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 key = Registry.LocalMachine.OpenSubKey(TextDefine.LocalMachineSetupPath, false);
                 if (key != null)
                 {
-                    string sDir = key.GetValue(TextDefine.InstallPath, "").ToString();
+                    string sDir = key.GetValue(TextDefine.InstallDirName, "").ToString();
                     string sTime = key.GetValue(TextDefine.InstallDate, "").ToString();
                     key.Close();
                     key = null;
