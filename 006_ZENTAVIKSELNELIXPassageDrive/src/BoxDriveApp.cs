@@ -59,9 +59,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
 			try
 			{
-				// Set first so that a missing key or an unparsable value leaves 0.0.0 rather than
-				// null.
-				this.Version = new Version("0.0.0");
 				using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\Box\Box\", false))
 				{
 					if (regKey != null)

@@ -257,7 +257,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
 
             // 初期化タイプが0 = ドライブを使用しない場合はSystemFirstSignInReboot無効
-            if (SystemFirstSignInReboot && Env.WorkspaceModeType == WorkspaceMode.Info_Mode_Multi)
+            if (SystemFirstSignInReboot && Env.WorkspaceModeType == WorkspaceModeType.Multi)
             {
                 SystemFirstSignInReboot = false;
                 Log.Write(LogLevels.Normal, LogTypes.Error, 0, "FirstSignInReboot is not available in that Multi Mode");

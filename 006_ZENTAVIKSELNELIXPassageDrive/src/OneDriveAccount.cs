@@ -9,8 +9,6 @@ using System.Linq;
 using System.Management;
 using System.Text;
 using ZENTAVIK.SELNELIX.Library.Entity;
-using ZENTAVIK.SELNELIX.Library.Foundation;
-using ZENTAVIK.SELNELIX.Library.Framework;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using SELNELIXFramework.InterProcess;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {
@@ -2108,10 +2109,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                             if (line.StartsWith("[") && line.EndsWith("]"))
                             {
-                                if (string.Compare("[Version]", line, true) == 0)
-                                {
-                                    bVersion = true;
-                                }
+                                bVersion = (string.Compare("[Version]", line, true) == 0);
                                 continue;
                             }
 

@@ -625,7 +625,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			get
 			{
 				var _syncDriveUserRootPath = EphemeralDrive.DriveLetter + "\\";
-				if (Settings.SystemSyncFolderPathType == SystemSyncFolderPath.Sid)
+				if (Settings.SystemSyncFolderPathType == SyncFolderPathType.Sid)
 				{
 					_syncDriveUserRootPath += Sid;
 				}

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Log = ZENTAVIK.SELNELIX.Logging.Log;
-using LogLevels = ZENTAVIK.SELNELIX.Logging.LogLevels;
-using LogTypes = ZENTAVIK.SELNELIX.Logging.LogTypes;
+using Log = ZENTAVIK.SELNELIX.PassageDrive.Log;
+using LogLevels = ZENTAVIK.SELNELIX.PassageDrive.LogLevels;
+using LogTypes = ZENTAVIK.SELNELIX.PassageDrive.LogTypes;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Data;
-using Log = ZENTAVIK.SELNELIX.Logging.Log;
-using LogLevels = ZENTAVIK.SELNELIX.Logging.LogLevels;
-using LogTypes = ZENTAVIK.SELNELIX.Logging.LogTypes;
+using Log = ZENTAVIK.SELNELIX.PassageDrive.Log;
+using LogLevels = ZENTAVIK.SELNELIX.PassageDrive.LogLevels;
+using LogTypes = ZENTAVIK.SELNELIX.PassageDrive.LogTypes;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -382,8 +382,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     // Any line that starts with "[" and has "]" later counts as a
                                     // header. Only an exact, case-insensitive "[lpAppName]"
                                     // selects the section.
-                                    if (bFindAppName && Regex.Match(line, @"^\[.+\]").Success)
+                                    if (Regex.Match(line, @"^\[.+\]").Success)
                                     {
+                                        // The next header ends the found section; its keys are
+                                        // not searched.
+                                        if (!bFindAppName)
+                                        {
+                                            break;
+                                        }
                                         if (string.Compare(line, "[" + lpAppName + "]", true) == 0)
                                         {
                                             bFindAppName = false;

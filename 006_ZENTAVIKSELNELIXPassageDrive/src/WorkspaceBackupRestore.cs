@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Management;
 using System.Threading.Tasks;
 using ZENTAVIK.SELNELIX;
-using ZENTAVIK.SELNELIX.ADInformation;
-using ZENTAVIK.SELNELIX.OS;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -68,7 +68,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 // The per-user XML files are read only in User mode when the account uses a
                 // workspace info file. Every other case gets the single fixed workspace.
-                if (Env.WorkspaceModeType == WorkspaceModeTypes.User && RemoteStorageAccount.IsUseWorkspaceInfoFile)
+                if (Env.WorkspaceModeType == WorkspaceModeType.Multi && RemoteStorageAccount.IsUseWorkspaceInfoFile)
                 {
                     if (Load() != 0)
                     {

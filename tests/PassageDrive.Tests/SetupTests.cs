@@ -1,10 +1,12 @@
+extern alias setup;
+
 using System;
 using System.Collections;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using Xunit;
-using ZENTAVIK.SELNELIX.PassageDrive;
+using setup::ZENTAVIK.SELNELIX.PassageDrive;
 
 namespace PassageDrive.Tests
 {
