@@ -197,6 +197,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public static WorkspaceLocationType WorkspaceLocation { get { return (WorkspaceLocationType)GetInstalledDword("WorkspaceLocation", 0); } }
 
         /// <summary>
+        /// Whether the workspace drive is volatile (its contents are discarded), as the installer set it.
+        /// </summary>
+        public static bool IsVolatile { get { return GetInstalledDword("VolatileType", 0) == (int)VolatileType.Volatile; } }
+
+        /// <summary>
         /// 一時ドライブ(RAMディスク/仮想ディスク)を使うかどうか
         /// </summary>
         public static bool IsUsingEphemeralDrive { get { return WorkspaceLocation != WorkspaceLocationType.Local; } }

@@ -111,7 +111,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // A trailing backslash is needed so the wildcard and child names join into valid
                 // paths.
                 remoteStorageDir = remoteStorageDir + (remoteStorageDir.EndsWith( "\\" ) ? "" : "\\");
-                hFile = Win32API.FindFirstFileW( remoteStorageDir + "*", ref data );
+                hFile = Win32API.FindFirstFileW( remoteStorageDir + "*", out data );
                 // An unreadable folder is logged and yields 0, so the scan of its parent
                 // continues.
                 if ( hFile == INVALID_HANDLE_VALUE )
@@ -216,7 +216,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         }
                         ScanFiles++;
                     }
-                    while ( Win32API.FindNextFile( hFile, ref data ) );
+                    while ( Win32API.FindNextFile( hFile, out data ) );
                 }
             }
             catch ( Exception e )
