@@ -11,6 +11,13 @@ namespace SELNELIXFramework
         Information,
         Exception,
         Exit,
+        FUNCIN = Enter,
+        ELogTypeIN = Enter,
+        FUNCOUT = Exit,
+        ELogTypeOUT = Exit,
+        PROCESS = Information,
+        ELogTypeNOTICE = Information,
+        ELogTypeNONE,
     }
 
     // レベル
@@ -24,5 +31,8 @@ namespace SELNELIXFramework
         Normal,
         Debug,
         DeepDebug,
+        ELevelINFO = Normal,
+        DEBUG = Debug,
+        TRACE = DeepDebug,
     }
 }

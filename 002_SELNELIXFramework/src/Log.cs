@@ -13,7 +13,7 @@ namespace SELNELIXFramework
     /// </summary>
     public class Log
     {
-        public static void Write(LogLevels level, LogTypes type, int status, string message, [CallerMemberName] string callerMemberName = "")
+        public static void Write(LogLevels level, LogTypes type, int status = 0, string message = null, [CallerMemberName] string callerMemberName = "")
         {
             try
             {

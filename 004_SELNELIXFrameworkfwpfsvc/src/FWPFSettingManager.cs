@@ -177,6 +177,7 @@ namespace SELNELIXFramework.fwpfsvc
 
 					// This flag makes the next ExecuteProcessSetting check the deny list. That
 					// method resets it, so the check happens once per launch.
+					proc = this.runningProcList[data.ProcessId];
 					proc.ProcessNotifyCallback = true;
 					ExecuteProcessSetting(proc);
 				}

@@ -49,8 +49,7 @@ namespace SELNELIXFramework.fwpfsvc
 		}
 		private EphemeralDriveMount vdriveMount = null;
 		/// <summary>
-		/// Up to 3 attempts with 5000 ms between them; three failures take about 15 s of sleep,
-		/// since the wait also follows the last attempt.
+		/// Up to 3 attempts with 5000 ms between them; three failures take about 10 s of sleep.
 		/// </summary>
 		private int mountRetry = 3;
 		private int mountSleep = 5000;
@@ -60,8 +59,7 @@ namespace SELNELIXFramework.fwpfsvc
 		/// </summary>
 		private bool isTerminate = false;
 		/// <summary>
-		/// True only while the background mount task runs; GetFormatState reports a running format
-		/// as TIMEOUT during that window.
+		/// True only while the background mount task runs.
 		/// </summary>
 		private bool isMountProcess = false;
 
@@ -133,9 +131,10 @@ namespace SELNELIXFramework.fwpfsvc
 							//マウントできたらリトライ停止
 							if ((result == EventCode.MOUNT_SUCCESS)
 								|| (result == EventCode.MOUNT_FAILED && error_ == FwpfCommonError.BITLOCKER)
-								|| (retry <= 0))
+								|| (retry <= 1))
 							{
-								Log.Write(LogLevels.DEBUG, LogTypes.PROCESS, 0, "Mount Success. " + DriveLetter, "Initialize");
+								Log.Write(LogLevels.DEBUG, LogTypes.PROCESS, 0, (result == EventCode.MOUNT_SUCCESS) ? "Mount Success. " + DriveLetter
+									: string.Format("Mount Faild. {0}, Result={1}", DriveLetter, result), "Initialize");
 								break;
 							}
 							Log.Write(LogLevels.DEBUG, LogTypes.PROCESS, 0,
@@ -360,16 +359,7 @@ namespace SELNELIXFramework.fwpfsvc
 					ret = FormatResult.FAILED;
 					break;
 				case FwpfFormatStatus.FORMAT_RUNNING:
-					// A format still running while the mount task is active is reported as
-					// TIMEOUT; once the task ends it reads as RUNNING.
-					if (isMountProcess)
-					{
-						ret = FormatResult.TIMEOUT;
-					}
-					else
-					{
-						ret = FormatResult.RUNNING;
-					}
+					ret = FormatResult.RUNNING;
 					break;
 			}
 

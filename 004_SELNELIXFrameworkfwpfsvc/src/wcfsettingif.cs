@@ -16,7 +16,7 @@ namespace SELNELIXFramework.fwpfsvc
 		ConcurrencyMode = ConcurrencyMode.Multiple,
 		InstanceContextMode = InstanceContextMode.Single,
 		UseSynchronizationContext = false)]
-	public class WcfSettingIF : IDatalessCtrl, ISettingTransaction, IAccessCtrl, IVDriveCtrl, IProcessCtrl
+	public class WcfSettingIF : IDatalessCtrl, ISettingTransaction, IAccessCtrl, IVDriveCtrl, IProcessCtrl, IFWPFSvcCtrl
 	{
 		/// <summary>
 		/// Static and assigned from outside; while null, TransactionBegin returns 0 and Abort and
@@ -25,6 +25,17 @@ namespace SELNELIXFramework.fwpfsvc
 		public static FWPFSettingManager manager = null;
 			
 		private uint appId = 0;
+
+		/// <summary>
+		/// サービスの動作状態(FWPFServiceが設定する)
+		/// </summary>
+		public static RunningStatus RunningStatus { get; set; } = RunningStatus.Stopped;
+
+		public RunningStatus GetRunningStatus()
+		{
+			Log.Write(LogLevels.TRACE, LogTypes.FUNCOUT, (int)RunningStatus, null, "GetRunningStatus");
+			return RunningStatus;
+		}
 
 		public WcfSettingIF()
 		{
@@ -469,6 +480,22 @@ namespace SELNELIXFramework.fwpfsvc
 				Log.WriteException(ex.HResult, ex, "GetMountSettings");
 				throw ex;
 			}
+		}
+		void IVDriveCtrl.SetFormatCompletedCallback(FormatCompletedEvent callbackHandler)
+		{
+			try
+			{
+				// The client's handler cannot cross the pipe: the result goes back through its
+				// callback channel.
+				IVDriveCtrlCallback callback = OperationContext.Current.GetCallbackChannel<IVDriveCtrlCallback>();
+				vdriveControl.SetFormatCompletedCallback(state => callback.OnNotifyFormatState(state));
+			}
+			catch (Exception ex)
+			{
+				Log.WriteException(ex.HResult, ex, "SetFormatCompletedCallback");
+				throw ex;
+			}
+			Log.Write(LogLevels.TRACE, LogTypes.FUNCOUT, 0, null, "SetFormatCompletedCallback");
 		}
 		void IVDriveCtrl.UpdateDefaultMountSettings(MountSettingData data)
 		{

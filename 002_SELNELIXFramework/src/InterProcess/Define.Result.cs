@@ -26,6 +26,18 @@ namespace SELNELIXFramework.InterProcess
         TimeOut,        // フォーマットタイムアウト
         [EnumMember]
         RetryProcess,   // FormatOnActivationの実行中止。 他プロセスによるフォーマット実施
+        [EnumMember]
+        NORMAL = Unknown,
+        [EnumMember]
+        RUNNING = Formating,
+        [EnumMember]
+        NONFORMATTED = FormatSuccess,
+        [EnumMember]
+        FAILED = FormatFail,
+        [EnumMember]
+        TIMEOUT = TimeOut,
+        [EnumMember]
+        OTHER_SUCCESS = 7,
     }
 }
 

@@ -18,6 +18,8 @@ namespace SELNELIXFramework.InterProcess
         Boot,
         [EnumMember]
         Service,
+        [EnumMember]
+        CUSTOM,
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using System.ServiceModel;
 namespace SELNELIXFramework.Interface
 {
     // アクセス操作データ定義
-    [DataContract]
     public enum AccessControlFlag
     {
         /// <summary>
@@ -14,6 +13,9 @@ namespace SELNELIXFramework.Interface
         Permit,
         ReadOnly,
         AccessDeny,
+        EControlDisable = Permit,
+        EWarningAccessFlag = ReadOnly,
+        EControlEnable = AccessDeny,
     }
 
     // エラーコード定義
@@ -30,6 +32,10 @@ namespace SELNELIXFramework.Interface
         NotExist,
         AlreadyComplete,
         InvalidParam,
+        WCF_NOT_INITIALIZED,
+        EInvalidStateException = Abnormal,
+        EInvalidParameterException = InvalidParam,
+        ETransAlreadyExistException = Confiriction,
     }
 
     [ServiceContract]        // Not used for Callback.

@@ -5,7 +5,7 @@ using System.Runtime.Serialization;
 
 namespace SELNELIXFramework.Interface
 {
-    [DataContract]
+    [Serializable]
 	public class FWPFException : Exception
 	{
         public SELNELIXErrorCode ErrorCode;
