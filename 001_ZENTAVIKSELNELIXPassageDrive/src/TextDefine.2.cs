@@ -57,7 +57,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             "Undeploy registry failed"  ,
             "Undeploy Install info directory"   ,
             "Remove from programs and features failed"   ,
-            "Undeploy user data migration tool failed" }  };
+            "Undeploy user data migration tool failed" ,
+            "Remove Passage Drive user info failed" }  };
 
         // <!-- 5.5 -->
         static public string[,] UpdateErrorMessages = { {

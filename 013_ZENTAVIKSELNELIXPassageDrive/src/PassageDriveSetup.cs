@@ -1594,6 +1594,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     foreach (IUserInfo user in _users)
                     {
                         bool load = false;
+                        bool loadedHive = false;
                         RegistryKey subkey = null;
                         try
                         {
@@ -1652,6 +1653,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             {
                                 continue;
                             }
+                            loadedHive = true;
                         }
 
                         try
@@ -1770,25 +1772,25 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         RegistryKeyRead2 = TextDefine.Favorites;
                                         PathFromParent = TextDefine.UserProfilePath + @"\Favorites";
                                         break;
-                                    case UserShellFolder.MyMusic:
+                                    case UserShellFolder.Music:
                                         RegistryKeyRead = TextDefine.MyMusic;
                                         RegistryKeyRead2 = TextDefine.MyMusic;
                                         RegistryKeyWrite2 = "{A0C69A99-21C8-4671-8703-7934162FCF1D}";
                                         PathFromParent = TextDefine.UserProfilePath + @"\Music";
                                         break;
-                                    case UserShellFolder.MyPictures:
+                                    case UserShellFolder.Pictures:
                                         RegistryKeyRead = TextDefine.MyPictures;
                                         RegistryKeyRead2 = TextDefine.MyPictures;
                                         RegistryKeyWrite2 = "{0DDD015D-B06C-45D5-8C4C-F59713854639}";
                                         PathFromParent = TextDefine.UserProfilePath + @"\Pictures";
                                         break;
-                                    case UserShellFolder.MyVideo:
+                                    case UserShellFolder.Videos:
                                         RegistryKeyRead = TextDefine.MyVideo;
                                         RegistryKeyRead2 = TextDefine.MyVideo;
                                         RegistryKeyWrite2 = "{35286a68-3c57-41a1-bbb1-0eae73d76c95}";
                                         PathFromParent = TextDefine.UserProfilePath + @"\Videos";
                                         break;
-                                    case UserShellFolder.Personal:
+                                    case UserShellFolder.Documents:
                                         RegistryKeyRead = TextDefine.Personal;
                                         RegistryKeyRead2 = TextDefine.Personal;
                                         RegistryKeyWrite2 = "{F42EE2D3-909F-4907-8871-4C22FC0BF756}";
@@ -1890,6 +1892,25 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         catch (Exception ex)
                         {
                             App.logger.WriteLog(App.LogLevels.DeepDebug, ex.ToString());
+                        }
+
+                        // The hive loaded above is unloaded again once its keys are closed.
+                        if (loadedHive)
+                        {
+                            try
+                            {
+                                ProcessStartInfo oProcessInfo = new ProcessStartInfo();
+                                oProcessInfo.FileName = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentFilePath);
+                                oProcessInfo.Arguments = "UNLOAD HKU\\" + user.Sid;
+                                oProcessInfo.UseShellExecute = false;
+                                oProcessInfo.CreateNoWindow = true;
+                                Process oProcess = Process.Start(oProcessInfo);
+                                oProcess.WaitForExit();
+                            }
+                            catch (Exception ex)
+                            {
+                                App.logger.WriteLog(App.LogLevels.DeepDebug, ex.ToString());
+                            }
                         }
                     }
                 }
