@@ -24,8 +24,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             Log.Write(LogLevels.Normal, LogTypes.Start, 0, null, "OnStartup");
             try
             {
-                // Only Test and TestInit open a window. Every other mode shuts down at once, yet
-                // both log entries are still written.
+                // Only Test (activated: offers deactivation) and TestInit (not activated, as the
+                // installer's pre-install sets it: offers activation) open a window. Every other
+                // mode shuts down at once, yet both log entries are still written.
                 if (Env.ActivateMode != ActivateMode.Test && Env.ActivateMode != ActivateMode.TestInit)
                 {
                     this.Shutdown();

@@ -26,6 +26,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private void PasswordBox_TextChanged(object sender, RoutedEventArgs e)
         {
+            // PasswordBox.Password cannot be bound: hand it to the window here.
+            ((MainWindow)this.DataContext).ConfirmPassword = ((PasswordBox)sender).Password;
             NotifyPasswordChange();
         }
 

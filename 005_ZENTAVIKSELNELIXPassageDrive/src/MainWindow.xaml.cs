@@ -634,7 +634,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 else
                 {
                     // The language is sent as the enum name: "Japanese", "English" or "Chinese".
-                    activateCtrl.Activation(ActivateFile, this.GetCurrentLanguage().ToString());
+                    if (activateCtrl.Activation(ActivateFile, this.GetCurrentLanguage().ToString()) != 0)
+                    {
+                        errnoResult = PsgdErr.ACT_FAIL;
+                    }
                 }
 
 			} catch (Exception ex)
@@ -767,7 +770,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
                 else
                 {
-					activateCtrl.Deactivation();
+					if (activateCtrl.Deactivation() != 0)
+					{
+						errnoResultSDR = PsgdErr.DEACT_FAIL;
+					}
                 }
 			}
 			catch (Exception ex)

@@ -121,7 +121,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public String MessageFont
         {
             get { return _MessageFont; }
-            set { this._MessageFont = value; NotifyPropertyChanged("_MessageFont"); }
+            set { this._MessageFont = value; NotifyPropertyChanged("MessageFont"); }
         }
 
         public MessageWindow(String title, String message, MessageBoxButton btn, Boolean IsResize, Boolean IsWarning, System.Windows.Media.Color _bordercolor, string messageFont = "")

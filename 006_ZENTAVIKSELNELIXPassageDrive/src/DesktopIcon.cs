@@ -75,7 +75,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             /// <summary>
             /// 保存済みの位置情報が存在する
             /// </summary>
-            EnableRestore
+            EnableRestore,
+            // The names psgdplate uses: Fallback (no saving), IsSaved / YRLDASKTOP (saving, nothing to
+            // restore yet), DoubleSaved / NCDESKTOP (a saved layout can be restored).
+            Fallback = Disable,
+            IsSaved = Enable,
+            YRLDASKTOP = Enable,
+            DoubleSaved = EnableRestore,
+            NCDESKTOP = EnableRestore,
         }
         /// <summary>
         /// [Type:IconNameInfo]

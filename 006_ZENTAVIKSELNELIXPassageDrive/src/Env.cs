@@ -207,6 +207,262 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public static bool IsUsingEphemeralDrive { get { return WorkspaceLocation != WorkspaceLocationType.Local; } }
 
         /// <summary>
+        /// Activation state (HKLM ActivateModeType: the installer writes 3 for a pre-install, psgdsvc updates it)
+        /// </summary>
+        public static ActivateMode ActivateMode
+        {
+            get { return (ActivateMode)GetInstalledDword("ActivateModeType", (int)ActivateMode.None); }
+            set
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(REG_SOFTWARE))
+                {
+                    key.SetValue("ActivateModeType", (int)value, RegistryValueKind.DWord);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 製品バージョン(HKLM Version: インストーラーが書き込み、管理フォルダからの更新で psgdsvc が書き換える)
+        /// </summary>
+        public static Version Version
+        {
+            get
+            {
+                Version version;
+                if (!System.Version.TryParse(GetInstalledString("Version", null), out version))
+                {
+                    version = new Version(0, 0, 0, 0);
+                }
+                return version;
+            }
+            set { SetInstalledValue("Version", value?.ToString(), RegistryValueKind.String); }
+        }
+
+        /// <summary>
+        /// クライアントID(HKLM ClientId、無ければnull。psgdsvc が初回起動時に作る)
+        /// </summary>
+        public static string ClientId
+        {
+            get { return GetInstalledString("ClientId", null); }
+            set { SetInstalledValue("ClientId", value, RegistryValueKind.String); }
+        }
+
+        /// <summary>
+        /// グループ名(HKLM GroupName: インストーラー / アクティベートが書き込む)
+        /// </summary>
+        public static string GroupName
+        {
+            get { return GetInstalledString("GroupName", null); }
+            set { SetInstalledValue("GroupName", value, RegistryValueKind.String); }
+        }
+
+        /// <summary>
+        /// インストール日(インストーラーが HKLM ...\PassageDrive\Setup の InstallDate に書き込む)
+        /// </summary>
+        public static string InstallDate
+        {
+            get
+            {
+                try
+                {
+                    using (var key = Registry.LocalMachine.OpenSubKey(REG_SOFTWARE + @"\Setup"))
+                    {
+                        return key?.GetValue("InstallDate", null)?.ToString();
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.WriteException(e.HResult, e, "InstallDate");
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// ユーザーデータ移行ツール(インストールフォルダの psgduserdata.exe)のバージョン。無ければnull
+        /// </summary>
+        public static string UserDataMigrationToolVersion
+        {
+            get
+            {
+                try
+                {
+                    string path = InstallDir.ExpandPathWithoutBackslash + @"\psgduserdata.exe";
+                    if (System.IO.File.Exists(path))
+                    {
+                        return System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion;
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.WriteException(e.HResult, e, "UserDataMigrationToolVersion");
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// 設定ファイルの名前
+        /// </summary>
+        public static string InstalledSettingsFileName { get { return "settings.ini"; } }
+
+        /// <summary>
+        /// 適用待ちの更新設定ファイル(更新用一時フォルダに置く)
+        /// </summary>
+        public static string UpdateSettingsFilePath { get { return UpdateTempFolder + @"\" + InstalledSettingsFileName; } }
+
+        /// <summary>
+        /// 更新インストーラーが更新用一時フォルダの Modules に用意されているか
+        /// </summary>
+        public static bool InstallerIsReady { get { return System.IO.File.Exists(UpdateTempFolder + @"\Modules\setup.exe"); } }
+
+        /// <summary>
+        /// 設定の更新がサインアウト(次のサービス起動)待ちか(HKLM SettingsUpRequired)
+        /// </summary>
+        public static bool SettingsUpRequired
+        {
+            get { return GetInstalledDword("SettingsUpRequired", 0) > 0; }
+            set { SetInstalledValue("SettingsUpRequired", value ? 1 : 0, RegistryValueKind.DWord); }
+        }
+
+        /// <summary>
+        /// モジュールの更新が用意され、インストーラーの実行待ちか(HKLM ModulesUpRequired。インストーラーは
+        /// 揮発キー Software\Volatile PassageDrive の同じ値も見る)
+        /// </summary>
+        public static bool ModulesUpRequired
+        {
+            get { return GetInstalledDword("ModulesUpRequired", 0) > 0 || GetVolatileDword("ModulesUpRequired") > 0; }
+            set { SetInstalledValue("ModulesUpRequired", value ? 1 : 0, RegistryValueKind.DWord); }
+        }
+
+        /// <summary>
+        /// 再起動が必要か(揮発キー Software\Volatile PassageDrive の RebootRequired: 再起動で消える)
+        /// </summary>
+        public static bool RebootRequired
+        {
+            get { return GetVolatileDword("RebootRequired") > 0; }
+            set
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(REG_VOLATILE, true, RegistryOptions.Volatile))
+                {
+                    if (value)
+                    {
+                        key.SetValue("RebootRequired", 1, RegistryValueKind.DWord);
+                    }
+                    else
+                    {
+                        key.DeleteValue("RebootRequired", false);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// 再起動で消える値のレジストリキー(HKLM)
+        /// </summary>
+        public const string REG_VOLATILE = @"Software\Volatile PassageDrive";
+
+        /// <summary>
+        /// Windows の情報(HKLM SOFTWARE\Microsoft\Windows NT\CurrentVersion)
+        /// </summary>
+        public static partial class Windows
+        {
+            private const string REG_CURRENTVERSION = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+
+            public static string ProductName { get { return GetValue("ProductName")?.ToString(); } }
+
+            public static string ProductId { get { return GetValue("ProductId")?.ToString(); } }
+
+            /// <summary>
+            /// メジャー.マイナー.ビルド(レジストリに無ければ Environment.OSVersion)
+            /// </summary>
+            public static Version Version
+            {
+                get
+                {
+                    object major = GetValue("CurrentMajorVersionNumber");
+                    object minor = GetValue("CurrentMinorVersionNumber");
+                    int build;
+                    if (major != null && minor != null && int.TryParse(GetValue("CurrentBuildNumber")?.ToString(), out build))
+                    {
+                        return new Version(Convert.ToInt32(major), Convert.ToInt32(minor), build);
+                    }
+                    return Environment.OSVersion.Version;
+                }
+            }
+
+            /// <summary>
+            /// リリースID(例: 1909。無ければ0)
+            /// </summary>
+            public static double ReleaseId
+            {
+                get
+                {
+                    double releaseId;
+                    double.TryParse(GetValue("ReleaseId")?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out releaseId);
+                    return releaseId;
+                }
+            }
+
+            private static object GetValue(string name)
+            {
+                try
+                {
+                    using (var key = Registry.LocalMachine.OpenSubKey(REG_CURRENTVERSION))
+                    {
+                        return key?.GetValue(name, null);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.WriteException(e.HResult, e, "Windows.GetValue");
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// インストール情報の書き込み(nullは値を消す)
+        /// </summary>
+        private static void SetInstalledValue(string name, object value, RegistryValueKind kind)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(REG_SOFTWARE))
+            {
+                if (value == null)
+                {
+                    key.DeleteValue(name, false);
+                }
+                else
+                {
+                    key.SetValue(name, value, kind);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 揮発キーの DWORD の取得(無ければ0)
+        /// </summary>
+        private static int GetVolatileDword(string name)
+        {
+            int ret = 0;
+            try
+            {
+                using (var key = Registry.LocalMachine.OpenSubKey(REG_VOLATILE))
+                {
+                    if (key != null)
+                    {
+                        ret = Convert.ToInt32(key.GetValue(name, 0));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Log.WriteException(e.HResult, e, "GetVolatileDword");
+            }
+            return ret;
+        }
+
+        /// <summary>
         /// BitLockerSyncDrive の既定値(更新時にインストーラーが書き込む。無ければnull)
         /// </summary>
         public static BitLockerMode? DefaultBitLockerMode

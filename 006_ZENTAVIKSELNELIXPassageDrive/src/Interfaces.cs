@@ -42,6 +42,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         WorkspaceInfo Workspace { get; set; }
 
         string SyncDriveUserRootPath { get; }
+
+        bool IsAdminUser { get; set; }
+
+        int DeleteOnetimeEnv();
     }
 
     /// <summary>
@@ -68,6 +72,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         int RestoreRemoteStoragePath(string userSid = "");
 
         PsgdErr Reset();
+
+        bool IsChangedUserFolder { get; }
+
+        bool IsRequireLicense { get; }
+
+        int DelayDeleteUserFolder();
+
+        int DeleteOriginalUserFolder();
+
+        List<string> GetPermitPath();
+
+        List<MigrateUserShellFolder> GetRedirectPath();
     }
 
     /// <summary>
@@ -129,6 +145,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
     /// </summary>
     public partial interface ISettingUpdate
     {
+        PsgdErr CheckUpdateTarget(string settingsFilePath, CheckTargetFlag check);
     }
 
     /// <summary>

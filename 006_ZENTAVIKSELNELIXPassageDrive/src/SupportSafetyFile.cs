@@ -114,6 +114,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         }
 
         /// <summary>
+        /// 設定ファイルの復号 (psgdplate: the password hash the user entered)
+        /// </summary>
+        /// <param name="encryptedFilePath">暗号化ファイルパス</param>
+        /// <param name="exportFilePath">出力ファイルパス</param>
+        /// <param name="passwrod">パスワード</param>
+        /// <returns>処理結果</returns>
+        public PsgdErr Decrypt(string encryptedFilePath, string exportFilePath, string passwrod)
+        {
+            return Decrypt(encryptedFilePath, exportFilePath, SafetyFileType.Settings, passwrod);
+        }
+
+        /// <summary>
         /// 復号
         /// </summary>
         /// <param name="encryptedFilePath">暗号化ファイルパス</param>

@@ -9,6 +9,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
     /// <summary>
     /// サポート情報インタフェース
     /// </summary>
+    [System.ServiceModel.ServiceContract]
     public interface ISupportUtility
     {
         /// <summary>
@@ -16,6 +17,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// </summary>
         /// <param name="exportFileName">出力ファイル名</param>
         /// <returns>処理結果</returns>
+        [System.ServiceModel.OperationContract]
         PsgdErr ExportSupportInfo(string exportFileName);
     }
 
