@@ -34,6 +34,82 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public static string ProductShortName { get { return "Passage Drive"; } }
 
         /// <summary>
+        /// 製品名(ウィンドウタイトル・トレイアイコン)
+        /// </summary>
+        public static string ProductFullName { get { return "Flex Work Place " + ProductShortName; } }
+
+        /// <summary>
+        /// 製品ファミリー名 / オプション名(タイトル画面で ProductFullName を分けて表示する)
+        /// </summary>
+        public static string ProductFamilyName { get { return "Flex Work Place"; } }
+
+        public static string ProductOptionName { get { return ProductShortName; } }
+
+        /// <summary>
+        /// 初回サインインの終了(psgdinit が何もせず終わる)を済ませたか。最初の問い合わせで
+        /// HKCU SOFTWARE\ZENTAVIK\Flex Work Place\PassageDrive の FirstLoginOneTime を記録して false、以後は true。
+        /// </summary>
+        public static bool IsFirstLoginOneTime
+        {
+            get
+            {
+                try
+                {
+                    using (var key = Registry.CurrentUser.CreateSubKey(REG_SOFTWARE))
+                    {
+                        if (key.GetValue("FirstLoginOneTime") != null)
+                        {
+                            return true;
+                        }
+                        key.SetValue("FirstLoginOneTime", 1, RegistryValueKind.DWord);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.WriteException(e.HResult, e, "IsFirstLoginOneTime");
+                }
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 製品バージョン(HKLM Version)の表示文字列
+        /// </summary>
+        public static string ProductVersion { get { return Version.ToString(); } }
+
+        /// <summary>
+        /// 管理モード切替のパスワードハッシュ: the installer's password hash (HKLM UninstallInfo,
+        /// lowercase hex SHA-256). Null when no password was set.
+        /// </summary>
+        public static string DisableControlPasswordHash { get { return GetInstalledString("UninstallInfo", null); } }
+
+        /// <summary>
+        /// ライセンス状態(psgdplate: 最後のライセンス認証の結果)。未確認は None。
+        /// </summary>
+        public static LicenseStatus LicenseStatus { get; set; } = LicenseStatus.None;
+
+        /// <summary>
+        /// psgdplate のライセンス認証間隔[秒](HKLM PlateLicenseAuthInterval)
+        /// </summary>
+        public static int PlateLicenseAuthInterval { get { return GetInstalledDword("PlateLicenseAuthInterval", 14400); } }
+
+        /// <summary>
+        /// 表示言語の文字列を選ぶ(English / Chinese 以外は日本語)
+        /// </summary>
+        public static string StrLang(string japanese, string english, string chinese)
+        {
+            if (Language == Language.English)
+            {
+                return english;
+            }
+            else if (Language == Language.Chinese)
+            {
+                return chinese;
+            }
+            return japanese;
+        }
+
+        /// <summary>
         /// 起動ユーザ
         /// </summary>
         public static SELNELIXFramework.User User { get; private set; } = new SELNELIXFramework.User();

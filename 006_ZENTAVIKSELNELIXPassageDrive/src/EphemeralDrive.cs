@@ -11,8 +11,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
     /// </summary>
     public static partial class EphemeralDrive
     {
-        private static readonly object lockObj = new object();
-
         private static MountSettingData mountSetting = null;
 
         /// <summary>
@@ -98,13 +96,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         }
 
         /// <summary>
-        /// マウント設定(最初の利用時に読み込む)
+        /// マウント設定(最初の利用時に読み込む。fwpfsvc の操作と同じロックを使う)
         /// </summary>
         private static MountSettingData Setting
         {
             get
             {
-                lock (lockObj)
+                lock (FWPFUtil.Lockfwpfctrl)
                 {
                     if (mountSetting == null)
                     {
@@ -120,17 +118,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             MountSettingData data = null;
             try
             {
-                lock (FWPFUtil.Lockfwpfctrl)
+                FWPFControl fwpfc = FWPFUtil.GetConnectionInstance();
+                try
                 {
-                    FWPFControl fwpfc = FWPFUtil.GetConnectionInstance();
-                    try
-                    {
-                        data = fwpfc.GetVDriveCtrl().GetMountSettings();
-                    }
-                    finally
-                    {
-                        fwpfc.Close();
-                    }
+                    data = fwpfc.GetVDriveCtrl().GetMountSettings();
+                }
+                finally
+                {
+                    fwpfc.Close();
                 }
             }
             catch (Exception e)
@@ -166,6 +161,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             data.DriveLetter = NormalizeDriveLetter(data.DriveLetter);
             Log.Write(LogLevels.Debug, LogTypes.Information, 0, data.ToString(), "EphemeralDrive.Load");
             return data;
+        }
+
+        /// <summary>
+        /// 一時ドライブの空き容量と全容量[byte] (Item1: free, Item2: total)
+        /// </summary>
+        public static Tuple<ulong, ulong> GetDriveProperties()
+        {
+            var drive = new System.IO.DriveInfo(DriveLetter);
+            return Tuple.Create((ulong)drive.AvailableFreeSpace, (ulong)drive.TotalSize);
         }
 
         /// <summary>

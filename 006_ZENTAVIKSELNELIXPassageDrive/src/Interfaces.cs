@@ -46,6 +46,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         bool IsAdminUser { get; set; }
 
         int DeleteOnetimeEnv();
+
+        PsgdErr SelectEnv(IRemoteStorageAccount remoteStorageAccount, WorkspaceInfo workspace);
+
+        PsgdErr CreateOnetimeEnv();
+
+        PsgdErr UpdateIgnoreShellFoldersFrom(string[] ignorePathList, bool create);
     }
 
     /// <summary>

@@ -13,12 +13,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
-using ZENTAVIK.SELNELIX.Library.Logger;
-using ZENTAVIK.SELNELIX.IPC.Common;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using ZENTAVIK.SELNELIX.IPC.Service;
-using ZENTAVIK.SELNELIX.SELNELIXFramework;
 using SELNELIXFramework.Interface;
 
 using SELNELIXFramework.InterProcess;
@@ -187,7 +183,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         string _EditWorkspaceDescription = null;
         public string EditWorkspaceDescription {
             get { return _EditWorkspaceDescription; }
-            set { _EditWorkspaceDescription = value; NotifyPropertyChanged("EditWorkspaceName"); }
+            set { _EditWorkspaceDescription = value; NotifyPropertyChanged("EditWorkspaceDescription"); }
         }
 
         string _Onedrive_SelectedItem = null;
@@ -615,8 +611,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         // here, so this relies on the numeric order of PsgdErr.
                         if (StatusPage0 != PsgdErr.EPSGD_SUCCESS
                             && StatusPage0 >= PsgdErr.EPSGD_INTERNAL_0A
-                            && StatusPage0 != PsgdErr.EPSGD_INTERNAL_AE
-                            && StatusPage0 != PsgdErr.EPSGD_INTERNAL_B1
+                            && StatusPage0 != PsgdErr.EPSGD_CFWP_AE
+                            && StatusPage0 != PsgdErr.EPSGD_CFWP_B1
                             || perr != PsgdErr.EPSGD_SUCCESS) {
                             if (IsCheckSpecifyError(StatusPage0)) {
                                 Log.Write(LogLevels.Level2, LogTypes.Info, 0, string.Format("Skip message, StatusPage0:{0}, PsgdErr:{1}", StatusPage0, perr), "_PageControl");
@@ -2246,7 +2242,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         } else {
                             rsas.Add(PDUsers.Me.RemoteStorageAccount);
                         }
-                        if (SvcIpcClient.Protect(Env.User.SessionId, PDUsers.Me, Env.Drive.GetDriveDevices(), protectdrivebits, true, new List<IRemoteStorageAccount>(RemoteStorage.ToArray()))!= 0) {
+                        if (SvcIpcClient.Protect(Env.User.SessionId, PDUsers.Me, Env.Drive.GetDriveDevices(), protectdrivebits, true, rsas)!= 0) {
                             perr = PsgdErr.EPSGD_CFWP_AC;
                             Log.Write(LogLevels.Level1, LogTypes.Message, (int)perr, "Can't enter protected mode", "SetWarkspace");
                         }
@@ -2363,8 +2359,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                     if (FolderId != Guid.Empty) {
                         if (_from) {
                             KeyValuePair<UserShellFolder, MigrateUserShellFolder>? SF = _ui.MigrateUserShellFolders.Where(a => a.Key == (target_usf)).FirstOrDefault();
-                            Log.Write(LogLevels.Level2, LogTypes.Info, 0, "ShellFolderPath from=" + SF.Value.Value.From.ExpandPathWithoutBackslash, "SetShellFolder");
-                            if (SF != null) {
+                            Log.Write(LogLevels.Level2, LogTypes.Info, 0, "ShellFolderPath from=" + SF.Value.Value?.From.ExpandPathWithoutBackslash, "SetShellFolder");
+                            if (SF.Value.Value != null) {
                                 if (SF.Value.Value.From.Exists == false) {
                                     // Created if missing so the restored known folder points at an
                                     // existing directory.
@@ -2392,8 +2388,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             }
                         } else if (_onetime == false) {
                             KeyValuePair<UserShellFolder, MigrateUserShellFolder>? SF = _ui.MigrateUserShellFolders.Where(a => a.Key == (target_usf)).FirstOrDefault();
-                            Log.Write(LogLevels.Level2, LogTypes.Info, 0, "ShellFolderPath to=" + SF.Value.Value.To.ExpandPathWithoutBackslash, "SetShellFolder");
-                            if (SF != null) {
+                            Log.Write(LogLevels.Level2, LogTypes.Info, 0, "ShellFolderPath to=" + SF.Value.Value?.To.ExpandPathWithoutBackslash, "SetShellFolder");
+                            if (SF.Value.Value != null) {
                                 if (SHSetKnownFolderPath(ref FolderId, 0, IntPtr.Zero, SF.Value.Value.To.ExpandPathWithoutBackslash) != S_OK) {
                                     if (_ignore == false) {
                                         perr = 5;
@@ -2419,7 +2415,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         } else {
                             KeyValuePair<UserShellFolder, XDir>? SF = _ui.OnetimeUserShellFolders.Where(a => a.Key == (target_usf)).FirstOrDefault();
                             KeyValuePair<UserShellFolder, MigrateUserShellFolder>? SFF = _ui.MigrateUserShellFolders.Where(a => a.Key == (target_usf)).FirstOrDefault();
-                            if (SF != null && SFF != null) {
+                            if (SF.Value.Value != null && SFF.Value.Value != null) {
                                 Log.Write(LogLevels.Level2, LogTypes.Info, perr, "ShellFolderPath " + SF.Value.Value.ExpandPathWithoutBackslash, "SetShellFolder");
                                 if (SHSetKnownFolderPath(ref FolderId, 0, IntPtr.Zero, SF.Value.Value.ExpandPathWithoutBackslash) != S_OK) {
                                     if (_ignore == false) {

@@ -12,7 +12,6 @@ using System.Windows.Markup;
 using System.Reflection;
 using PropETCD = ZENTAVIK.SELNELIX.PassageDrive.Properties.Resources;
 using System.Windows.Controls.Primitives;
-using ZENTAVIK.SELNELIX.PassageDrive.AdBatch;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {

@@ -1,5 +1,3 @@
-using ZENTAVIK.FWPROJ.YLIB;
-using ZENTAVIK.SELNELIX.PsgdOperationIf;
 using ZENTAVIK.SELNELIX.PassageDrive;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive

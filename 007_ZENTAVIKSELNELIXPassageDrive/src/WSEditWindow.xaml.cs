@@ -4,9 +4,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Media.Animation;
-    using ZENTAVIK.SELNELIX.PsgdOperationIf;
-    using ZENTAVIK.FWPROJ.YLIB;
-    using ZENTAVIK.SELNELIX.PsgdMigrateIf;
 
     /// <summary>
     /// WorkspaceのEdit画面を表示するWindowです.
@@ -112,13 +109,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             string bt_Cancel = null;
 
             try {
-                if (Env.Language == ZENTAVIK.FWPROJ.YLIB.Language.en) {
+                if (Env.Language == PassageDrive.Language.en) {
                     // 英語.
                     ptt_title = "Edit Workspace information";
                     lb_Name = "Workspace name (within 50 characters)";
                     lb_Description = "Workspace information (within 500 characters)";
                     bt_Cancel = "Cancel";
-                } else if (Env.Language == ZENTAVIK.FWPROJ.YLIB.Language.zh) {
+                } else if (Env.Language == PassageDrive.Language.zh) {
                     // 中国語.
                     ptt_title = "更改工作区信息";
                     lb_Name = "工作区名称 (不超过50个字符)";

@@ -4,9 +4,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Media.Animation;
-    using ZENTAVIK.SELNELIX.PsgdOperationIf;
-    using ZENTAVIK.FWPROJ.YLIB;
-    using ZENTAVIK.SELNELIX.PsgdMigrateIf;
 
     /// <summary>
     /// WorkspaceのList画面を表示するWindowです.
@@ -113,14 +110,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             string lb_server = null;
 
             try {
-                if (Env.Language == ZENTAVIK.FWPROJ.YLIB.Language.en) {
+                if (Env.Language == PassageDrive.Language.en) {
                     // 英語.
                     ptt_title = "Confirm Workspace name";
                     close_button = "Close";
                     key_workspace = "Workspace name";
                     key_desc = "Description";
                     lb_server = "Synchronized Server";
-                } else if (Env.Language == ZENTAVIK.FWPROJ.YLIB.Language.zh) {
+                } else if (Env.Language == PassageDrive.Language.zh) {
                     // 中国語.
                     ptt_title = "确认工作区名称";
                     close_button = "关闭";

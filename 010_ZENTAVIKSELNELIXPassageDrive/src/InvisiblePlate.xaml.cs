@@ -1,7 +1,6 @@
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ZENTAVIK.SELNELIX.Psgd.SetupUtility;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {
@@ -59,6 +58,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 if (procTimer == null)
                 {
                     procTimer = new System.Timers.Timer();
+                    procTimer.Elapsed += SearchAndLoadWSs;
                 }
                 else
                 {
@@ -66,7 +66,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // below.
                     procTimer.Enabled = false;
                 }
-                procTimer.Elapsed += SearchAndLoadWSs;
                 // 60000 ms is 60 s between scans. With AutoReset the timer keeps firing until it
                 // is disabled.
                 procTimer.Interval = 60000;       // 1分
@@ -97,7 +96,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // 各サービスサポートインスタンス取得
                     IRemoteStorage services;
                     // Any unlisted workspace type falls through to the on-premises storage.
-                    switch (psgdcmn.Env.WorkspaceType)
+                    switch (Env.WorkspaceType)
                     {
                         case WorkspaceType.OnPremises:
                         default:
@@ -130,7 +129,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         {
                             // The path has no trailing backslash, so adding one separator gives a
                             // single backslash.
-                            DirectoryInfo di = new DirectoryInfo(sv.UserFolder.ExpandPathWithoutBackslash + @"\" + psgdcmn.Env.WORKSPACE_ROOT_FOLDERNAME);
+                            DirectoryInfo di = new DirectoryInfo(sv.UserFolder.ExpandPathWithoutBackslash + @"\" + Env.WORKSPACE_ROOT_FOLDERNAME);
                             if (di.Exists)
                             {
                                 FileInfo[] arInfo = di.GetFiles("workspace-*.xml");

@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Epson.Generic;
 using System.Threading.Tasks;
 using System.ServiceProcess;
 

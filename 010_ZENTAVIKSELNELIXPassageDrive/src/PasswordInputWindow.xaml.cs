@@ -74,11 +74,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 		private static string StrLang(string japanese, string english, string chinese)
 		{
 			string str = japanese;
-			if (Env.Language == Languages.English)
+			if (Env.Language == ZENTAVIK.SELNELIX.PassageDrive.Language.English)
 			{
 				str = english;
 			}
-			else if (Env.Language == Languages.Chinese_Simplified)
+			else if (Env.Language == ZENTAVIK.SELNELIX.PassageDrive.Language.Chinese_Simplified)
 			{
 				str = chinese;
 			}

@@ -215,7 +215,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           {
             rc = 2;
           }
-          Log.Write(LogLevels.DebugL2, LogTypes.Info, rc, string.Format("{0}", ors.UserFolder), "PsgdPlate");
+          Log.Write(LogLevels.DebugL2, LogTypes.Info, rc, string.Format("{0}", ors?.UserFolder), "PsgdPlate");
         }
         #endregion
 

@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using ZENTAVIK.SELNELIX.Psgd.SetupUtility;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {
@@ -104,9 +103,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             // The UpdateCtrl channel must exist before CreateCallback can register this instance.
             // Connect failures are logged and not thrown, so ?. skips the registration when no
-            // channel was made.
+            // channel was made, and a failed registration (service stopped) is logged too.
             this.ConnectPsgdsvcChanelUpdateCtrl();
-            this.m_UpdateCtrlChannel?.CreateCallback();
+            try
+            {
+                this.m_UpdateCtrlChannel?.CreateCallback();
+            }
+            catch (Exception ex)
+            {
+                Log.WriteException(ex.HResult, ex, nameof(this.ConnectPsgdsvcChanel));
+            }
 
             this.ConnectPsgdsvcChanelSupportUtility();
         }

@@ -7,9 +7,6 @@ using System.Windows.Media;
 using System.Threading;
 using System.Windows.Controls;
 using System.Windows.Resources;
-using ZENTAVIK.SELNELIX.CommonLib;
-using ZENTAVIK.SELNELIX.License;
-using ZENTAVIK.SELNELIX.PDROP.ClientWcfClass;
 
 #pragma warning disable 1591
 
@@ -284,15 +281,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             string str = japanese;
 
-            if (Env.Language == CommonLib.Language.Japanese)
+            if (Env.Language == ZENTAVIK.SELNELIX.PassageDrive.Language.Japanese)
             {
                 str = japanese;
             }
-            else if (Env.Language == CommonLib.Language.English)
+            else if (Env.Language == ZENTAVIK.SELNELIX.PassageDrive.Language.English)
             {
                 str = english;
             }
-            else if (Env.Language == CommonLib.Language.Chinese)
+            else if (Env.Language == ZENTAVIK.SELNELIX.PassageDrive.Language.Chinese)
             {
                 str = chinese;
             }

@@ -4,11 +4,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using ZENTAVIK.SELNELIX.CommonLib;
-using ZENTAVIK.SELNELIX.InitScan;
-using ZENTAVIK.SELNELIX.PDROP.ClientWcfClass;
-using ZENTAVIK.SELNELIX.PasscodeVault;
-using ZENTAVIK.SELNELIX.UserStoredToken;
 
 #pragma warning disable 1591
 

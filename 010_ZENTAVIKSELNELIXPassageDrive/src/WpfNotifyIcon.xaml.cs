@@ -691,7 +691,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             string newSettingsFilePath;
             string tempPath = null;
             string pwdHash;
-            EncryptedSettings encSet;
+            SupportSafetyFile encSet;
 
             PsgdErr perr = PsgdErr.NotErr;
 
@@ -765,7 +765,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         {
                             // *.dat
                             pwdHash = null;
-                            encSet = new EncryptedSettings();
+                            encSet = new SupportSafetyFile();
 
                             // The password dialog is shown on the panel's dispatcher, so the panel
                             // must exist. A blank hash counts as a wrong password, and cancelling

@@ -1,4 +1,3 @@
-using SELNELIXFramework.Client;
 using SELNELIXFramework.InterProcess;
 using Microsoft.Win32;
 using System;
@@ -797,7 +796,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 if (ret == PsgdErr.Success)
                 {
-                    SoftwareUpdateStatus = updateController.OnlineUpdateProcessing(autoRunUpdate, ref ret);
+                    SoftwareUpdateStatus = updateController.OnlineUpdateProcessing(autoRunUpdate, out ret);
                 }
             }
             catch (Exception e)
@@ -1886,7 +1885,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                         if (Env.InstallerIsReady)
                         {
-                            SoftwareUpdateStatus = updateController.ExecuteUpdateModule(ref ret);
+                            SoftwareUpdateStatus = updateController.ExecuteUpdateModule(out ret);
                             psgdsvcCommunication.DisplayModuleUpdateStatus(SoftwareUpdateStatus, ret);
                         }
                     }
@@ -2432,7 +2431,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         }
                     }
                     {
-                        string systemlogs = Env.DataDir.ExpandPathWithoutBackslash + @"\Log";
+                        systemlogs = Env.DataDir.ExpandPathWithoutBackslash + @"\Log";
                         if (Directory.Exists(systemlogs))
                         {
                             string[] systemlogfiles = Directory.GetFiles(systemlogs, "dbgs_*.txt");
@@ -2994,7 +2993,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                 }
 
-                if (Settings.SystemPinned == Pinned.Pinned && Settings.SystemAutoPinnedFile == AutoPinned.Auto)
+                if (ret == 0 && Settings.SystemPinned == Pinned.Pinned && Settings.SystemAutoPinnedFile == AutoPinned.Auto)
                 {
                     ret = StartAutoPinnedFile();
                 }
@@ -3059,7 +3058,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 if (Settings.SystemPinned == Pinned.Pinned && Settings.SystemAutoPinnedFile == AutoPinned.Auto || AutoPinnedFileTimer != null)
                 {
-                    ret = StopAutoPinnedFile();
+                    ret += StopAutoPinnedFile();
                 }
 
                 Log.Write(LogLevels.Debug, LogTypes.ProcessExit, ret, null, "ResetProtect");
@@ -3330,7 +3329,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     OneDriveCacheAutoRemover.Stop();
 
-                    var targets = RemoteStorageWatcher.View.EnumAutoRemoveTargets();
+                    var targets = RemoteStorageWatcher?.View.EnumAutoRemoveTargets();
                     if (targets != null)
                     {
                         try
@@ -3598,11 +3597,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     }
                                 }
 
-                                if (ret != 0)
+                                if (ret == 0)
                                 {
                                     ProtectDrives = allDrives;
                                 }
-                                else
+                                if (ret == 0)
                                 {
                                     dataless.SetUserProfileRedirect(redirectSettingDataList, RedirectPriority);
                                 }
@@ -4386,7 +4385,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                 }
 
-                users = new Users(logonUserOnly: true);
+                users = new Users(load: true);
 
                 if (users.Count > 0)
                 {
@@ -4473,22 +4472,22 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                     profile = NameUserShellFoldersValue = "Favorites";
                                                     destinationDir = sProfile + @"\Favorites";
                                                     break;
-                                                case UserShellFolder.MyMusic:
+                                                case UserShellFolder.Music:
                                                     profile = NameUserShellFoldersValue = "My Music";
                                                     NextNameUserShellFoldersValue = "{A0C69A99-21C8-4671-8703-7934162FCF1D}";
                                                     destinationDir = sProfile + @"\Music";
                                                     break;
-                                                case UserShellFolder.MyPictures:
+                                                case UserShellFolder.Pictures:
                                                     profile = NameUserShellFoldersValue = "My Pictures";
                                                     NextNameUserShellFoldersValue = @"{0DDD015D-B06C-45D5-8C4C-F59713854639}";
                                                     destinationDir = sProfile + @"\Pictures";
                                                     break;
-                                                case UserShellFolder.MyVideo:
+                                                case UserShellFolder.Videos:
                                                     profile = NameUserShellFoldersValue = "My Video";
                                                     NextNameUserShellFoldersValue = "{35286a68-3c57-41a1-bbb1-0eae73d76c95}";
                                                     destinationDir = sProfile + @"\Videos";
                                                     break;
-                                                case UserShellFolder.Personal:
+                                                case UserShellFolder.Documents:
                                                     profile = NameUserShellFoldersValue = "Personal";
                                                     NextNameUserShellFoldersValue = "{F42EE2D3-909F-4907-8871-4C22FC0BF756}";
                                                     destinationDir = sProfile + @"\Documents";
@@ -5378,7 +5377,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     Boolean blRet = ManageBitLocker.DisableDrive(EphemeralDrive.DriveLetter);
                     if (!blRet)
                     {
-                        Log.Write(LogLevels.Debug, LogTypes.Error, blRet, "DisableDrive failed.", "IpcObj_OnNotifyPsgdInitResult");
+                        Log.Write(LogLevels.Debug, LogTypes.Error, blRet ? 0 : 1, "DisableDrive failed.", "IpcObj_OnNotifyPsgdInitResult");
                         ret = PsgdErr.BitLocker_DisableRamdiskFailedAtServiceStart;                       
                     }
                 }

@@ -136,7 +136,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         }
 
         //設定ファイルを更新する処理(同期実行)
-        public (PsgdErr PsgdErr, PsgdSettingUpdateStatus Status) ExecuteSettingsUpdateProcessingSync(String settingsFilePath)
+        public (PsgdErr psgdErr, PsgdSettingUpdateStatus settingUpdateStatus) ExecuteSettingsUpdateProcessingSync(String settingsFilePath)
         {
             Log.Write(LogLevels.High, LogTypes.In);
 

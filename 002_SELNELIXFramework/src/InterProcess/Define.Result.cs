@@ -36,6 +36,17 @@ namespace SELNELIXFramework.InterProcess
         FAILED = FormatFail,
         [EnumMember]
         TIMEOUT = TimeOut,
+        // psgdinit's names: NotStarted is the state before any format could start (no media yet).
+        [EnumMember]
+        NotStarted = NoDisk,
+        [EnumMember]
+        Started = Formating,
+        [EnumMember]
+        Success = FormatSuccess,
+        [EnumMember]
+        Failed = FormatFail,
+        [EnumMember]
+        Timeout = TimeOut,
         [EnumMember]
         OTHER_SUCCESS = 7,
     }
