@@ -565,6 +565,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     _remoteStorageApp = new BoxDriveApp();
                 }
+                else if (_remoteStorageApp == null && WorkspaceType == WorkspaceType.OneDrive)
+                {
+                    _remoteStorageApp = new OneDriveApp();
+                }
                 return _remoteStorageApp;
             }
             set
