@@ -1,7 +1,7 @@
 // Stand-in for WPF's PresentationCore.dll, for the tests under Mono only. Mono has no WPF, so a
-// class whose fields are of PresentationCore types (psgdplate's CachedFile: Visibility, ImageSource)
-// cannot even be loaded. This holds just those two types, so the tests can build CachedFile from
-// a cache view entry and read its state; it draws nothing. It is copied into the tests' output only.
+// class whose fields are of PresentationCore types (psgdplate's CachedFile: Visibility, ImageSource;
+// uninstall's UninstallMain: Brush, Color) cannot even be loaded. This holds just those types, so the
+// tests can load those classes; it draws nothing. It is copied into the tests' output only.
 namespace System.Windows
 {
     public enum Visibility : byte
@@ -16,5 +16,15 @@ namespace System.Windows.Media
 {
     public abstract class ImageSource
     {
+    }
+
+    /// <summary>Only so that classes with brush- or colour-typed fields (UninstallMain) load.</summary>
+    public abstract class Brush
+    {
+    }
+
+    public struct Color
+    {
+        public byte A, R, G, B;
     }
 }

@@ -15,6 +15,11 @@ namespace System.Windows
         public string[] Args { get; private set; }
     }
 
+    /// <summary>Only so that classes with a window-typed field (UninstallMain's parent) load.</summary>
+    public class Window
+    {
+    }
+
     public class Application
     {
         protected virtual void OnStartup(StartupEventArgs e)

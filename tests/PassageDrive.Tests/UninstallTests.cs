@@ -11,6 +11,7 @@ using App = uninstall::ZENTAVIK.SELNELIX.PassageDrive.App;
 using PassageDriveSetup = uninstall::ZENTAVIK.SELNELIX.PassageDrive.PassageDriveSetup;
 using TextDefine = uninstall::ZENTAVIK.SELNELIX.PassageDrive.TextDefine;
 using UninstallSilentMain = uninstall::ZENTAVIK.SELNELIX.PassageDrive.UninstallSilentMain;
+using UninstallMain = uninstall::ZENTAVIK.SELNELIX.PassageDrive.UninstallMain;
 
 namespace PassageDrive.Tests
 {
@@ -93,17 +94,19 @@ namespace PassageDrive.Tests
         // ---- uninstall password ----
 
         [Fact]
-        public void Password_TheStoredHashIsLoaded_AndNoneMeansNoPasswordIsAsked()
+        public void Password_TheTypedPasswordsHashIsComparedWithTheStoredOne()
         {
-            // The page compares the SHA-256 (lowercase hex) of the typed password with this,
-            // ignoring case. UninstallMain, which hashes, cannot be loaded here: its fields are
-            // typed with WPF classes.
+            // The installer stores the SHA-256 (lowercase hex) of the password; P1_NEXT compares the
+            // typed password's hash with it, ignoring case. No stored value means no password is asked.
             const string stored = "2bb80d537b1da3e38bd30361aa855686bde0eacd7162fef6a25fe97bf527a25b";
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachinePassageDrivePath))
             {
                 key.SetValue(TextDefine.UninstallInfo, stored);
             }
-            Assert.Equal(stored, LoadUninstallInfo());
+            string loaded = LoadUninstallInfo();
+
+            Assert.Equal(0, string.Compare(UninstallMain.GeneratePasswordHash("secret"), loaded, true));
+            Assert.NotEqual(0, string.Compare(UninstallMain.GeneratePasswordHash("Secret"), loaded, true));
 
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachinePassageDrivePath))
             {
