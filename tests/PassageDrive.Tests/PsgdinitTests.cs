@@ -1,9 +1,13 @@
+extern alias psgdinit;
+
 using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 using ZENTAVIK.SELNELIX.PassageDrive;
+using PsgdinitMain = psgdinit::ZENTAVIK.SELNELIX.PassageDrive.PsgdinitMain;
+using ControlUserMode = psgdinit::ZENTAVIK.SELNELIX.PassageDrive.ControlUserMode;
 
 namespace PassageDrive.Tests
 {
@@ -188,20 +192,17 @@ namespace PassageDrive.Tests
             Assert.Null(me.Workspace);
         }
 
+        private static object CallPsgdinitMain(string method, params object[] args)
+        {
+            return typeof(PsgdinitMain).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+        }
+
         [Fact]
         public void InitResult_FailureStoredByPsgdinit_IsReadBack_AndClearedOnSuccess()
         {
-            // PsgdinitMain.SetInitResult writes the failure code to this key; CheckInitResult
-            // deletes the value after a successful page.
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(InitResult.KEY_NAME))
-            {
-                key.SetValue("InitResult", (int)PsgdErr.EPSGD_CFWP_7B, RegistryValueKind.DWord);
-            }
+            CallPsgdinitMain("SetInitResult", PsgdErr.EPSGD_CFWP_7B, 2);
             Assert.Equal(PsgdErr.EPSGD_CFWP_7B, InitResult.InitResultErr);
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(InitResult.KEY_NAME, true))
-            {
-                key.DeleteValue("InitResult");
-            }
+            CallPsgdinitMain("CheckInitResult");
             Assert.Equal(PsgdErr.Success, InitResult.InitResultErr);
 
             // What psgdplate reads at its start (App / PsgdPlate).
@@ -211,6 +212,19 @@ namespace PassageDrive.Tests
             Assert.False(InitResult.IsAdminUser);
             InitResult.SelectedWorkspaceId = null;
             Assert.Null(InitResult.SelectedWorkspaceId);
+        }
+
+        [Fact]
+        public void DisableControl_WrittenByThePlate_AppliesToTheNextSignInOnly()
+        {
+            // psgdplate's admin-mode item writes HKCU DisableControl = 0 (WpfNotifyIcon.DisableControl).
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive"))
+            {
+                key.SetValue("DisableControl", 0, RegistryValueKind.DWord);
+            }
+
+            Assert.Equal(ControlUserMode.DISABLE, CallPsgdinitMain("GetAndDeleteControlUserMode"));
+            Assert.Equal(ControlUserMode.ENABLE, CallPsgdinitMain("GetAndDeleteControlUserMode"));
         }
     }
 }
