@@ -3600,9 +3600,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 if (ret == 0)
                                 {
                                     ProtectDrives = allDrives;
-                                }
-                                if (ret == 0)
-                                {
                                     dataless.SetUserProfileRedirect(redirectSettingDataList, RedirectPriority);
                                 }
                             }
@@ -5377,7 +5374,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     Boolean blRet = ManageBitLocker.DisableDrive(EphemeralDrive.DriveLetter);
                     if (!blRet)
                     {
-                        Log.Write(LogLevels.Debug, LogTypes.Error, blRet ? 0 : 1, "DisableDrive failed.", "IpcObj_OnNotifyPsgdInitResult");
+                        Log.Write(LogLevels.Debug, LogTypes.Error, blRet, "DisableDrive failed.", "IpcObj_OnNotifyPsgdInitResult");
                         ret = PsgdErr.BitLocker_DisableRamdiskFailedAtServiceStart;                       
                     }
                 }
