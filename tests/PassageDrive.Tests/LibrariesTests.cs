@@ -10,7 +10,7 @@ using ZENTAVIK.SELNELIX.PassageDrive;
 
 namespace PassageDrive.Tests
 {
-    /// <summary>The licence check (009) against the licence-server stand-in.</summary>
+    /// <summary>The licence check (009) against the licence-server stand-in, and the cache scan's (008) file status.</summary>
     public class LibrariesTests
     {
         private const string ProductKey = @"Software\ZENTAVIK\Flex Work Place\PassageDrive";
@@ -78,6 +78,21 @@ namespace PassageDrive.Tests
                 thread.Join(5000);
                 listener.Close();
             }
+        }
+
+        [Fact]
+        public void CacheScan_FileStatus_ComesFromTheOneDriveApp()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(ProductKey))
+            {
+                key.SetValue("WorkspaceType", (int)WorkspaceType.OneDrive, RegistryValueKind.DWord);
+            }
+            Env.RemoteStorageApp = null;
+
+            Assert.Equal(RemoteStorageFileCacheLogStatus.Cached, RemoteStorageFileScan.ConvertAttributesToStatus(Win32API.FileAttributes.Archive | Win32API.FileAttributes.Unpinned));
+            Assert.Equal(RemoteStorageFileCacheLogStatus.Uncached, RemoteStorageFileScan.ConvertAttributesToStatus(Win32API.FileAttributes.Archive | Win32API.FileAttributes.RecallOnDataAccess));
+            Assert.Equal(RemoteStorageFileCacheLogStatus.Uncached, RemoteStorageFileScan.ConvertAttributesToStatus(Win32API.FileAttributes.Directory));
+            Assert.True(Env.RemoteStorageApp.IsUncacheSupport);
         }
     }
 }
