@@ -1243,7 +1243,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             set
             {
                 _P3_WorkspaceLocation = value;
-                NotifyPropertyChanged("_P3_WorkspaceLocation");
+                NotifyPropertyChanged("P3_WorkspaceLocation");
             }
         }
         /// <summary>

@@ -172,7 +172,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
         public string WSList_OnedriveSelectedItem {
             get { return _WSList_OnedriveSelectedItem; }
             // The list window shows every workspace (ignoremax true), unlike the select page.
-            set { _WSList_OnedriveSelectedItem = value; NotifyPropertyChanged("_WSList_OnedriveSelectedItem"); SetWarkspaceList(WSList_OnedriveSelectedItem, true); }
+            set { _WSList_OnedriveSelectedItem = value; NotifyPropertyChanged("WSList_OnedriveSelectedItem"); SetWarkspaceList(WSList_OnedriveSelectedItem, true); }
         }
 
         string _EditWorkspaceName = null;
