@@ -126,6 +126,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 logger.WriteLogTitle();
 
                 LoadSetupFile(ApplicationPath + "\\settings.ini");
+                // psgdsvc stages setup.ini beside setup.exe for /autoupdate; its values come last.
+                if (File.Exists(ApplicationPath + "\\setup.ini")) LoadSetupFile(ApplicationPath + "\\setup.ini");
 
                 if (e.Args.Any(arg => string.Compare(arg, "/autoupdate", true) == 0))
                 {
@@ -185,7 +187,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             Params.RAMDiskSize = ReadInt("System", "RAMDiskSize", Params.RAMDiskSize, _path);
             Params.RAMDiskDriveLetter = ReadString("System", "RAMDiskDriveLetter", Params.RAMDiskDriveLetter, _path);
             Params.MountStartType = ReadInt("System", "MountStartType", Params.MountStartType, _path);
-            Params.ExplorerAccessRestriction = ReadInt("System", "ExplorerAccessRestriction", Params.ExplorerAccessRestriction, _path);
+            Params.ExplorerAccessRestriction = ReadInt("Init", "ExplorerAccessRestriction", Params.ExplorerAccessRestriction, _path);
             settingInfo.ExplorerAccessRestriction = Params.ExplorerAccessRestriction;
             EnableDeepLog = string.Compare(ReadString("System", "LogLevel", "", _path), "DeepDebug", true) == 0;
 

@@ -257,9 +257,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             get
             {
-                Language language = Language.English;
-                Enum.TryParse(GetInstalledString("Language", null), true, out language);
-                return language;
+                Language language;
+                return Enum.TryParse(GetInstalledString("Language", null), true, out language) ? language : Language.English;
             }
         }
 

@@ -144,7 +144,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 };
                 try
                 {
-                    using (var key = Registry.LocalMachine.OpenSubKey(Env.REG_SOFTWARE))
+                    using (var key = Registry.LocalMachine.OpenSubKey(Env.REG_SOFTWARE + @"\Setup"))
                     {
                         if (key != null)
                         {
