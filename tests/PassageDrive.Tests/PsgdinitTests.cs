@@ -36,26 +36,6 @@ namespace PassageDrive.Tests
         }
 
         /// <summary>
-        /// The current user's usersettings.ini (UserSettings.UserId names the workspace file); see
-        /// PsgdcmnTests for why the link.
-        /// </summary>
-        private static void CreateUserSettingsFile()
-        {
-            string windowsPath = Env.CurrentUserDataDir.ExpandPathWithoutBackslash + @"\usersettings.ini";
-            string mapped = windowsPath.Replace('\\', '/');
-            if (File.Exists(mapped))
-            {
-                return;
-            }
-            Directory.CreateDirectory(Path.GetDirectoryName(mapped));
-            File.WriteAllText(mapped, "[Settings]\n");
-            using (var ln = System.Diagnostics.Process.Start("ln", "-sf \"" + mapped + "\" \"" + windowsPath + "\""))
-            {
-                ln.WaitForExit();
-            }
-        }
-
-        /// <summary>
         /// Points every shell folder of this user at a folder under a new profile, each holding one file.
         /// </summary>
         private static string CreateProfile()
@@ -114,7 +94,7 @@ namespace PassageDrive.Tests
         [Fact]
         public void CreateWorkspace_SelectSaveAndMigrate_AsPage2Does()
         {
-            CreateUserSettingsFile();
+            TestEnvironment.CreateUserSettingsFile();
             CreateProfile();
             string userFolder = TestEnvironment.NewFolder();
             var account = new OneDriveAccount { Id = "Business1", UserFolder = new XDir(userFolder) };

@@ -42,5 +42,26 @@ namespace PassageDrive.Tests
             Directory.CreateDirectory(dir);
             return dir;
         }
+
+        /// <summary>
+        /// Creates the current user's usersettings.ini. Mono's MemoryMappedFile (used by Utility's
+        /// INI helpers) opens a path as written, backslashes included, while File applies
+        /// MONO_IOMAP: a link makes both names one file.
+        /// </summary>
+        public static void CreateUserSettingsFile()
+        {
+            string windowsPath = ZENTAVIK.SELNELIX.PassageDrive.Env.CurrentUserDataDir.ExpandPathWithoutBackslash + @"\usersettings.ini";
+            string mapped = windowsPath.Replace('\\', '/');
+            if (File.Exists(mapped))
+            {
+                return;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(mapped));
+            File.WriteAllText(mapped, "[Settings]\n");
+            using (var ln = System.Diagnostics.Process.Start("ln", "-sf \"" + mapped + "\" \"" + windowsPath + "\""))
+            {
+                ln.WaitForExit();
+            }
+        }
     }
 }
