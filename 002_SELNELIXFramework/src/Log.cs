@@ -87,7 +87,7 @@ namespace SELNELIXFramework
         /// <summary>
         /// Opens the file for append on each call. The write can finish after Write has returned.
         /// </summary>
-        private async static void WriteLogFile(DateTime logDate, string filePath, string message)
+        public async static void WriteLogFile(DateTime logDate, string filePath, string message)
         {
             try
             {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Text;
 
 namespace ZENTAVIK.SELNELIX.PassageDrive
 {
@@ -135,16 +134,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     {
                         // Normal messages also go to the dbg file when debugging is on, so the dbg
                         // file holds the full stream.
-                        WriteLogFile(now, logpath + logname + date + ".txt", msg);
+                        SELNELIXFramework.Log.WriteLogFile(now, logpath + logname + date + ".txt", msg);
 
                         if (_env >= LogLevels.Debug)
                         {
-                            WriteLogFile(now, logpath + "dbg" + logname + date + ".txt", msg);
+                            SELNELIXFramework.Log.WriteLogFile(now, logpath + "dbg" + logname + date + ".txt", msg);
                         }
                     }
                     else
                     {
-                        WriteLogFile(now, logpath + "dbg" + logname + date + ".txt", msg);
+                        SELNELIXFramework.Log.WriteLogFile(now, logpath + "dbg" + logname + date + ".txt", msg);
                     }
                 }
             }
@@ -180,33 +179,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public static void Write(LogLevels level, LogTypes type, int status, object msg, [CallerMemberName] string callerMemberName = "")
         {
             Write(level, type, status, msg?.ToString(), callerMemberName);
-        }
-
-        /// <summary>
-        /// Opens the file for append on each call. The write can finish after Write has returned.
-        /// </summary>
-        private async static void WriteLogFile(DateTime logDate, string filePath, string message)
-        {
-            try
-            {
-                using (StreamWriter log = new StreamWriter(filePath, true, Encoding.UTF8))
-                {
-                    try
-                    {
-                        // Time of day with milliseconds, e.g. 13:05:09.042. The date comes from
-                        // the file name.
-                        string data = logDate.ToString("HH:mm:ss.fff") + "," + message;
-
-                        await log.WriteLineAsync(data);
-                    }
-                    catch
-                    {
-                    }
-                }
-            }
-            catch
-            {
-            }
         }
 
         public static void WriteException(int status, Exception ex, [CallerMemberName] string callerMemberName = "")
