@@ -1,8 +1,10 @@
+extern alias setup;
 extern alias uninstall;
 
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
@@ -25,6 +27,16 @@ namespace PassageDrive.Tests
         {
             string installDir = TestEnvironment.NewFolder();
             File.WriteAllText(Path.Combine(installDir, "psgdsvc.exe"), "x");
+            // The filter-driver setup as setup.exe's Media.zip lays it down under Program Files.
+            string mediaDir = TestEnvironment.NewFolder();
+            using (Stream media = typeof(setup::ZENTAVIK.SELNELIX.PassageDrive.App).Assembly.GetManifestResourceStream(TextDefine.MediaResourceName))
+            using (ZipArchive zip = new ZipArchive(media))
+            {
+                zip.ExtractToDirectory(mediaDir);
+            }
+            string fwpfDir = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentProgramFilePath) + "/" + TextDefine.PassageDriveDirPath.Replace('\\', '/') + "/x64";
+            Directory.CreateDirectory(fwpfDir);
+            File.Copy(Path.Combine(mediaDir, "Media/ProgramFiles", TextDefine.PassageDriveDirPath.Replace('\\', '/'), "x64/fwpfsetup.exe"), fwpfDir + "/fwpfsetup.exe", true);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachineSetupPath))
             {
                 key.SetValue(TextDefine.InstallDirName, installDir);
@@ -62,15 +74,14 @@ namespace PassageDrive.Tests
         [Fact]
         public void SilentUninstall_RemovesTheInstallFolderAndTheProductsRegistry()
         {
-            // No SELNELIXFramework setup (fwpfsetup.exe) is here: that step fails (5, reported
-            // as 50 + 5) and the steps it gates are skipped, the product's own removal still runs.
+            // The SELNELIXFramework setup (fwpfsetup.exe) runs, so the steps it gates run too.
             string installDir = SetInstalled();
 
             UninstallSilentMain silent = new UninstallSilentMain();
             Assert.Equal(0, silent.InitStatus);
             silent.Uninstall();
 
-            Assert.Equal(55, silent.ExitCode);
+            Assert.Equal(0, silent.ExitCode);
             Assert.False(Directory.Exists(installDir));
             Assert.False(KeyExists(Registry.LocalMachine, TextDefine.LocalMachinePassageDrivePath));
             Assert.False(KeyExists(Registry.LocalMachine, TextDefine.LocalMachinePassageDriveUninstallPath));
