@@ -125,14 +125,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         /// <summary>
         /// Checks the drive letter of the file: "X:" (D to Z, colon optional) or "*" (automatic).
-        /// Without an ephemeral drive (Local) the letter is not used and is returned as it is;
+        /// Without an ephemeral drive (Local) the letter is returned as it is, a missing one as "*";
         /// otherwise an unusable letter gives null.
         /// </summary>
         public string ConfirmParameterDriveLetter(string driveLetter, int workspaceLocation)
         {
             if (workspaceLocation == (int)WorkspaceLocationType.Local)
             {
-                return driveLetter;
+                return string.IsNullOrWhiteSpace(driveLetter) ? "*" : driveLetter;
             }
             string letter = driveLetter?.Trim();
             if (letter == "*")

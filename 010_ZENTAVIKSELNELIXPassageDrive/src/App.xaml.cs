@@ -20,6 +20,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private WpfNotifyIcon notifyIcon = null;
 
+        /// <summary>
+        /// The hidden window whose timer reads the sync folders' workspace files.
+        /// </summary>
+        private InvisiblePlate invisiblePlate = null;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
@@ -34,6 +39,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 notifyIcon.Dispose();
                 Shutdown();
+            }
+            else
+            {
+                invisiblePlate = new InvisiblePlate();
+                invisiblePlate.SearchStart();
             }
         }
     }

@@ -3457,7 +3457,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     Policy.RemoteStoragePolicy.FilesOnDemandEnabled = null;
                     Policy.RemoteStoragePolicy.ResetPolicy();
                     Policy.System.PermitOneDriveBackup();
-                    Policy.System.HideWindowsTerminal();
+                    Policy.System.ShowWindowsTerminal();
   
                 }
                 catch (Exception e)

@@ -40,6 +40,8 @@ namespace PassageDrive.Tests
             Assert.Equal(512, control.ActivateInfo.RAMDiskSize);
             Assert.Equal("Sales", control.ActivateInfo.GroupName);
             Assert.Equal("R:", control.ConfirmParameterDriveLetter(control.ActivateInfo.RAMDiskDriveLetter, control.ActivateInfo.WorkspaceLocation));
+            // Local without a letter: automatic, as the service's activation then picks one.
+            Assert.Equal("*", control.ConfirmParameterDriveLetter(null, (int)WorkspaceLocationType.Local));
         }
 
         [Fact]
