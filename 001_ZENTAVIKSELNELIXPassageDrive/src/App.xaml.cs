@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,23 +14,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
     /// </summary>
     public partial class App : Application
     {
-        public enum Language
-        {
-            Japanese = 0,
-            English,
-            Chinese,
-        }
-
-        /// <summary>
-        /// None is the level the linked install log (PassageDriveSetupLog) never writes.
-        /// </summary>
-        public enum LogLevels
-        {
-            None,
-            Debug,
-            DeepDebug,
-        }
-
         // 敷設先 (settings.ini / registry WorkspaceLocation)
         public const int DeployType_LocalHDD = 0;
         public const int DeployType_RAMDrive = 1;
@@ -220,28 +202,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int value;
             return int.TryParse(ReadString(_section, _key, _default.ToString(), _path), out value) ? value : _default;
-        }
-
-        /// <summary>
-        /// Restarts Windows with Shutdown.exe, as the product's other restart prompts do.
-        /// </summary>
-        private static void Reboot()
-        {
-            try
-            {
-                ProcessStartInfo psiShutdown = new ProcessStartInfo();
-                psiShutdown.FileName = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\Shutdown.exe");
-                psiShutdown.Arguments = "-r -t 0 -d p:4:2 -f";
-                psiShutdown.CreateNoWindow = true;
-                psiShutdown.UseShellExecute = false;
-                psiShutdown.WindowStyle = ProcessWindowStyle.Hidden;
-                logger.WriteLog(LogLevels.Debug, "  Execute Shutdown");
-                Process.Start(psiShutdown);
-            }
-            catch (Exception error)
-            {
-                logger.WriteLog(LogLevels.DeepDebug, error.ToString());
-            }
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,23 +14,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
     /// </summary>
     public partial class App : Application
     {
-        public enum Language
-        {
-            Japanese = 0,
-            English,
-            Chinese,
-        }
-
-        /// <summary>
-        /// None is the level PassageDriveSetupLog never writes.
-        /// </summary>
-        public enum LogLevels
-        {
-            None,
-            Debug,
-            DeepDebug,
-        }
-
         /// <summary>
         /// The parameters PassageDriveSetup reads; the uninstaller sets Silent (command line) and
         /// Reboot (2: restart now, set by the last page's ENDNOW).
@@ -153,28 +135,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 logger.WriteLog(LogLevels.DeepDebug, error.ToString());
             }
             return "";
-        }
-
-        /// <summary>
-        /// Restarts Windows with Shutdown.exe, as the installer does.
-        /// </summary>
-        private static void Reboot()
-        {
-            try
-            {
-                ProcessStartInfo psiShutdown = new ProcessStartInfo();
-                psiShutdown.FileName = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\Shutdown.exe");
-                psiShutdown.Arguments = "-r -t 0 -d p:4:2 -f";
-                psiShutdown.CreateNoWindow = true;
-                psiShutdown.UseShellExecute = false;
-                psiShutdown.WindowStyle = ProcessWindowStyle.Hidden;
-                logger.WriteLog(LogLevels.Debug, "  Execute Shutdown");
-                Process.Start(psiShutdown);
-            }
-            catch (Exception error)
-            {
-                logger.WriteLog(LogLevels.DeepDebug, error.ToString());
-            }
         }
     }
 }

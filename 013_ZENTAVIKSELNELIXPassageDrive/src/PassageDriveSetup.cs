@@ -1897,20 +1897,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         // The hive loaded above is unloaded again once its keys are closed.
                         if (loadedHive)
                         {
-                            try
-                            {
-                                ProcessStartInfo oProcessInfo = new ProcessStartInfo();
-                                oProcessInfo.FileName = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentFilePath);
-                                oProcessInfo.Arguments = "UNLOAD HKU\\" + user.Sid;
-                                oProcessInfo.UseShellExecute = false;
-                                oProcessInfo.CreateNoWindow = true;
-                                Process oProcess = Process.Start(oProcessInfo);
-                                oProcess.WaitForExit();
-                            }
-                            catch (Exception ex)
-                            {
-                                App.logger.WriteLog(App.LogLevels.DeepDebug, ex.ToString());
-                            }
+                            Utilities.RunProgram(Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentFilePath), "UNLOAD HKU\\" + user.Sid);
                         }
                     }
                 }
