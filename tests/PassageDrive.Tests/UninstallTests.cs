@@ -28,15 +28,14 @@ namespace PassageDrive.Tests
             string installDir = TestEnvironment.NewFolder();
             File.WriteAllText(Path.Combine(installDir, "psgdsvc.exe"), "x");
             // The filter-driver setup as setup.exe's Media.zip lays it down under Program Files.
-            string mediaDir = TestEnvironment.NewFolder();
+            string productDir = TextDefine.PassageDriveDirPath.Replace('\\', '/');
+            string fwpfDir = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentProgramFilePath) + "/" + productDir + "/x64";
+            Directory.CreateDirectory(fwpfDir);
             using (Stream media = typeof(setup::ZENTAVIK.SELNELIX.PassageDrive.App).Assembly.GetManifestResourceStream(TextDefine.MediaResourceName))
             using (ZipArchive zip = new ZipArchive(media))
             {
-                zip.ExtractToDirectory(mediaDir);
+                zip.GetEntry("Media/ProgramFiles/" + productDir + "/x64/fwpfsetup.exe").ExtractToFile(fwpfDir + "/fwpfsetup.exe", true);
             }
-            string fwpfDir = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentProgramFilePath) + "/" + TextDefine.PassageDriveDirPath.Replace('\\', '/') + "/x64";
-            Directory.CreateDirectory(fwpfDir);
-            File.Copy(Path.Combine(mediaDir, "Media/ProgramFiles", TextDefine.PassageDriveDirPath.Replace('\\', '/'), "x64/fwpfsetup.exe"), fwpfDir + "/fwpfsetup.exe", true);
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachineSetupPath))
             {
                 key.SetValue(TextDefine.InstallDirName, installDir);
