@@ -1137,7 +1137,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         }
 
         /// <summary>
-        /// Deletes every top-level file except psgduserdata.exe, then all files in the BitDir
+        /// Deletes every top-level file except psgduserdata.exe and setup.ini, then all files in the BitDir
         /// subfolder. Continues past failures and returns 1 or 2 for the last kind that failed.
         /// </summary>
         public int DeleteNewVerFiles(string _path)
@@ -1149,7 +1149,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 DirectoryInfo sourceDir = new DirectoryInfo(_path);
                 foreach (FileInfo file in sourceDir.GetFiles())
                 {
-                    if (string.Compare(file.Name, "psgduserdata.exe", true) != 0)
+                    if (string.Compare(file.Name, "psgduserdata.exe", true) != 0 && string.Compare(file.Name, "setup.ini", true) != 0)
                     {
                         files.Add(file.FullName);
                     }
