@@ -51,7 +51,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// </summary>
         static public string PassageDriveDirPath = "ZENTAVIK\\Flex Work Place\\PassageDrive";
         static public string PassageDriveVDiskPath = "ZENTAVIK\\Flex Work Place\\VDisk";
-        static public string PassageDriveFWPFFilePath = @"HKML\Software\ZENTAVIK\SELNELIXFramework";
+        static public string PassageDriveFWPFFilePath = @"HKLM\Software\ZENTAVIK\SELNELIXFramework";
         static public string ArgumentsProcessInfoPath = "/install /quiet /norestart";
         /// <summary>
         /// The %...% tokens are stored unexpanded. Pass these through
