@@ -621,7 +621,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // Lower-cased so "Setup.exe" is found. The path and arguments passed on are
                     // lower-case too. For example, "c:\x\setup.exe -r" splits into
                     // "c:\x\setup.exe" and "-r".
-                    _uninstallString = _uninstallString.ToLower();
+                    _uninstallString = (_uninstallString ?? String.Empty).ToLower();
                     int _pos = _uninstallString.IndexOf("setup.exe");
                     if (_pos < 0)
                     {
@@ -630,9 +630,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                     else
                     {
-                        string _exe = _uninstallString.Substring(0, _pos + ("setup.exe").Length);
+                        string _exe = _uninstallString.Substring(0, _pos + ("setup.exe").Length).TrimStart('"');
                         // "_pos+ +" is a unary plus, so this starts at _pos + 9.
-                        string _args = _uninstallString.Substring(_pos+ + ("setup.exe").Length).TrimStart(' ');
+                        string _args = _uninstallString.Substring(_pos+ + ("setup.exe").Length);
+                        if (_uninstallString.StartsWith("\"") && _args.StartsWith("\""))
+                            _args = _args.Substring(1);
+                        _args = _args.TrimStart(' ');
 
                         App.logger.WriteLog(App.LogLevels.Debug, "exe : " + _exe);
                         App.logger.WriteLog(App.LogLevels.Debug, "args : " + _args);

@@ -618,9 +618,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // Uninstaller VDisk
                     string uninString = GetRegistryValueSZ(TextDefine.LocalMachineFWPVDisk_Uninst, "UninstallString");
                     // The whole string is lowercased, so the arguments passed on are lowercase
-                    // too. A missing UninstallString gives null here, which throws into the outer
-                    // catch and skips the forced cleanup.
-                    uninString = uninString.ToLower();
+                    // too. A missing UninstallString counts as one without setup.exe.
+                    uninString = (uninString ?? String.Empty).ToLower();
 
                     // The string is split after the 9 characters of "setup.exe": c:\vd\setup.exe
                     // /x /q gives exe c:\vd\setup.exe and args /x /q.
@@ -633,9 +632,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     else
                     {
                         // Uninstaller exe path
-                        string exe = uninString.Substring(0, start + 9);
+                        string exe = uninString.Substring(0, start + 9).TrimStart('"');
                         // uninstaller args
-                        string args = uninString.Substring(start + 9).TrimStart(' ');
+                        string args = uninString.Substring(start + 9);
+                        if (uninString.StartsWith("\"") && args.StartsWith("\""))
+                            args = args.Substring(1);
+                        args = args.TrimStart(' ');
 
                         App.logger.WriteLog(App.LogLevels.Debug, "exe : " + exe);
                         App.logger.WriteLog(App.LogLevels.Debug, "args : " + args);
