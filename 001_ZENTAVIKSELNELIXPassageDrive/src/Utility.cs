@@ -70,12 +70,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                                         if (str.Length > 0)
                                         {
-                                            // A header is recognised only while the section is
-                                            // still being sought. The whole trimmed line must
+                                            // A header after the sought section ends the search.
+                                            // The whole trimmed line must
                                             // equal "[" + lpAppName + "]", so "[Main] ;note" does
                                             // not match section Main.
-                                            if (bFind && Regex.Match(str, "^\\[.+\\]").Success)
+                                            if (Regex.Match(str, "^\\[.+\\]").Success)
                                             {
+                                                if (!bFind) break;
 
                                                 if (string.Compare(str, "[" + lpAppName + "]", true) == 0)
                                                 {
@@ -92,6 +93,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                 // "a=b". Lines without '=' are skipped.
                                                 string[] sarray = str.Split(new char[] { '=' }, 2);
 
+                                                if (sarray.Length != 2 && sr.EndOfStream) break;
                                                 if (sarray.Length != 2) continue;
 
                                                 sarray[0] = sarray[0].Trim(new char[] { '\0', '\r', '\n', '\t', ' ' });
@@ -344,8 +346,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                                         if (str.Length > 0)
                                         {
-                                            if (bFind && Regex.Match(str, "^\\[.+\\]").Success)
+                                            if (Regex.Match(str, "^\\[.+\\]").Success)
                                             {
+                                                if (!bFind) break;
 
                                                 if (string.Compare(str, "[" + lpAppName + "]", true) == 0)
                                                 {
@@ -358,6 +361,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                                                 string[] sarray = str.Split(new char[] { '=' }, 2);
 
+                                                if (sarray.Length != 2 && sr.EndOfStream) break;
                                                 if (sarray.Length != 2) continue;
 
 
