@@ -343,9 +343,9 @@ namespace SELNELIXFramework
                     }
                     else
                     {
-                        // A level equal to SystemLogLevel is not written. Any different value
-                        // already stored is then left in place.
-                        if (level != SystemLogLevel)
+                        // A level equal to SystemLogLevel is not written unless a value is
+                        // already stored, in which case that value is replaced.
+                        if (level != SystemLogLevel || softKey.GetValue("LogLevel") != null)
                         {
                             softKey.SetValue("LogLevel", (int)level, RegistryValueKind.DWord);
                         }
