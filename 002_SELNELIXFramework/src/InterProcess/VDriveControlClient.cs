@@ -174,6 +174,8 @@ namespace SELNELIXFramework.InterProcess
                 vDriveCtrl = vDriveCtrlChannel.CreateChannel();
             }
 
+            result = vDriveCtrlChannel.State == CommunicationState.Opened;
+
             Log.Write(LogLevels.DeepDebug, LogTypes.Exit, 0, null);
             return result;
         }
