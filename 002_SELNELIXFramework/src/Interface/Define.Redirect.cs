@@ -9,7 +9,7 @@ namespace SELNELIXFramework.Interface
         [OperationContract]
         void AddRedirectPath(string srcPath, string redirectPath, int procId, uint priority);
 
-        [OperationContract]
+        [OperationContract(Name = "AddRedirectPaths")]
         void AddRedirectPath(List<RedirectSettingData> settings, int procId);
 
         /// <summary>
@@ -22,7 +22,7 @@ namespace SELNELIXFramework.Interface
         /// Exclusions use the base type, carrying only Path, ProcessId and Priority without a
         /// destination.
         /// </summary>
-        [OperationContract]
+        [OperationContract(Name = "ExcludeRedirectPaths")]
         void ExcludeRedirectPath(List<FWPFSettingData> settings, int procId);
     }
 }
