@@ -93,6 +93,8 @@ namespace SELNELIXFramework
                 }
 
                 Groups = null;
+
+                result = true;
             }
             catch (Exception e)
             {
