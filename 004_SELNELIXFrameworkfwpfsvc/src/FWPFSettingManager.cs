@@ -152,26 +152,29 @@ namespace SELNELIXFramework.fwpfsvc
 				{
 					var proc = new FWPFProcessInfo(data, ProcEndEventHandler);
 
-					if (!this.runningProcList.ContainsKey(data.ProcessId))
+					lock (this.runningProcList)
 					{
-						this.runningProcList.Add(data.ProcessId, proc);
-					}
-					else
-					{
-						// The PID is already registered. A matching name refreshes the stored
-						// process data, and an exited holder is replaced. Otherwise the existing
-						// entry stays.
-						var old = this.runningProcList[data.ProcessId];
-						// 登録済みのプロセスと名称が一致していれば情報を更新する
-						if (old.ProcessInfo.ProcessName == proc.ProcessInfo.ProcessName)
+						if (!this.runningProcList.ContainsKey(data.ProcessId))
 						{
-							old.ProcessInfo = proc.ProcessInfo;
-						}
-						// 登録済みのプロセスが終了していれば登録をやり直す
-						else if (old.ProcessInfo.HasExited)
-						{
-							this.runningProcList.Remove(old.ProcessInfo.Id);
 							this.runningProcList.Add(data.ProcessId, proc);
+						}
+						else
+						{
+							// The PID is already registered. A matching name refreshes the stored
+							// process data, and an exited holder is replaced. Otherwise the existing
+							// entry stays.
+							var old = this.runningProcList[data.ProcessId];
+							// 登録済みのプロセスと名称が一致していれば情報を更新する
+							if (old.ProcessInfo.ProcessName == proc.ProcessInfo.ProcessName)
+							{
+								old.ProcessInfo = proc.ProcessInfo;
+							}
+							// 登録済みのプロセスが終了していれば登録をやり直す
+							else if (old.ProcessInfo.HasExited)
+							{
+								this.runningProcList.Remove(old.ProcessInfo.Id);
+								this.runningProcList.Add(data.ProcessId, proc);
+							}
 						}
 					}
 
@@ -817,15 +820,21 @@ namespace SELNELIXFramework.fwpfsvc
 						{
 							// All running processes of the current target user are re-evaluated,
 							// not only those named by the application.
-							this.runningProcList?
-								.Where(x => x.Value.UserSid == this.UserSid)?
-								.ToList().ForEach(y =>
+							if (this.runningProcList != null)
+							{
+								lock (this.runningProcList)
 								{
-									if (!executeProcList.ContainsKey(y.Value.ProcessId))
-									{
-										executeProcList.Add(y.Value.ProcessId, y.Value);
-									}
-								});
+									this.runningProcList?
+										.Where(x => x.Value.UserSid == this.UserSid)?
+										.ToList().ForEach(y =>
+										{
+											if (!executeProcList.ContainsKey(y.Value.ProcessId))
+											{
+												executeProcList.Add(y.Value.ProcessId, y.Value);
+											}
+										});
+								}
+							}
 						}
 					}
 				}
@@ -842,13 +851,16 @@ namespace SELNELIXFramework.fwpfsvc
 				}
 
 				// 変更されたすべての設定をドライバーへ設定 ファイルアクセス
-				this.fileAccSetList_Sid.ToList().ForEach(x =>
+				lock (this.fileAccSetList_Sid)
 				{
-					if (x.Value.IsDelete)
+					this.fileAccSetList_Sid.ToList().ForEach(x =>
 					{
-						this.fileAccSetList_Sid.Remove(x.Key);
-					}
-				});
+						if (x.Value.IsDelete)
+						{
+							this.fileAccSetList_Sid.Remove(x.Key);
+						}
+					});
+				}
 
 				//除外リストから削除
 				if (deleteFileAccessSettingList.Count() > 0)
