@@ -126,6 +126,10 @@ namespace SELNELIXFramework.fwpfsvc
 								//マウント失敗したら、driveLetterを初期値に戻す
 								Environment.SetEnvironmentVariable("EphemeralDrive", null);
 							}
+							else
+							{
+								Environment.SetEnvironmentVariable("EphemeralDrive", DriveLetter.Substring(0, 1));
+							}
 							WriteEvent(result);
 
 							//マウントできたらリトライ停止
