@@ -70,6 +70,7 @@ namespace SELNELIXFramework.fwpfsvc
 			}
 		}
 		private TransactionSettingData transSetting = null;
+		private readonly object transLock = new object();
 		/// <summary>
 		/// Only one transaction is open at a time: while one exists, its id is returned and no new
 		/// one starts, though appId is still overwritten. Returns 0 when no transaction could be
@@ -84,16 +85,19 @@ namespace SELNELIXFramework.fwpfsvc
 			{
 				this.appId = appId;
 
-				if (transSetting != null)
+				lock (transLock)
 				{
-					ret = transSetting.TransactionId;
-				}
-				else if (manager != null)
-				{
-					transSetting = manager.TransactionBegin(appId);
 					if (transSetting != null)
 					{
 						ret = transSetting.TransactionId;
+					}
+					else if (manager != null)
+					{
+						transSetting = manager.TransactionBegin(appId);
+						if (transSetting != null)
+						{
+							ret = transSetting.TransactionId;
+						}
 					}
 				}
 			}
