@@ -61,7 +61,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				// Paths are compared ignoring case, so assigning the same folder with different
 				// casing keeps the current instance and leaves WorkspaceManagePath and
 				// IsChangedUserFolder as they are.
-				if (_userFolder == null || string.Compare(_userFolder.ExpandPath, value.ExpandPath, true) != 0)
+				if (_userFolder == null || value == null || string.Compare(_userFolder.ExpandPath, value.ExpandPath, true) != 0)
 				{
 					_userFolder = value;
 					if (value != null)
@@ -73,7 +73,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
 					// An unset original folder counts as unchanged. Otherwise the flag is set only
 					// when the paths differ, ignoring case and any trailing backslash.
-					if (string.IsNullOrEmpty(OriginalUserFolder) || string.Compare(OriginalUserFolder.ExpandPathWithoutBackslash, _userFolder.ExpandPathWithoutBackslash, true) == 0)
+					if (string.IsNullOrEmpty(OriginalUserFolder) || string.Compare(OriginalUserFolder.ExpandPathWithoutBackslash, _userFolder?.ExpandPathWithoutBackslash, true) == 0)
 					{
 						IsChangedUserFolder = false;
 					}
@@ -246,10 +246,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 
 				//キャッシュフォルダにデータが残っている場合には、Box Driveが終了するまで待機する
-				DirectoryInfo di = new DirectoryInfo(UnsyncdDir.ExpandPathWithoutBackslash);
+				DirectoryInfo di = UnsyncdDir == null ? null : new DirectoryInfo(UnsyncdDir.ExpandPathWithoutBackslash);
 				// Waiting starts only at two or more files. Only the first Box process is waited
 				// on, for 5 s per file: 3 files give 15000 ms.
-				if (di.Exists && di.GetFiles().Length > 1)
+				if (di != null && di.Exists && di.GetFiles().Length > 1)
 				{
 					try
 					{
@@ -398,6 +398,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			catch (Exception ex)
 			{
 				Log.WriteException(ex.HResult, ex);
+				err = PsgdErr.SyncAppPathChange;
 			}
 
 			Log.Write(LogLevels.Debug, LogTypes.Exit, (int)err, null);
@@ -452,16 +453,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					Log.WriteException(ex.HResult, ex);
 				}
 
-				if (regKey != null)
-				{
-					regKey.Close();
-				}
-
 				try
 				{
-					// Unlike the step above, this always targets the current user's hive, whatever
-					// userSid is.
-					using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(@"Software\Box\Box", true))
+					// Like the step above, this targets the hive chosen for userSid.
+					using (RegistryKey regkey = regKey?.OpenSubKey(@"Software\Box\Box", true))
 					{
 						if (regkey != null)
 						{
@@ -472,6 +467,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				catch (Exception ex)
 				{
 					Log.WriteException(ex.HResult, ex);
+				}
+
+				if (regKey != null)
+				{
+					regKey.Close();
 				}
 			}
 
