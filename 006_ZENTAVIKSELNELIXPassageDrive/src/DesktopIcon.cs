@@ -476,7 +476,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 iBuffAlloc = Win32API.VirtualAllocEx(hProcess, IntPtr.Zero, 4096,
                     Win32API.AllocationType.Commit | Win32API.AllocationType.Reserve,
                     Win32API.MemoryProtection.ReadWrite);
-                iBuff = Marshal.AllocCoTaskMem(0xFF); //255 is file name max size
+                iBuff = Marshal.AllocCoTaskMem((0xFF + 1) * 2); //255 is file name max size (wide chars plus terminator)
+                Marshal.WriteInt16(iBuff, 0xFF * 2, 0);
                 int itemCount = (int)Win32API.SendMessage(DesktopWindowHandle, (uint)Win32API.LVM.GETITEMCOUNT
                     , 0, 0);
                 Log.Write(LogLevels.Debug, LogTypes.Information, (int)LocalErr.Success, string.Format("Count={0}", itemCount));
@@ -513,7 +514,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         else
                         {
                             uint dwBytesRead = 0;
-                            Win32API.ReadProcessMemory(hProcess, iBuffAlloc, iBuff, LvItem.cchTextMax, ref dwBytesRead);
+                            Win32API.ReadProcessMemory(hProcess, iBuffAlloc, iBuff, LvItem.cchTextMax * 2, ref dwBytesRead);
                             string pBuff = Marshal.PtrToStringAuto(iBuff);
                             // Path splits the display text. For example, "Report.txt" gives Name
                             // "Report" and Ext ".txt" with the dot, and SaveConfig joins them back
