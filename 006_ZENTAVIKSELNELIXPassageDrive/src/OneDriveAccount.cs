@@ -161,6 +161,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // 削除する
                 for (int i = 0; i < 3; i++)
                 {
+                    isExist = false;
                     try
                     {
                         filelist
@@ -183,6 +184,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 {
                                     Log.WriteException(e.HResult, e, nameof(Reset));
                                     ret = PsgdErr.PropertyFileDelete;
+                                    isExist = true;
                                     Log.Write(LogLevels.Normal, LogTypes.Error, (int)ret, "Can't delete " + delf, nameof(Reset));
                                 }
                             }
@@ -320,8 +322,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     // value that itself holds '=' stays whole. For "libraryScope =
                                     // 0 5 x", oneLine becomes ["libraryScope ", " 0 5 x"], and the
                                     // key is matched after Trim, ignoring case.
-                                    oneLine = (line = sr.ReadLine()).Split(new char[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                                    if (0 == string.Compare("libraryScope", oneLine[0].Trim(), true))
+                                    oneLine = (line = sr.ReadLine() ?? "").Split(new char[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                                    if (oneLine.Length > 0 && 0 == string.Compare("libraryScope", oneLine[0].Trim(), true))
                                     {
                                         var (status, libScopeValues) = GetLibraryScopeValues(oneLine[1]);
                                         if (status == 0)
