@@ -265,7 +265,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public override int GetHashCode()
         {
             // Hashes on Id to stay consistent with Equals.
-            return Id.GetHashCode();
+            return Id == null ? 0 : Id.GetHashCode();
         }
 
         #endregion
