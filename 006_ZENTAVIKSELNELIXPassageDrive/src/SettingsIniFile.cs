@@ -1661,11 +1661,25 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                             if (string.Compare(kv.Key, "ExplorerAccessRestriction", true) == 0)
                             {
-                                InitExplorerAccessRestriction = Convert.ToInt32(kv.Value);
+                                try
+                                {
+                                    InitExplorerAccessRestriction = Convert.ToInt32(kv.Value);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.WriteException(ex.HResult, ex, "Load");
+                                }
                             }
                             else if (string.Compare(kv.Key, "ExplorerDisplayDrive", true) == 0)
                             {
-                                InitExplorerDisplayDrive = (ExplorerDisplayDriveMode)Enum.Parse(typeof(ExplorerDisplayDriveMode), kv.Value.Trim());
+                                try
+                                {
+                                    InitExplorerDisplayDrive = (ExplorerDisplayDriveMode)Enum.Parse(typeof(ExplorerDisplayDriveMode), kv.Value.Trim());
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.WriteException(ex.HResult, ex, "Load");
+                                }
                             }
                             else if(string.Compare(kv.Key, "OnetimeWorkspaceNotAvailable", true) == 0)
                             {
