@@ -52,6 +52,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
                 else
                 {
+                    if (string.IsNullOrEmpty(exportFileName))
+                    {
+                        exportFileName = ExporFileName;
+                    }
+
                     //エクスポート用のパスをセット
                     if (ExportTempPath == null || string.IsNullOrEmpty(ExportTempPath))
                     {
