@@ -378,9 +378,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // with its new profile path.
                     foreach (var key in this.MigrateUserShellFolders.Keys)
                     {
-                        var checkPath = (string)MigrateUserShellFolders[key].From;
+                        var checkPath = MigrateUserShellFolders[key].From == null ? null : (string)MigrateUserShellFolders[key].From;
                         Log.Write(LogLevels.Debug, LogTypes.Information, 0, "check path:" + checkPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
-                        if (checkPath.StartsWith(ignorePath, StringComparison.CurrentCultureIgnoreCase))
+                        if (checkPath != null && checkPath.StartsWith(ignorePath, StringComparison.CurrentCultureIgnoreCase))
                         {
                             string replacePath = null;
                             // Keys not listed here leave replacePath null.
@@ -589,6 +589,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						// Relies on MigrateUserShellFolders holding every key of
 						// OnetimeUserShellFolders, which holds when both come from the
 						// constructor. An existing desktop.ini is overwritten.
+						if (MigrateUserShellFolders[userShellFolder].From == null)
+						{
+							continue;
+						}
 						string srcDesktopIni = MigrateUserShellFolders[userShellFolder].From.ExpandPathWithoutBackslash + "\\desktop.ini";
 						string dstDesktopIni = OnetimeUserShellFolders[userShellFolder].ExpandPathWithoutBackslash + "\\desktop.ini";
 						if (File.Exists(srcDesktopIni))
