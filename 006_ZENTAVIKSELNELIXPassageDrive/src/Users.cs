@@ -380,6 +380,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         {
                             xml = new DataSet("UsersXml");
                             xml.ReadXml(xmlbakpath, XmlReadMode.ReadSchema);
+                            psgdErr = PsgdErr.Success_Start;
                         }
                     }
                     catch (Exception ex)
@@ -548,7 +549,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             psgdErr = PsgdErr.XMLFileWrite;
                         }
 
-                        if (Utility.CheckReadXmlFile(xmlpath))
+                        if (psgdErr != PsgdErr.XMLFileWrite && Utility.CheckReadXmlFile(xmlpath))
                         {
                             psgdErr = PsgdErr.Success_Start;
                             break;
