@@ -402,6 +402,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         string[] keyValue = line.Split(new char[] { '=' }, 2);
                                         if (keyValue.Length != 2)
                                         {
+                                            if (sr.EndOfStream)
+                                            {
+                                                break;
+                                            }
                                             continue;
                                         }
                                         keyValue[0] = keyValue[0].Trim('\0', '\r', '\n', '\t', ' ');
@@ -735,6 +739,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                 string[] values = line.Split(new char[] { '=' }, 2);
                                                 if (values.Length != 2)
                                                 {
+                                                    newText.AppendLine(line);
+                                                    if (irs.EndOfStream)
+                                                    {
+                                                        break;
+                                                    }
                                                     continue;
                                                 }
 
