@@ -981,7 +981,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         // or not it succeeded.
                         LstEnv_OneTime = true;
                         if (StatusPage100 != PsgdErr.EPSGD_SUCCESS || perr != PsgdErr.EPSGD_SUCCESS) {
-                            Status_OneTime = perr;
+                            Status_OneTime = (perr != PsgdErr.EPSGD_SUCCESS) ? perr : StatusPage100;
                             StatusPage100 = StatusPage100 + ((int)perr << 8);
                         } else {
                             Status_OneTime = PsgdErr.EPSGD_SUCCESS;
@@ -1317,14 +1317,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             try {
                 OnedriveItems.Clear();
                 for (int i = 0; i < RemoteStorage.Count; i++) {
-                    // The out argument overwrites perr on every pass. After the loop it holds the
-                    // result for the last account checked, not for all of them.
+                    // The out argument overwrites perr on every pass. Any listed account clears it
+                    // after the loop; otherwise it holds the result for the last account checked.
                     if (CheckRemoteStorageAccValid(RemoteStorage[i], true, false, out perr)) {
                         RemoteStorageItem ODI = new RemoteStorageItem(RemoteStorage[i].Id, RemoteStorage[i].DisplayName);
                         OnedriveItems.Add(ODI);
                     } else {
                         Log.Write(LogLevels.Level1, LogTypes.Message, (int)perr, null, "Page3");
                     }
+                }
+                if (OnedriveItems.Count > 0) {
+                    perr = PsgdErr.EPSGD_SUCCESS;
                 }
                 if (OnedriveItems.Count <= 0 && perr == PsgdErr.EPSGD_SUCCESS) {
                     perr = PsgdErr.EPSGD_CFWP_22;
