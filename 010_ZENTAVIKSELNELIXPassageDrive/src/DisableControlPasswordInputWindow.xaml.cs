@@ -15,7 +15,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 	/// DisableControlPasswordInputWindow.xaml の相互作用ロジック
 	/// </summary>
 	public partial class DisableControlPasswordInputWindow
-		: Window
+		: Window, INotifyPropertyChanged
 	{
 		public ICommand ButtonCommand { get; set; }
 		public Action Disable { get; set; }
