@@ -792,13 +792,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
 				// 最終ページへ
 				PageEventHandlerArg arg = new PageEventHandlerArg() { Dummy = 0 };
-				// If PassageDriveUninstall throws, the exception is only logged and the next page
-				// is never requested.
+				// If PassageDriveUninstall throws, the exception is logged, its HResult becomes the
+				// exit code, and the final page is still requested.
 				CallNextPage(arg);
 			}
 			catch (Exception ex)
 			{
 				App.logger.WriteLog(App.LogLevels.DeepDebug, ex.ToString());
+				ExitCode = ex.HResult;
+				CallNextPage(new PageEventHandlerArg() { Dummy = 0 });
 			}
 		}
 		public void Page3()
