@@ -126,6 +126,10 @@ namespace PassageDrive.Tests
             Assert.True(desktop.From.Exists);
             Assert.False(Directory.Exists(Path.Combine(desktop.From.ExpandPathWithoutBackslash, "sub")));
 
+            // A damaged users.xml is written again from users_backup.xml on the next save.
+            File.WriteAllText(Env.UserDataRootDir.ExpandPathWithoutBackslash + @"\users.xml", "<broken");
+            Assert.Equal(PsgdErr.Success, users.Save());
+
             // The next sign-in finds the user, the last selection and the workspace again.
             IUserInfo again = new Users().GetUserInfo(Sid);
             Assert.True(again.Migrated);

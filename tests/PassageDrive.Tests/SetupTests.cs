@@ -3,6 +3,7 @@ extern alias setup;
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Microsoft.Win32;
 using Xunit;
@@ -101,7 +102,7 @@ namespace PassageDrive.Tests
         }
 
         [Fact]
-        public void DeployNewVerFiles_CopiesTopLevelAndBitFolder_DeleteNewVerFilesKeepsTheMigrationTool()
+        public void DeployNewVerFiles_CopiesTopLevelAndBitFolder_DeleteNewVerFilesKeepsTheMigrationToolAndSetupIni()
         {
             NewInstallDir("1.5.0.0");
             PassageDriveUpdate update = new PassageDriveUpdate();
@@ -113,13 +114,14 @@ namespace PassageDrive.Tests
             File.WriteAllText(Path.Combine(src, "psgduserdata.exe"), "new");
             File.WriteAllText(Path.Combine(src, TextDefine.BitDir, "fwpfsetup.exe"), "new");
             File.WriteAllText(Path.Combine(dest, "psgdsvc.exe"), "old");
+            File.WriteAllText(Path.Combine(dest, "setup.ini"), "[Setup]");
 
             Assert.Equal(0, update.DeployNewVerFiles(src, dest));
             Assert.Equal("new", File.ReadAllText(Path.Combine(dest, "psgdsvc.exe")));
             Assert.True(File.Exists(Path.Combine(dest, TextDefine.BitDir, "fwpfsetup.exe")));
 
             Assert.Equal(0, update.DeleteNewVerFiles(dest));
-            Assert.Equal(new[] { Path.Combine(dest, "psgduserdata.exe") }, Directory.GetFiles(dest));
+            Assert.Equal(new[] { "psgduserdata.exe", "setup.ini" }, Directory.GetFiles(dest).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Empty(Directory.GetFiles(Path.Combine(dest, TextDefine.BitDir)));
         }
 
@@ -230,6 +232,17 @@ namespace PassageDrive.Tests
             Assert.False(Utility.UpdatePrivateProfileString("Option", "WorkspaceName", "x", ini));
             Assert.Equal("[System]\nWorkspaceName=ws\n", File.ReadAllText(ini));
             Assert.False(Utility.UpdatePrivateProfileString("System", "WorkspaceName", "x", ini + ".none"));
+
+            // A key of a later section is not taken for the sought one; a last line without '='
+            // ends the search.
+            File.WriteAllText(ini, "[System]\nWorkspaceName=ws\n[Option]\nModuleUpdateMode=1\n;end");
+            Assert.False(Utility.UpdatePrivateProfileString("System", "ModuleUpdateMode", "0", ini));
+            Assert.Equal("[System]\nWorkspaceName=ws\n[Option]\nModuleUpdateMode=1\n;end", File.ReadAllText(ini));
+            StringBuilder sb = new StringBuilder(256);
+            Assert.True(Utility.GetPrivateProfileString("System", "ModuleUpdateMode", "dflt", sb, 256, ini));
+            Assert.Equal("dflt", sb.ToString());
+            Assert.True(Utility.GetPrivateProfileString("Option", "Missing", "dflt", sb, 256, ini));
+            Assert.Equal("dflt", sb.ToString());
         }
     }
 }
