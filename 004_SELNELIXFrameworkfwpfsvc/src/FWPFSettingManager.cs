@@ -297,7 +297,7 @@ namespace SELNELIXFramework.fwpfsvc
 			{
 				var fileAccessSettingList = new Dictionary<string, ManageDWFileAccSet>();
 				var deleteFileAccessSettingList = new Dictionary<string, ManageDWFileAccSet>();
-				var repairSettingList = new Dictionary<string, ManageDWRepCtrlSet>();
+				var reparseSettingList = new Dictionary<string, ManageDWRepCtrlSet>();
 
 
 				#region 起動を抑止するプロセス一覧にプロセス名が含まれているか確認
@@ -438,7 +438,7 @@ namespace SELNELIXFramework.fwpfsvc
 						foreach (var setting in this.redirectSetList_All.OrEmptyIfNull())
 						{
 							//リダイレクト抑止はパス全てに行う。
-							repairSettingList.Add(setting.Key, new ManageDWRepCtrlSet(setting.Value.Setting.Path, process.ProcessId, setting.Value.Setting.Priority));
+							reparseSettingList.Add(setting.Key, new ManageDWRepCtrlSet(setting.Value.Setting.Path, process.ProcessId, setting.Value.Setting.Priority));
 						}
 					}
 				}
@@ -492,7 +492,7 @@ namespace SELNELIXFramework.fwpfsvc
 				if (process.IsSetExcludeDatalessRedirect)
 				{
 					reparseControl.SetReparseFileSettings(
-						repairSettingList
+						reparseSettingList
 						.OrderBy(x => x.Value.Priority)
 						.Select(y => y.Value.Setting)
 						.ToList());
@@ -546,8 +546,8 @@ namespace SELNELIXFramework.fwpfsvc
 
 				var fileAccessSettingList = new Dictionary<string, ManageDWFileAccSet>();
 				var deleteFileAccessSettingList = new Dictionary<string, ManageDWFileAccSet>();
-				var repairSettingList = new Dictionary<string, ManageDWRepCtrlSet>();
-				var deleteRepairSettingList = new Dictionary<string, ManageDWRepCtrlSet>();
+				var reparseSettingList = new Dictionary<string, ManageDWRepCtrlSet>();
+				var deleteReparseSettingList = new Dictionary<string, ManageDWRepCtrlSet>();
 				var executeProcList = new Dictionary<int, FWPFProcessInfo>();
 				var clearFileAccessFlag = false;
 				var clearRedirectFlag = false;
@@ -742,11 +742,11 @@ namespace SELNELIXFramework.fwpfsvc
 											{
 												this.redirectSetList_All.Remove(redirectSet.Key);
 												// リダイレクトはキーのパスをリザーブリストに加え、そのキーにあたるリダイレクトリスト情報は削除する
-												var repair = new ManageDWRepCtrlSet(redirectSet.Value.Setting.Path, 0, 0);
+												var reparseSetting = new ManageDWRepCtrlSet(redirectSet.Value.Setting.Path, 0, 0);
 												// Deletion entries use PID 0 and priority 0. The
 												// empty catch also absorbs a duplicate key if the
 												// same path is already queued.
-												deleteRepairSettingList.Add(redirectSet.Key, repair);
+												deleteReparseSettingList.Add(redirectSet.Key, reparseSetting);
 											}
 											catch { }
 										}
@@ -759,8 +759,8 @@ namespace SELNELIXFramework.fwpfsvc
 										foreach (var redirectSet in this.redirectSetList_All.OrEmptyIfNull())
 										{
 											// リダイレクトはキーのパスをリザーブリストに加え、そのキーにあたるリダイレクトリスト情報は削除する
-											var repair = new ManageDWRepCtrlSet(redirectSet.Value.Setting.Path, 0, 0);
-											deleteRepairSettingList.Add(redirectSet.Key, repair);
+											var reparseSetting = new ManageDWRepCtrlSet(redirectSet.Value.Setting.Path, 0, 0);
+											deleteReparseSettingList.Add(redirectSet.Key, reparseSetting);
 										}
 										//本ロジックでは、新規ユーザーから開始するので、このClearが走って問題になるケースはない
 										//そのためここでClearで問題ない
@@ -808,9 +808,9 @@ namespace SELNELIXFramework.fwpfsvc
 								}
 
 								// プロセスが起動するたびに登録されないよう
-								if (!repairSettingList.ContainsKey(redirectSet.Key))
+								if (!reparseSettingList.ContainsKey(redirectSet.Key))
 								{
-									repairSettingList.Add(redirectSet.Key, wrrs);
+									reparseSettingList.Add(redirectSet.Key, wrrs);
 								}
 							}
 						}
@@ -889,12 +889,12 @@ namespace SELNELIXFramework.fwpfsvc
 				}
 				// Reparse deletions run before additions, and a failed deletion does not stop the
 				// commit.
-				if (deleteRepairSettingList.Count() > 0)
+				if (deleteReparseSettingList.Count() > 0)
 				{
 					try
 					{
 						reparseControl.DeleteReparseFileSettings(
-							deleteRepairSettingList.Select(y => y.Value.Setting)
+							deleteReparseSettingList.Select(y => y.Value.Setting)
 							.ToList());
 					}
 					// プロセス終了時に削除できない可能性はあるが
@@ -903,9 +903,9 @@ namespace SELNELIXFramework.fwpfsvc
 					{
 					}
 				}
-				if (repairSettingList.Count() > 0)
+				if (reparseSettingList.Count() > 0)
 				{
-					reparseControl.SetReparseFileSettings(repairSettingList
+					reparseControl.SetReparseFileSettings(reparseSettingList
 					.OrderBy(x => x.Value.Priority)
 					.Select(y => y.Value.Setting)
 					.ToList());
