@@ -551,7 +551,7 @@ namespace SELNELIXFramework.fwpfsvc
 				var executeProcList = new Dictionary<int, FWPFProcessInfo>();
 				var clearFileAccessFlag = false;
 				var clearRedirectFlag = false;
-				var wcUserSid = false;
+				var clearUserSid = false;
 				var setUserSid = false;
 
 				lock (this.fixedAppSettingList)
@@ -728,9 +728,9 @@ namespace SELNELIXFramework.fwpfsvc
 						// for deletion and the shared list is emptied.
 						if (settingData.IsClearTargetUserSid)
 						{
-							if (!wcUserSid)
+							if (!clearUserSid)
 							{
-								wcUserSid = true;
+								clearUserSid = true;
 								this.UserSid = null;
 								if (settingData.RedirectSetList_UserProfile?.Count() > 0)
 								{
