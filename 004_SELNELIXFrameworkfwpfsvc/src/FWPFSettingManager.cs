@@ -322,16 +322,16 @@ namespace SELNELIXFramework.fwpfsvc
 								{
 									foreach (var procSetting in procCtrlSetList.OrEmptyIfNull())
 									{
-										var wpm = ManageDWFileAccSet.ConvertSetting(procSetting.Value.Setting as AccessSettingData);
+										var dwSetting = ManageDWFileAccSet.ConvertSetting(procSetting.Value.Setting as AccessSettingData);
 										
-										if (wpm != null)
+										if (dwSetting != null)
 										{
 											// Each shared process-control rule gets this PID, so
 											// the driver applies it only to this process.
-											wpm.ProcessId = process.ProcessId;
+											dwSetting.ProcessId = process.ProcessId;
 											if (!fileAccessSettingList.ContainsKey(procSetting.Key))
 											{
-												fileAccessSettingList.Add(procSetting.Key, new ManageDWFileAccSet(procSetting.Value.Setting.Priority, wpm));
+												fileAccessSettingList.Add(procSetting.Key, new ManageDWFileAccSet(procSetting.Value.Setting.Priority, dwSetting));
 												// Once any rule is added here, the per-process and
 												// per-user copies below are skipped entirely. That
 												// leaves the deny rules as the only access settings
@@ -357,18 +357,18 @@ namespace SELNELIXFramework.fwpfsvc
 						foreach (var setting
 							in process?.AccessSetList.OrEmptyIfNull())
 						{
-							var wfts = ManageDWFileAccSet.ConvertSetting(
+							var dwSetting = ManageDWFileAccSet.ConvertSetting(
 								setting.Value.Setting as AccessSettingData);
-							if (wfts != null)
+							if (dwSetting != null)
 							{
-								wfts.ProcessId = process.ProcessId;
+								dwSetting.ProcessId = process.ProcessId;
 								if (setting.Value.IsDelete)
 								{
-									deleteFileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, wfts));
+									deleteFileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, dwSetting));
 								}
 								else
 								{
-									fileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, wfts));
+									fileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, dwSetting));
 								}
 							}
 						}
@@ -385,23 +385,23 @@ namespace SELNELIXFramework.fwpfsvc
 					{
 						foreach (var setting in fileAccSetList_Sid.OrEmptyIfNull())
 						{
-							var wfts = ManageDWFileAccSet.ConvertSetting(
+							var dwSetting = ManageDWFileAccSet.ConvertSetting(
 								setting.Value.Setting as AccessSettingData);
-							if (wfts != null)
+							if (dwSetting != null)
 							{
-								wfts.ProcessId = process.ProcessId;
+								dwSetting.ProcessId = process.ProcessId;
 								if (setting.Value.IsDelete)
 								{
 									if (!deleteFileAccessSettingList.ContainsKey(setting.Key))
 									{
-										deleteFileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, wfts));
+										deleteFileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, dwSetting));
 									}
 								}
 								else
 								{
 									if (!fileAccessSettingList.ContainsKey(setting.Key))
 									{
-										fileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, wfts));
+										fileAccessSettingList.Add(setting.Key, new ManageDWFileAccSet(setting.Value.Setting.Priority, dwSetting));
 									}
 									else
 									{
@@ -412,12 +412,12 @@ namespace SELNELIXFramework.fwpfsvc
 										if (setting.Value.Setting.Priority < old.Priority)
 										{
 											old.Priority = setting.Value.Setting.Priority;
-											old.Setting = wfts;
+											old.Setting = dwSetting;
 
 										}
 										else
 										{
-											Log.Write(LogLevels.ELevelINFO, LogTypes.ELogTypeNOTICE, 0, "Already, Path=" + setting.Key + ", Setting=" + wfts.ToString());
+											Log.Write(LogLevels.ELevelINFO, LogTypes.ELogTypeNOTICE, 0, "Already, Path=" + setting.Key + ", Setting=" + dwSetting.ToString());
 										}
 									}
 								}
@@ -702,8 +702,8 @@ namespace SELNELIXFramework.fwpfsvc
 
 						foreach (var appAccessSetting in settingData.FileAccSetList_Sid.OrEmptyIfNull())
 						{
-							var wfts = new ManageDWFileAccSet(appAccessSetting.Value.Setting as AccessSettingData);
-							wfts.Setting.ProcessId = 0;
+							var fileAccSet = new ManageDWFileAccSet(appAccessSetting.Value.Setting as AccessSettingData);
+							fileAccSet.Setting.ProcessId = 0;
 							lock (this.fileAccSetList_Sid)
 							{
 								// A new path, or a changed one, triggers a refresh of every
@@ -796,8 +796,8 @@ namespace SELNELIXFramework.fwpfsvc
 							// 常時動作中のアプリケーションからの設定には有効
 							foreach (var redirectSet in settingData.RedirectSetList_UserProfile.OrEmptyIfNull())
 							{
-								var wrrs = new ManageDWRepCtrlSet(redirectSet.Value.Setting);
-								wrrs.Setting.ProcessId = 0;
+								var reparseSetting = new ManageDWRepCtrlSet(redirectSet.Value.Setting);
+								reparseSetting.Setting.ProcessId = 0;
 
 								lock (this.redirectSetList_All)
 								{
@@ -810,7 +810,7 @@ namespace SELNELIXFramework.fwpfsvc
 								// プロセスが起動するたびに登録されないよう
 								if (!reparseSettingList.ContainsKey(redirectSet.Key))
 								{
-									reparseSettingList.Add(redirectSet.Key, wrrs);
+									reparseSettingList.Add(redirectSet.Key, reparseSetting);
 								}
 							}
 						}
@@ -1264,10 +1264,10 @@ namespace SELNELIXFramework.fwpfsvc
 			public void SetSetting(FWPFSettingData setting)
 			{
 				this.Priority = setting.Priority;
-				RedirectSettingData wrs = setting as RedirectSettingData;
+				RedirectSettingData redirectSetting = setting as RedirectSettingData;
 				// A non-redirect setting, or an empty redirect path, produces a rule with no
 				// alternate path. The process ID is left at its default here.
-				if (wrs == null || wrs.RedirectPath.Length == 0)
+				if (redirectSetting == null || redirectSetting.RedirectPath.Length == 0)
 				{
 					this.Setting = new DWReparseControlSettingData
 					{
@@ -1280,7 +1280,7 @@ namespace SELNELIXFramework.fwpfsvc
 					this.Setting = new DWReparseControlSettingData
 					{
 						OriginalPath = setting.Path,
-						AlterPath = wrs.RedirectPath
+						AlterPath = redirectSetting.RedirectPath
 					};
 				}
 			}
