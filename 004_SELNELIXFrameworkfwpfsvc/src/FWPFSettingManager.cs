@@ -612,11 +612,11 @@ namespace SELNELIXFramework.fwpfsvc
 										lock (procSet.AccessSetList)
 										{
 											procSet.AccessSetList = procSet.AccessSetList ?? new Dictionary<string, MangeSettingData>();
-											foreach (var a in appTransPidSet.Value.AccSetList.OrEmptyIfNull())
+											foreach (var accSet in appTransPidSet.Value.AccSetList.OrEmptyIfNull())
 											{
 
 												// すでに高優先度以外は書き換え
-												bool isUpdate = MangeSettingData.AddSetting(procSet.AccessSetList, a.Value);
+												bool isUpdate = MangeSettingData.AddSetting(procSet.AccessSetList, accSet.Value);
 												if (!isUpdateProcSetInfo)
 												{
 													isUpdateProcSetInfo = isUpdate;
