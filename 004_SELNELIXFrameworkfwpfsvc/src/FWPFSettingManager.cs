@@ -571,7 +571,7 @@ namespace SELNELIXFramework.fwpfsvc
 							$"ProcCtrlSetList={appSetting.Value.ProcCtrlSetList.Count}, " +
 							$"RedirectSetList={appSetting.Value.RedirectSetList_UserProfile}, " +
 							$"TransactionId={appSetting.Value.TransactionId}");
-						TransactionSettingData settingData = appSetting.Value as TransactionSettingData;
+						TransactionSettingData settingData = appSetting.Value;
 						if (!clearFileAccessFlag)
 						{
 							clearFileAccessFlag = settingData.IsClearFileAccess;
