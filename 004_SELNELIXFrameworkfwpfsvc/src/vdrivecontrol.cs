@@ -446,14 +446,14 @@ namespace SELNELIXFramework.fwpfsvc
 				uint diskType = MountCtrlConst.DISKTYPE_RAM;
 				uint diskSize = MountCtrlConst.DISKSIZE_1GBYTE;
 				string driveLetter = MountCtrlConst.DRIVELETTER_DEFAULT;
-				uint vorumeType = MountCtrlConst.VOLATILE;
+				uint volatileType = MountCtrlConst.VOLATILE;
 				string diskFilePath = MountCtrlConst.DISKFILEPATH_DEFAULT;
 				uint unmountType = MountCtrlConst.UNMOUNTTYPE_NONSYNC;
 				uint mountStartType = (uint)SELNELIXFramework.InterProcess.MountStartType.CUSTOM;
 
 				FwpfCommonError ret = vdriveMount.GetSettings(
 					out diskType,
-					out vorumeType,
+					out volatileType,
 					out diskSize,
 					out driveLetter,
 					out diskFilePath,
@@ -464,7 +464,7 @@ namespace SELNELIXFramework.fwpfsvc
 				if (ret == FwpfCommonError.SUCCESS)
 				{
 					mountSettingData.DiskType = Convert.ToInt32(diskType);
-					mountSettingData.VolatileType = Convert.ToInt32(vorumeType);
+					mountSettingData.VolatileType = Convert.ToInt32(volatileType);
 					mountSettingData.DiskSize = Convert.ToInt32(diskSize);
 					mountSettingData.DriveLetter = driveLetter;
 					mountSettingData.DiskFilePath = diskFilePath;
