@@ -178,7 +178,7 @@ namespace SELNELIXFramework.fwpfsvc
 			{
 				// Only UnmountType 0 unmounts here; any other value leaves the drive mounted and
 				// the variable untouched.
-				if (UnmountType == 0)
+				if (UnmountType == MountCtrlConst.UNMOUNTTYPE_NONSYNC)
 				{
 					result = UnmountVolume();
 					WriteEvent(result);
@@ -284,7 +284,7 @@ namespace SELNELIXFramework.fwpfsvc
 			Log.Write(LogLevels.TRACE, LogTypes.FUNCIN, 0, null, "WriteEvent");
 
 			string diskTypeName = "";
-			if (DiskType == 1)
+			if (DiskType == MountCtrlConst.DISKTYPE_RAM)
 			{
 				diskTypeName = "RAM Disk";
 			}
