@@ -309,12 +309,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             int result = 0;
             PsgdSvcIpcObject serverObj = null;
             IpcClientChannel clientChannel = null;
-            PsgdSvcIpcObject.RegisterUserSessionResult r = null;
+            PsgdSvcIpcObject.RegisterUserSessionResult sessionResult = null;
             try
             {
                 (serverObj, clientChannel) = ConnectServer();
                 //call method
-                r = serverObj.RegisterUserSession(sessionId, userInfo);
+                sessionResult = serverObj.RegisterUserSession(sessionId, userInfo);
             }
             catch (Exception ex)
             {
@@ -323,7 +323,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             DisconnectServer(clientChannel);
             Log.Write(LogLevels.DEBUG, LogTypes.END, result, "");
-            return r;
+            return sessionResult;
         }
 
         public static PsgdErr NotifyPsgdInitResult(PsgdErr initResult)
