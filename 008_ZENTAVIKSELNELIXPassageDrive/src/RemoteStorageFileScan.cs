@@ -105,7 +105,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             Win32API.WIN32_FIND_DATAW data = new Win32API.WIN32_FIND_DATAW();
             IntPtr INVALID_HANDLE_VALUE = new System.IntPtr( -1 );
             IntPtr hFile = INVALID_HANDLE_VALUE;
-            string filePath = null;
+            string currentFilePath = null;
             try
             {
                 // A trailing backslash is needed so the wildcard and child names join into valid
@@ -142,7 +142,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         }
 
                         string filepath = remoteStorageDir + data.cFileName;
-                        filePath = filepath;
+                        currentFilePath = filepath;
                         Log.Write( LogLevels.MustCheck, LogTypes.Warning, 0, $"FilePath:{filepath}, attr:{data.dwFileAttributes}" );
                         // Directories recurse before the file rules below, so they are never
                         // uncached or deleted themselves. Only subfolders are counted, not the
@@ -223,7 +223,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 Log.WriteException( e.HResult, e );
                 ret = 1;
-                Log.Write( LogLevels.Error, LogTypes.Error, ret, "currentFile[" + filePath + "]" );
+                Log.Write( LogLevels.Error, LogTypes.Error, ret, "currentFile[" + currentFilePath + "]" );
             }
             finally
             {
