@@ -17,18 +17,18 @@ namespace SELNELIXFramework
         {
             try
             {
-                var _env = Env.SystemLogLevel;
+                var systemLevel = Env.SystemLogLevel;
 
                 // Only SystemLogLevel from settings.ini decides this; the registry override is not
                 // read.
-                if (_env == LogLevels.None)
+                if (systemLevel == LogLevels.None)
                 {
                     return;
                 }
 
                 // Higher values are more verbose. With Debug configured, Normal and Debug messages
                 // are kept and DeepDebug is dropped.
-                if (level <= _env)
+                if (level <= systemLevel)
                 {
                     var processname = Process.GetCurrentProcess().ProcessName;
 
@@ -68,7 +68,7 @@ namespace SELNELIXFramework
                         // file holds the full stream.
                         WriteLogFile(now, logpath + logname + date + ".txt", msg);
 
-                        if (_env >= LogLevels.Debug)
+                        if (systemLevel >= LogLevels.Debug)
                         {
                             WriteLogFile(now, logpath + "dbg" + logname + date + ".txt", msg);
                         }
@@ -113,17 +113,17 @@ namespace SELNELIXFramework
 
         public static void WriteException(int status, Exception ex, [CallerMemberName] string callerMemberName = "")
         {
-            var _env = Env.SystemLogLevel;
+            var systemLevel = Env.SystemLogLevel;
 
             // Exceptions are recorded only at Debug or DeepDebug. DeepDebug records ToString with
             // the stack trace; Debug records only the message.
-            if (_env == LogLevels.None || _env == LogLevels.Normal)
+            if (systemLevel == LogLevels.None || systemLevel == LogLevels.Normal)
             {
                 return;
             }
 
             // Logged at the configured level itself, so it always passes the level check in Write.
-            Write(_env, LogTypes.Exception, status, (_env == LogLevels.DeepDebug) ? ex.ToString() : ex.Message, callerMemberName);
+            Write(systemLevel, LogTypes.Exception, status, (systemLevel == LogLevels.DeepDebug) ? ex.ToString() : ex.Message, callerMemberName);
         }
     }
 }
