@@ -5,7 +5,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 {
     public static partial class TextDefine
     {
-        //<!-- 3_2 -->
         static public string ModuleVersion = "1.5.3.2";
 
         static public string id = "500";
@@ -23,13 +22,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// </summary>
         static public string fullName = familyName + " " + shortName;
 
-        // <!-- 5.1 -->
         static public string ProductVersion = ModuleVersion;
 
-        // <!-- 5.2 -->
         static public string UIVersion = "Version 1.5.3";
 
-        // <!-- 5.3 -->
         static public string[,] InstallErrorMessages = { {
         "Confirm parameter driveLetter failed",
         "Parameters installation invalid",
@@ -45,7 +41,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         "Deployment of user data migration tool failed"  ,
         "Writing installation completion information failed"  }  };
 
-        // <!-- 5.4 -->
         static public string[,] UninstallErrorMessages = { {
             "Uninstall Sync drive failed",
             "Unregistration driver failed",
@@ -60,7 +55,6 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             "Undeploy user data migration tool failed" ,
             "Remove Passage Drive user info failed" }  };
 
-        // <!-- 5.5 -->
         static public string[,] UpdateErrorMessages = { {
             "Init PassageDrive update failed",
             "Confirm parameter driveLetter failed"  ,
