@@ -135,16 +135,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
 		/// <summary>
 		/// Runs the steps in order, and each step runs only while result is 0. The first failure
-		/// sets result to its step code (1 to 14) and sets num2/num3, which index
+		/// sets result to its step code (1 to 14) and sets errCategory/errLine, which index
 		/// InstallErrorMessages for the log. Any exception gives 10000. Steps already done are not
 		/// undone here.
 		/// </summary>
 		public int PassageDriveInstall()
 		{
 			int result = 0;
-			int num = 0;
-			int num2 = 0;
-            int num3 = 0;
+			int ret = 0;
+			int errCategory = 0;
+            int errLine = 0;
 			try
 			{
                 App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Start Install={0}", 0));
@@ -153,26 +153,26 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // when several fail, the last one wins (14 over 2 over 1).
                 if (result == 0 && App.Params.Silent != 0 && App.Params.WorkspaceLocation != 0)
                 {
-                    num = ConfirmParameterDriveLetter();
-                    if (num != 0)
+                    ret = ConfirmParameterDriveLetter();
+                    if (ret != 0)
                     {
                         result = 1;
-                        num2 = 0;
-                        num3 = 0;
+                        errCategory = 0;
+                        errLine = 0;
                     }
-                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  ConfirmParameterDriveLetter={0},{1}", num, result));
+                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  ConfirmParameterDriveLetter={0},{1}", ret, result));
                 }
                 if (App.Params.CorpId == null || App.Params.CorpId.Length == 0 || App.Params.Silent < 0 || App.Params.Silent > 2)
 				{
 					result = 2;
-					num2 = 0;
-					num3 = 1;
+					errCategory = 0;
+					errLine = 1;
 				}
 				if (App.Params.ManagementFolderEnable && (App.Params.ServerName == null || App.Params.ServerName.Length == 0 || App.Params.ShareName == null || App.Params.ShareName.Length == 0))
 				{
 					result = 14;
-					num2 = 0;
-					num3 = 1;
+					errCategory = 0;
+					errLine = 1;
 				}
 				App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Check Params={0}", result));
 				if (result == 0 && App.Params.ManagementFolderEnable)
@@ -198,76 +198,76 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				SetAllInstallStatus(_status: false);
                 if (result == 0)
                 {
-                    num = CreateInstallStartInfo();
-                    if (num != 0)
+                    ret = CreateInstallStartInfo();
+                    if (ret != 0)
                     {
                         result = 3;
-                        num2 = 0;
-                        num3 = 2;
+                        errCategory = 0;
+                        errLine = 2;
                     }
-                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set System Information1={0},{1}", num, result));
+                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set System Information1={0},{1}", ret, result));
                 }
 				if (result == 0)
 				{
-					num = CreateTemporaryDir();
-					if (num != 0)
+					ret = CreateTemporaryDir();
+					if (ret != 0)
 					{
 						result = 4;
-						num2 = 0;
-						num3 = 3;
+						errCategory = 0;
+						errLine = 3;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Create Temporary Directory={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Create Temporary Directory={0},{1}", ret, result));
 				}
                 if (result == 0)
                 {
-                    num = Utilities.ExpandMediaImage(IS_PDImage, PathTemp, RetryDelete, RetryDeleteWait);
-                    if (num != 0)
+                    ret = Utilities.ExpandMediaImage(IS_PDImage, PathTemp, RetryDelete, RetryDeleteWait);
+                    if (ret != 0)
                     {
                         result = 5;
-                        num2 = 0;
-                        num3 = 4;
+                        errCategory = 0;
+                        errLine = 4;
                     }
-                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Expand Media={0},{1}", num, result));
+                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Expand Media={0},{1}", ret, result));
                 }
                 if (result == 0)
 				{
 					// The runtime installer's exit code is only logged; a nonzero code does not
 					// stop the install.
-					num = InstallVSVCR();
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  InstallVSVCR={0},{1}", num, result));
+					ret = InstallVSVCR();
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  InstallVSVCR={0},{1}", ret, result));
 				}
 				if (result == 0)
 				{
-					num = DeployDirectory();
-					if (num != 0)
+					ret = DeployDirectory();
+					if (ret != 0)
 					{
 						result = 6;
-						num2 = 0;
-						num3 = 5;
+						errCategory = 0;
+						errLine = 5;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Deploy Directory={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Deploy Directory={0},{1}", ret, result));
 				}
 				if (result == 0)
 				{
-					num = DeployRegistry();
-					if (num != 0)
+					ret = DeployRegistry();
+					if (ret != 0)
 					{
 						result = 7;
-						num2 = 0;
-						num3 = 6;
+						errCategory = 0;
+						errLine = 6;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Deploy Registry={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Deploy Registry={0},{1}", ret, result));
 				}
 				if (result == 0)
 				{
-					num = RegistrationService();
-					if (num != 0)
+					ret = RegistrationService();
+					if (ret != 0)
 					{
 						result = 8;
-						num2 = 0;
-						num3 = 7;
+						errCategory = 0;
+						errLine = 7;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Registration Service={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Registration Service={0},{1}", ret, result));
 				}
                 if (result == 0)
                 {
@@ -278,7 +278,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // start type, and adds the activation shortcut.
                     if (App.PreInstall)
                     {
-                        num = Utilities.InstallFWPF(@string, string2, App.Params.RAMDiskDriveLetter, "0", vDiskDir, "0", App.Params.RAMDiskSize.ToString(), "0", "0");
+                        ret = Utilities.InstallFWPF(@string, string2, App.Params.RAMDiskDriveLetter, "0", vDiskDir, "0", App.Params.RAMDiskSize.ToString(), "0", "0");
                         string _toolPath = PathInstallDir + "\\" + TextDefine.ExeActivateFileName;
                         string lnkFileName = TextDefine.lnkActivateFileNameJP;
                         if (App.Lang != App.Language.Japanese)
@@ -289,64 +289,64 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                     else
                     {
-                        num = Utilities.InstallFWPF(@string, string2, App.Params.RAMDiskDriveLetter, App.Params.WorkspaceLocation.ToString(), vDiskDir, "0", App.Params.RAMDiskSize.ToString(), App.Params.VolatileType.ToString(), App.Params.MountStartType.ToString());
+                        ret = Utilities.InstallFWPF(@string, string2, App.Params.RAMDiskDriveLetter, App.Params.WorkspaceLocation.ToString(), vDiskDir, "0", App.Params.RAMDiskSize.ToString(), App.Params.VolatileType.ToString(), App.Params.MountStartType.ToString());
                     }
                     // Only a negative return from InstallFWPF counts as failure; zero and positive
                     // values continue.
-                    if (num < 0)
+                    if (ret < 0)
                     {
                         result = 9;
-                        num2 = 0;
-                        num3 = 8;
+                        errCategory = 0;
+                        errLine = 8;
                     }
-                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Install FWPF={0},{1}", num, result));
+                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Install FWPF={0},{1}", ret, result));
                 }
                 if (result == 0)
 				{
-					num = SetAutoSignon();
-					if (num != 0)
+					ret = SetAutoSignon();
+					if (ret != 0)
 					{
 						result = 10;
-						num2 = 0;
-						num3 = 9;
+						errCategory = 0;
+						errLine = 9;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set Policy={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set Policy={0},{1}", ret, result));
 				}
 				// Taken once so that SetProgAndFunc and CreateCompleteStartInfo record the same
 				// moment, in the formats "yyyyMMdd" and "yyyy/MM/dd".
 				InstallDate = DateTime.Now;
 				if (result == 0)
 				{
-					num = SetProgAndFunc();
-					if (num != 0)
+					ret = SetProgAndFunc();
+					if (ret != 0)
 					{
 						result = 11;
-						num2 = 0;
-						num3 = 10;
+						errCategory = 0;
+						errLine = 10;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set ProgAndFunc={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set ProgAndFunc={0},{1}", ret, result));
 				}
 				if (result == 0)
 				{
-					num = DeployUserDataMigrationTool();
-					if (num != 0)
+					ret = DeployUserDataMigrationTool();
+					if (ret != 0)
 					{
 						result = 12;
-						num2 = 0;
-						num3 = 11;
+						errCategory = 0;
+						errLine = 11;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Deploy Userdata Migration Tool={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Deploy Userdata Migration Tool={0},{1}", ret, result));
 				}
 				if (result == 0)
 				{
-					num = CreateCompleteStartInfo();
-					if (num != 0)
+					ret = CreateCompleteStartInfo();
+					if (ret != 0)
 					{
 						result = 13;
-						num2 = 0;
-						num3 = 12;
+						errCategory = 0;
+						errLine = 12;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set System Information2={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Set System Information2={0},{1}", ret, result));
 				}
 			}
 			catch (Exception e)
@@ -367,8 +367,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			}
 			else
 			{
-				// num2 is always 0, and num3 selects the message for the failed step.
-				App.logger.WriteLog(App.LogLevels.Debug, string.Format("  {0} : Return code({1})", TextDefine.InstallErrorMessages[num2, num3], result));
+				// errCategory is always 0, and errLine selects the message for the failed step.
+				App.logger.WriteLog(App.LogLevels.Debug, string.Format("  {0} : Return code({1})", TextDefine.InstallErrorMessages[errCategory, errLine], result));
 			}
 			return result;
 		}
@@ -419,9 +419,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 		public int _PassageDriveUninstall(bool _uninstaller = false)
 		{
 			int result = 0;
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
+			int ret = 0;
+			int errCategory = 0;
+			int errLine = 0;
 			try
 			{
 				App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Start Uninstall={0}", 0));
@@ -438,24 +438,24 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				{
 					if (IS_Service)
 					{
-						num = UninstallVDisk();
-						if (num != 0 && result == 0)
+						ret = UninstallVDisk();
+						if (ret != 0 && result == 0)
 						{
 							result = 1;
-							num2 = 0;
-							num3 = 0;
+							errCategory = 0;
+							errLine = 0;
 						}
-						App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Uninstall VDisk={0},{1}", num, result));
+						App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Uninstall VDisk={0},{1}", ret, result));
 						if (Utilities.IsInstalled_psgdflt())
 						{
-							num = Utilities.UnregistrationDriver(PathInstallDir, RetryDelete, RetryDeleteWait, BitDir);
-							if (num != 0 && result == 0)
+							ret = Utilities.UnregistrationDriver(PathInstallDir, RetryDelete, RetryDeleteWait, BitDir);
+							if (ret != 0 && result == 0)
 							{
 								result = 2;
-								num2 = 0;
-								num3 = 1;
+								errCategory = 0;
+								errLine = 1;
 							}
-							App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unregistration Driver={0},{1}", num, result));
+							App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unregistration Driver={0},{1}", ret, result));
 						}
 					}
 				}
@@ -463,111 +463,111 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				{
 					// Built from PathProgramFiles rather than from the recorded PathInstallDir.
 					string pathUninstall = PathProgramFiles + "\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir;
-					num = UninstallFWPF(pathUninstall);
-					if (num != 0 && result == 0)
+					ret = UninstallFWPF(pathUninstall);
+					if (ret != 0 && result == 0)
 					{
 						result = 3;
-						num2 = 0;
-						num3 = 2;
+						errCategory = 0;
+						errLine = 2;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Uninstall FWPF={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Uninstall FWPF={0},{1}", ret, result));
 					if (Utilities.IsInstalled_psgdflt())
 					{
-						num = Utilities.UnregistrationDriver(PathInstallDir, RetryDelete, RetryDeleteWait, BitDir);
-						if (num != 0 && result == 0)
+						ret = Utilities.UnregistrationDriver(PathInstallDir, RetryDelete, RetryDeleteWait, BitDir);
+						if (ret != 0 && result == 0)
 						{
 							result = 4;
-							num2 = 0;
-							num3 = 1;
+							errCategory = 0;
+							errLine = 1;
 						}
-						App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unregistration Driver={0},{1}", num, result));
+						App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unregistration Driver={0},{1}", ret, result));
 					}
 				}
 				if (IS_PDImage)
 				{
-					num = Utilities.DeleteMediaImage(PathTemp, RetryDelete, RetryDeleteWait);
-					if (num != 0)
+					ret = Utilities.DeleteMediaImage(PathTemp, RetryDelete, RetryDeleteWait);
+					if (ret != 0)
 					{
 						result = 5;
-						num2 = 0;
-						num3 = 3;
+						errCategory = 0;
+						errLine = 3;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Delete Media={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Delete Media={0},{1}", ret, result));
 				}
 				if (IS_Temporary)
 				{
-					num = Utilities.DeleteTemporaryDir(PathTemp, RetryDelete, RetryDeleteWait);
-					if (num != 0 && result == 0)
+					ret = Utilities.DeleteTemporaryDir(PathTemp, RetryDelete, RetryDeleteWait);
+					if (ret != 0 && result == 0)
 					{
 						result = 6;
-						num2 = 0;
-						num3 = 4;
+						errCategory = 0;
+						errLine = 4;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Delete Temporary Directory={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Delete Temporary Directory={0},{1}", ret, result));
 				}
 				if (IS_AutoSignon)
 				{
-					num = UnsetAutoSignon();
-					if (num != 0 && result == 0)
+					ret = UnsetAutoSignon();
+					if (ret != 0 && result == 0)
 					{
 						result = 7;
-						num2 = 0;
-						num3 = 5;
+						errCategory = 0;
+						errLine = 5;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unset Policy={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unset Policy={0},{1}", ret, result));
 				}
 				if (IS_Service)
 				{
-					num = UnregistrationService();
-					if (num != 0 && result == 0)
+					ret = UnregistrationService();
+					if (ret != 0 && result == 0)
 					{
 						result = 8;
-						num2 = 0;
-						num3 = 6;
+						errCategory = 0;
+						errLine = 6;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unregistration Service={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unregistration Service={0},{1}", ret, result));
 				}
 				if (IS_Registry)
 				{
-					num = UndeployRegistry();
-					if (num != 0 && result == 0)
+					ret = UndeployRegistry();
+					if (ret != 0 && result == 0)
 					{
 						result = 9;
-						num2 = 0;
-						num3 = 7;
+						errCategory = 0;
+						errLine = 7;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Registry={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Registry={0},{1}", ret, result));
 				}
 				if (IS_Directory)
 				{
-					num = UndeployDirectory(_uninstaller);
-					if (num != 0 && result == 0)
+					ret = UndeployDirectory(_uninstaller);
+					if (ret != 0 && result == 0)
 					{
 						result = 10;
-						num2 = 0;
-						num3 = 8;
+						errCategory = 0;
+						errLine = 8;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Directory={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Directory={0},{1}", ret, result));
 				}
 				if (IS_ProgFunc)
 				{
-					num = UnsetProgAndFunc();
-					if (num != 0 && result == 0)
+					ret = UnsetProgAndFunc();
+					if (ret != 0 && result == 0)
 					{
 						result = 11;
-						num2 = 0;
-						num3 = 9;
+						errCategory = 0;
+						errLine = 9;
 					}
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unset Prog And Func={0},{1}", num, result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unset Prog And Func={0},{1}", ret, result));
 				}
-				num = UndeployUserDataMigrationTool();
-				if (num != 0 && result == 0)
+				ret = UndeployUserDataMigrationTool();
+				if (ret != 0 && result == 0)
 				{
 					result = 12;
-					num2 = 0;
-					num3 = 10;
+					errCategory = 0;
+					errLine = 10;
 				}
-				App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Userdata Migration Tool={0},{1}", num, result));
+				App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Userdata Migration Tool={0},{1}", ret, result));
 				if (result == 0)
 				{
 					App.logger.WriteLog(App.LogLevels.Debug, "  Uninstall Completed");
@@ -575,7 +575,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				else
 				{
-					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  {0} : Return code({1})", TextDefine.UninstallErrorMessages[num2, num3], result));
+					App.logger.WriteLog(App.LogLevels.Debug, string.Format("  {0} : Return code({1})", TextDefine.UninstallErrorMessages[errCategory, errLine], result));
 				}
 			}
 			catch (Exception e)
