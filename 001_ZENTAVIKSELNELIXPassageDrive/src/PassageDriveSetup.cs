@@ -271,14 +271,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
                 if (result == 0)
                 {
-                    string @string = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir + "\\fwpfsetup.exe";
-                    string string2 = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir;
-                    string vDiskDir = App.Params.DestinationDrive + "\\" + TextDefine.DestinationDrivePath;
+                    string fwpfSetupPath = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir + "\\fwpfsetup.exe";
+                    string driverDir = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir;
+                    string diskPath = App.Params.DestinationDrive + "\\" + TextDefine.DestinationDrivePath;
                     // A pre-install passes "0" for workspace location, volatile type and mount
                     // start type, and adds the activation shortcut.
                     if (App.PreInstall)
                     {
-                        ret = Utilities.InstallFWPF(@string, string2, App.Params.RAMDiskDriveLetter, "0", vDiskDir, "0", App.Params.RAMDiskSize.ToString(), "0", "0");
+                        ret = Utilities.InstallFWPF(fwpfSetupPath, driverDir, App.Params.RAMDiskDriveLetter, "0", diskPath, "0", App.Params.RAMDiskSize.ToString(), "0", "0");
                         string _toolPath = PathInstallDir + "\\" + TextDefine.ExeActivateFileName;
                         string lnkFileName = TextDefine.lnkActivateFileNameJP;
                         if (App.Lang != App.Language.Japanese)
@@ -289,7 +289,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                     else
                     {
-                        ret = Utilities.InstallFWPF(@string, string2, App.Params.RAMDiskDriveLetter, App.Params.WorkspaceLocation.ToString(), vDiskDir, "0", App.Params.RAMDiskSize.ToString(), App.Params.VolatileType.ToString(), App.Params.MountStartType.ToString());
+                        ret = Utilities.InstallFWPF(fwpfSetupPath, driverDir, App.Params.RAMDiskDriveLetter, App.Params.WorkspaceLocation.ToString(), diskPath, "0", App.Params.RAMDiskSize.ToString(), App.Params.VolatileType.ToString(), App.Params.MountStartType.ToString());
                     }
                     // Only a negative return from InstallFWPF counts as failure; zero and positive
                     // values continue.
