@@ -595,9 +595,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int exitCode = 0;
 			try
 			{
-				string text = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir + "\\VC_redist." + BitDir + ".exe";
+				string vcRedistPath = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath + "\\" + BitDir + "\\VC_redist." + BitDir + ".exe";
 				ProcessStartInfo processStartInfo = new ProcessStartInfo();
-				processStartInfo.FileName = text;
+				processStartInfo.FileName = vcRedistPath;
 				processStartInfo.Arguments = TextDefine.ArgumentsProcessInfoPath;
 				processStartInfo.UseShellExecute = false;
 				processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -621,17 +621,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				registryKey = Registry.LocalMachine.OpenSubKey(TextDefine.LocalMachineSetupPath);
 				if (registryKey != null)
 				{
-					string text = registryKey.GetValue(TextDefine.InstallDirName, "").ToString();
-					string text2 = registryKey.GetValue(TextDefine.InstallDate, "").ToString();
+					string installDir = registryKey.GetValue(TextDefine.InstallDirName, "").ToString();
+					string installDate = registryKey.GetValue(TextDefine.InstallDate, "").ToString();
 					registryKey.Close();
 					registryKey = null;
 					// Either value missing is treated as a leftover from an incomplete install,
 					// since the date is written only at the end of CreateCompleteStartInfo. The
 					// leftover is rolled back with every step flag set and _uninstaller false,
 					// which removes the whole install folder.
-					if (text.Length <= 0 || text2.Length <= 0)
+					if (installDir.Length <= 0 || installDate.Length <= 0)
 					{
-						App.logger.WriteLog(App.LogLevels.Debug, "    DeleteInstallationInfo=" + text.Length + "," + text2.Length);
+						App.logger.WriteLog(App.LogLevels.Debug, "    DeleteInstallationInfo=" + installDir.Length + "," + installDate.Length);
 						SetAllInstallStatus(_status: true);
 						_PassageDriveUninstall(_uninstaller: false);
 						// Flags are cleared again so that the new install sets each one only when
@@ -688,7 +688,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			RegistryKey registryKey = null;
 			try
 			{
-				string value = WindowsIdentity.GetCurrent()?.User?.Value;
+				string userSid = WindowsIdentity.GetCurrent()?.User?.Value;
 				string userDomainName = Environment.UserDomainName;
 				string userName = Environment.UserName;
 				try
@@ -696,7 +696,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					registryKey = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachinePassageDrivePath, true);
 					if (registryKey != null)
 					{
-						registryKey.SetValue(TextDefine.ClientId, value);
+						registryKey.SetValue(TextDefine.ClientId, userSid);
 						// A pre-install leaves the user SID and domain empty and sets
 						// ActivateModeType to 3. The workspace values are not written to this key
 						// in that case.
@@ -708,7 +708,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						}
 						else
 						{
-							registryKey.SetValue(TextDefine.InstallUserSid, value);
+							registryKey.SetValue(TextDefine.InstallUserSid, userSid);
 							registryKey.SetValue(TextDefine.InstallUserDomainName, userDomainName);
 							registryKey.SetValue(TextDefine.CorpId, App.Params.CorpId);
 							registryKey.SetValue(TextDefine.WorkspaceLocation, App.Params.WorkspaceLocation, RegistryValueKind.DWord);
@@ -723,14 +723,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 							{
 								try
 								{
-									using (RegistryKey registryKey2 = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachineWindowsFileServerPath, true))
+									using (RegistryKey fileServerKey = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachineWindowsFileServerPath, true))
 									{
-										if (registryKey2 != null)
+										if (fileServerKey != null)
 										{
-											registryKey2.SetValue(TextDefine.ServerName, App.Params.ServerName);
-											registryKey2.SetValue(TextDefine.ShareName, App.Params.ShareName);
-											registryKey2.SetValue(TextDefine.GroupName, App.Params.GroupName);
-											registryKey2.Close();
+											fileServerKey.SetValue(TextDefine.ServerName, App.Params.ServerName);
+											fileServerKey.SetValue(TextDefine.ShareName, App.Params.ShareName);
+											fileServerKey.SetValue(TextDefine.GroupName, App.Params.GroupName);
+											fileServerKey.Close();
 										}
 										else
 										{
@@ -805,7 +805,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 							// so the stored text follows the culture. An empty value here is what
 							// DeletePreviousInstallationInfo treats as an incomplete install.
 							registryKey.SetValue(TextDefine.InstallDate, InstallDate.ToString("yyyy/MM/dd"));
-							registryKey.SetValue(TextDefine.InstallUserSid, value);
+							registryKey.SetValue(TextDefine.InstallUserSid, userSid);
 							registryKey.SetValue(TextDefine.InstallUserDomainName, userDomainName);
 							registryKey.SetValue(TextDefine.InstallUserName, userName);
 							if (Lang != App.Language.Japanese)
