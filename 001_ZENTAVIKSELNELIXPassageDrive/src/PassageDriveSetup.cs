@@ -892,7 +892,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
 		private int DeployUserDataMigrationTool()
 		{
-			int num = 0;
+			int result = 0;
 			try
 			{
 				string sourceFileName = App.ApplicationPath + "\\" + TextDefine.MediaUDMigrationFileName;
@@ -910,36 +910,36 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						}
 						else
 						{
-							num = 1;
+							result = 1;
 						}
 					}
-					string text = PathTemp + "\\" + TextDefine.MediaUDMigrationFileName;
-					if (num == 0)
+					string zipPath = PathTemp + "\\" + TextDefine.MediaUDMigrationFileName;
+					if (result == 0)
 					{
 						try
 						{
 							// File.Copy without overwrite throws if the file is already in
 							// PathTemp. That is logged, and extraction then uses the existing
 							// file.
-							File.Copy(sourceFileName, text);
+							File.Copy(sourceFileName, zipPath);
 						}
 						catch (Exception e)
 						{
 							App.logger.WriteLog(App.LogLevels.DeepDebug, e.ToString());
 						}
 					}
-					if (num == 0)
+					if (result == 0)
 					{
 						try
 						{
-							ZipFile.ExtractToDirectory(text, PathTemp);
+							ZipFile.ExtractToDirectory(zipPath, PathTemp);
 						}
 						catch (Exception e2)
 						{
 							App.logger.WriteLog(App.LogLevels.DeepDebug, e2.ToString());
 						}
 					}
-					if (num == 0)
+					if (result == 0)
 					{
 						try
 						{
@@ -960,7 +960,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 							App.logger.WriteLog(App.LogLevels.DeepDebug, e3.ToString());
 						}
 					}
-					if (num == 0)
+					if (result == 0)
 					{
 						string lnkFileName = TextDefine.lnkFileNameJP;
 						if (Lang != App.Language.Japanese)
@@ -975,82 +975,82 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			catch (Exception e4)
 			{
 				App.logger.WriteLog(App.LogLevels.DeepDebug, e4.ToString());
-				num = 10000;
+				result = 10000;
 			}
-			return num;
+			return result;
 		}
 
 		private int DeployDirectory()
 		{
 			int result = 0;
-			int num = 0;
+			int ret = 0;
 			IS_Directory = true;
 			try
 			{
-				string text = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath;
-				string text2 = PathInstallDir;
-				if (Directory.Exists(text))
+				string mediaProgramFilesDir = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramFiles\\" + TextDefine.PassageDriveDirPath;
+				string installDir = PathInstallDir;
+				if (Directory.Exists(mediaProgramFilesDir))
 				{
 					// An existing install folder is deleted before copying, so files from an
 					// earlier install do not remain.
-					if (Directory.Exists(text2))
+					if (Directory.Exists(installDir))
 					{
-						num = Utilities.DeleteDirectory(text2, RetryDelete, RetryDeleteWait);
+						ret = Utilities.DeleteDirectory(installDir, RetryDelete, RetryDeleteWait);
 					}
-					num = CopyDirectory(text, text2);
+					ret = CopyDirectory(mediaProgramFilesDir, installDir);
 				}
-				string text3 = PathInstallDir + "\\";
+				string otherBitDir = PathInstallDir + "\\";
 				// BitNum is 86 only in a 32-bit process, so this picks the other architecture's
 				// folder. A 64-bit run deletes "<install dir>\x86" and a 32-bit run deletes
 				// "<install dir>\x64".
-				text3 = ((BitNum != 86) ? (text3 + "x86") : (text3 + "x64"));
-				num = Utilities.DeleteDirectory(text3, RetryDelete, RetryDeleteWait);
-				string text4 = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramData\\" + TextDefine.PassageDriveDirPath;
-				string text5 = PathProgramData + "\\" + TextDefine.PassageDriveDirPath;
-				if (Directory.Exists(text4))
+				otherBitDir = ((BitNum != 86) ? (otherBitDir + "x86") : (otherBitDir + "x64"));
+				ret = Utilities.DeleteDirectory(otherBitDir, RetryDelete, RetryDeleteWait);
+				string mediaProgramDataDir = PathTemp + "\\" + TextDefine.MediaFolderName + "\\ProgramData\\" + TextDefine.PassageDriveDirPath;
+				string programDataDir = PathProgramData + "\\" + TextDefine.PassageDriveDirPath;
+				if (Directory.Exists(mediaProgramDataDir))
 				{
-					if (Directory.Exists(text5))
+					if (Directory.Exists(programDataDir))
 					{
-						num = Utilities.DeleteDirectory(text5, RetryDelete, RetryDeleteWait);
+						ret = Utilities.DeleteDirectory(programDataDir, RetryDelete, RetryDeleteWait);
 					}
-					num = CopyDirectory(text4, text5);
+					ret = CopyDirectory(mediaProgramDataDir, programDataDir);
 				}
 				if (result == 0)
 				{
-					string text6 = App.ApplicationPath + "\\settings.ini";
-					if (File.Exists(text6))
+					string settingsIniPath = App.ApplicationPath + "\\settings.ini";
+					if (File.Exists(settingsIniPath))
 					{
-						Version version = new Version(0, 0, 0, 0);
+						Version modulesVersion = new Version(0, 0, 0, 0);
 						StreamReader streamReader = null;
 						try
 						{
-							streamReader = new StreamReader(text6);
-							string text7 = "";
-							bool flag = false;
+							streamReader = new StreamReader(settingsIniPath);
+							string line = "";
+							bool inVersionSection = false;
 							while (!streamReader.EndOfStream)
 							{
-								text7 = streamReader.ReadLine();
-								if (text7.Length == 0)
+								line = streamReader.ReadLine();
+								if (line.Length == 0)
 								{
 									continue;
 								}
 								// Once the [Version] header has been seen, every later line is
 								// examined, including lines under later sections. The first
 								// matching Modules line wins.
-								if (string.Compare(text7.Trim(), "[Version]", ignoreCase: true) == 0)
+								if (string.Compare(line.Trim(), "[Version]", ignoreCase: true) == 0)
 								{
-									flag = true;
+									inVersionSection = true;
 								}
-								if (!flag)
+								if (!inVersionSection)
 								{
 									continue;
 								}
 								// Only lines with exactly one '=' qualify, and the key comparison
 								// is case-sensitive.
-								string[] array = text7.Split('=');
-								if (array.Length == 2 && string.Compare(array[0].Trim(), TextDefine.Modules) == 0)
+								string[] keyValue = line.Split('=');
+								if (keyValue.Length == 2 && string.Compare(keyValue[0].Trim(), TextDefine.Modules) == 0)
 								{
-									version = Utilities.ConvertToVersion(array[1]);
+									modulesVersion = Utilities.ConvertToVersion(keyValue[1]);
 									break;
 								}
 							}
@@ -1063,11 +1063,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						{
 							streamReader.Close();
 						}
-						AssemblyFileVersionAttribute obj = (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyFileVersionAttribute));
-						Version obj2 = Utilities.ConvertToVersion(obj.Version);
-						if (obj2.Major == version.Major && obj2.Minor == version.Minor)
+						AssemblyFileVersionAttribute fileVersionAttribute = (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyFileVersionAttribute));
+						Version fileVersion = Utilities.ConvertToVersion(fileVersionAttribute.Version);
+						if (fileVersion.Major == modulesVersion.Major && fileVersion.Minor == modulesVersion.Minor)
 						{
-							File.Copy(text6, PathProgramData + "\\" + TextDefine.PassageDriveDirPath + "\\settings.ini", overwrite: true);
+							File.Copy(settingsIniPath, PathProgramData + "\\" + TextDefine.PassageDriveDirPath + "\\settings.ini", overwrite: true);
 						}
 					}
 					else
@@ -1077,18 +1077,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						// ProgramData copy above to have run first.
 						try
 						{
-							text6 = PathProgramData + "\\" + TextDefine.PassageDriveDirPath + "\\settings.ini";
-							Utility.UpdatePrivateProfileString("System", "WorkspaceModeType", App.Params.WorkspaceModeType.ToString(), text6);
-							Utility.UpdatePrivateProfileString("System", "WorkspaceName", App.Params.WorkspaceName, text6);
-							Utility.UpdatePrivateProfileString("System", "WorkspaceLocation", App.Params.WorkspaceLocation.ToString(), text6);
-							Utility.UpdatePrivateProfileString("System", "VolatileType", App.Params.VolatileType.ToString(), text6);
-							Utility.UpdatePrivateProfileString("System", "RAMDiskSize", App.Params.RAMDiskSize.ToString(), text6);
-							Utility.UpdatePrivateProfileString("System", "RAMDiskDriveLetter", App.Params.RAMDiskDriveLetter, text6);
+							settingsIniPath = PathProgramData + "\\" + TextDefine.PassageDriveDirPath + "\\settings.ini";
+							Utility.UpdatePrivateProfileString("System", "WorkspaceModeType", App.Params.WorkspaceModeType.ToString(), settingsIniPath);
+							Utility.UpdatePrivateProfileString("System", "WorkspaceName", App.Params.WorkspaceName, settingsIniPath);
+							Utility.UpdatePrivateProfileString("System", "WorkspaceLocation", App.Params.WorkspaceLocation.ToString(), settingsIniPath);
+							Utility.UpdatePrivateProfileString("System", "VolatileType", App.Params.VolatileType.ToString(), settingsIniPath);
+							Utility.UpdatePrivateProfileString("System", "RAMDiskSize", App.Params.RAMDiskSize.ToString(), settingsIniPath);
+							Utility.UpdatePrivateProfileString("System", "RAMDiskDriveLetter", App.Params.RAMDiskDriveLetter, settingsIniPath);
 							if (App.Params.ManagementFolderEnable)
 							{
 								// ModuleUpdateMode is forced to "0" only when a management folder
 								// is configured; otherwise the deployed value stays.
-								Utility.UpdatePrivateProfileString("System", "ModuleUpdateMode", "0", text6);
+								Utility.UpdatePrivateProfileString("System", "ModuleUpdateMode", "0", settingsIniPath);
 							}
 						}
 						catch (Exception e2)
