@@ -1241,8 +1241,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			IS_Service = true;
 			try
 			{
-				string text = PathInstallDir + "\\psgdsvc.exe";
-				if (!File.Exists(text))
+				string psgdsvcPath = PathInstallDir + "\\psgdsvc.exe";
+				if (!File.Exists(psgdsvcPath))
 				{
 					result = 1;
 				}
@@ -1250,7 +1250,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				// is written in both cases.
 				if (result == 0 && !IsServiceExists(TextDefine.PassageDriveServiceName))
 				{
-					string[] parameters = new string[2] { text, "/LogFile=" };
+					string[] parameters = new string[2] { psgdsvcPath, "/LogFile=" };
 					string path = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentSystemRootTempPath);
 					try
 					{
@@ -1258,7 +1258,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						{
 							// The log path is quoted because it forms one InstallHelper argument.
 							// When the folder is missing, an empty "/LogFile=" is passed.
-							parameters = new string[2] { text, "/LogFile=\"" + path + "\\psgdsvc.InstallLog\"" };
+							parameters = new string[2] { psgdsvcPath, "/LogFile=\"" + path + "\\psgdsvc.InstallLog\"" };
 						}
 					}
 					catch (Exception e)
@@ -1340,9 +1340,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					registryKey.SetValue(TextDefine.NoRepair, 1);
 					registryKey.SetValue(TextDefine.Publisherkey, TextDefine.Publishervalue);
 					registryKey.SetValue(TextDefine.UrlInfoAbout, "https://www.vendor.example/");
-					string text = PathInstallDir + "\\uninstall.exe";
-					registryKey.SetValue(TextDefine.UninstallString, text);
-                    registryKey.SetValue(TextDefine.DisplayIcon, text);  
+					string uninstallerPath = PathInstallDir + "\\uninstall.exe";
+					registryKey.SetValue(TextDefine.UninstallString, uninstallerPath);
+                    registryKey.SetValue(TextDefine.DisplayIcon, uninstallerPath);  
                 }
 				else
 				{
@@ -1363,13 +1363,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int result = 0;
 			try
 			{
-				string text = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentPassageDrivePath + "\\" + App.shortName);
-				string text2 = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentPassageDrivePath + "\\" + App.shortName + "\\" + lnkFileName);
-				if (!Directory.Exists(text))
+				string shortcutDir = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentPassageDrivePath + "\\" + App.shortName);
+				string shortcutPath = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentPassageDrivePath + "\\" + App.shortName + "\\" + lnkFileName);
+				if (!Directory.Exists(shortcutDir))
 				{
 					try
 					{
-						Directory.CreateDirectory(text);
+						Directory.CreateDirectory(shortcutDir);
 					}
 					catch (Exception e)
 					{
@@ -1377,10 +1377,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					}
 				}
 				// If the folder cannot be created, no shortcut is made and 0 is still returned.
-				if (Directory.Exists(text))
+				if (Directory.Exists(shortcutDir))
 				{
-					WshShell obj = (WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
-					WshShortcut shortcut = (WshShortcut)obj.CreateShortcut(text2);
+					WshShell shell = (WshShell)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+					WshShortcut shortcut = (WshShortcut)shell.CreateShortcut(shortcutPath);
 					shortcut.TargetPath = toolPath;
 					shortcut.Save();
 				}
@@ -1398,15 +1398,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int result = 0;
 			try
 			{
-				string text = PathTemp + "\\" + TextDefine.MediaFolderName + "\\VDisk\\setup.exe";
+				string vdiskSetupPath = PathTemp + "\\" + TextDefine.MediaFolderName + "\\VDisk\\setup.exe";
 				// Only a /status result of 1 leads to unlock and uninstall; any other status
 				// returns 0 without changes. A return of 2 means unlock failed, and 1 means
 				// uninstall failed.
-				if (Utilities.RunProgram(text, "/silent /status") == 1)
+				if (Utilities.RunProgram(vdiskSetupPath, "/silent /status") == 1)
 				{
-					if (Utilities.RunProgram(text, "/silent /unlock") == 0)
+					if (Utilities.RunProgram(vdiskSetupPath, "/silent /unlock") == 0)
 					{
-						if (Utilities.RunProgram(text, "/silent /uninstall") != 0)
+						if (Utilities.RunProgram(vdiskSetupPath, "/silent /uninstall") != 0)
 						{
 							result = 1;
 						}
@@ -1430,14 +1430,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int result = 0;
 			try
 			{
-				string text = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentPassageDrivePath + "\\" + App.shortName);
-				if (Directory.Exists(text))
+				string shortcutDir = Environment.ExpandEnvironmentVariables(TextDefine.ExpandEnvironmentPassageDrivePath + "\\" + App.shortName);
+				if (Directory.Exists(shortcutDir))
 				{
 					try
 					{
 						// This folder also holds the activation shortcut added for pre-installs,
 						// so both shortcuts are removed.
-						Directory.Delete(text, recursive: true);
+						Directory.Delete(shortcutDir, recursive: true);
 					}
 					catch (Exception e)
 					{
@@ -1461,7 +1461,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 		private int UnregistrationService()
 		{
 			int result = 0;
-			string text = PathInstallDir + "\\psgdsvc.exe";
+			string psgdsvcPath = PathInstallDir + "\\psgdsvc.exe";
 			try
 			{
 				if (result == 0)
@@ -1476,21 +1476,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 								// Removes every "PassageDrive" entry, case-insensitively, and
 								// keeps the others in order. A missing List value is written back
 								// as an empty list.
-								string[] array = (string[])registryKey.GetValue("List", null);
-								List<string> list = new List<string>();
-								if (array != null)
+								string[] groups = (string[])registryKey.GetValue("List", null);
+								List<string> keptGroups = new List<string>();
+								if (groups != null)
 								{
-									string[] array2 = array;
-									foreach (string text2 in array2)
+									string[] array2 = groups;
+									foreach (string group in array2)
 									{
-										if (string.Compare(text2, "PassageDrive", ignoreCase: true) != 0)
+										if (string.Compare(group, "PassageDrive", ignoreCase: true) != 0)
 										{
-											list.Add(text2);
+											keptGroups.Add(group);
 										}
 									}
 								}
-								array = list.ToArray();
-								registryKey.SetValue("List", array, RegistryValueKind.MultiString);
+								groups = keptGroups.ToArray();
+								registryKey.SetValue("List", groups, RegistryValueKind.MultiString);
 							}
 						}
 					}
@@ -1501,9 +1501,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				// The /u pass needs both the executable and the registered service. The executable
 				// is deleted afterwards either way.
-				if (File.Exists(text) && IsServiceExists(TextDefine.PassageDriveServiceName))
+				if (File.Exists(psgdsvcPath) && IsServiceExists(TextDefine.PassageDriveServiceName))
 				{
-					string[] parameters = new string[3] { "/u", text, "/LogFile=" };
+					string[] parameters = new string[3] { "/u", psgdsvcPath, "/LogFile=" };
 					ManagedInstallerClass.InstallHelper(parameters);
 				}
 			}
@@ -1514,7 +1514,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			}
 			try
 			{
-				Utilities.DeleteFile(text, RetryDelete, RetryDeleteWait);
+				Utilities.DeleteFile(psgdsvcPath, RetryDelete, RetryDeleteWait);
 			}
 			catch (Exception e3)
 			{
@@ -1584,22 +1584,22 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int result = 0;
 			try
 			{
-				string text = PathInstallDir ?? "";
+				string installDir = PathInstallDir ?? "";
 				// The architecture subfolder is removed in both modes.
 				Utilities.DeleteDirectory(PathInstallDir + "\\" + BitDir, RetryDelete, RetryDeleteWait);
 				if (_uninstaller)
 				{
-					string text2 = PathInstallDir + "\\Log";
-					string text3 = PathInstallDir + "\\VDisk";
-					if (Directory.Exists(text2))
+					string logDir = PathInstallDir + "\\Log";
+					string vdiskDir = PathInstallDir + "\\VDisk";
+					if (Directory.Exists(logDir))
 					{
-						Utilities.DeleteDirectory(text2, RetryDelete, RetryDeleteWait);
+						Utilities.DeleteDirectory(logDir, RetryDelete, RetryDeleteWait);
 					}
-					if (Directory.Exists(text3))
+					if (Directory.Exists(vdiskDir))
 					{
-						Utilities.DeleteDirectory(text3, RetryDelete, RetryDeleteWait);
+						Utilities.DeleteDirectory(vdiskDir, RetryDelete, RetryDeleteWait);
 					}
-					DirectoryInfo directoryInfo = new DirectoryInfo(text);
+					DirectoryInfo directoryInfo = new DirectoryInfo(installDir);
 					FileInfo[] files = directoryInfo.GetFiles();
 					foreach (FileInfo fileInfo in files)
 					{
@@ -1613,26 +1613,26 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				else
 				{
-					string text4 = PathInstallDir + "\\Log";
-					string text5 = PathInstallDir + "\\VDisk";
-					if (Directory.Exists(text4))
+					string logDir = PathInstallDir + "\\Log";
+					string vdiskDir = PathInstallDir + "\\VDisk";
+					if (Directory.Exists(logDir))
 					{
-						Utilities.DeleteDirectory(text4, RetryDelete, RetryDeleteWait);
+						Utilities.DeleteDirectory(logDir, RetryDelete, RetryDeleteWait);
 					}
-					if (Directory.Exists(text5))
+					if (Directory.Exists(vdiskDir))
 					{
-						Utilities.DeleteDirectory(text5, RetryDelete, RetryDeleteWait);
+						Utilities.DeleteDirectory(vdiskDir, RetryDelete, RetryDeleteWait);
 					}
 					// The install-time rollback removes the whole install folder.
-					if (Directory.Exists(text))
+					if (Directory.Exists(installDir))
 					{
-						Utilities.DeleteDirectory(text, RetryDelete, RetryDeleteWait);
+						Utilities.DeleteDirectory(installDir, RetryDelete, RetryDeleteWait);
 					}
 				}
-				string text6 = PathProgramData + "\\" + TextDefine.PassageDriveDirPath;
-				if (Directory.Exists(text6))
+				string programDataDir = PathProgramData + "\\" + TextDefine.PassageDriveDirPath;
+				if (Directory.Exists(programDataDir))
 				{
-					Utilities.DeleteDirectory(text6, RetryDelete, RetryDeleteWait);
+					Utilities.DeleteDirectory(programDataDir, RetryDelete, RetryDeleteWait);
 				}
 			}
 			catch (Exception e)
@@ -1651,7 +1651,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				{
 					try
 					{
-						int millisecondsTimeout = 0;
+						int pollCount = 0;
 						using (ServiceController serviceController = new ServiceController(TextDefine.PassageDriveServiceName))
 						{
 							if (serviceController.Status != ServiceControllerStatus.Stopped)
@@ -1659,11 +1659,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 								serviceController.Stop();
 								// Polls every 100 ms and gives up after 600 polls, about 60
 								// seconds. A service still running at that point is left as it is.
-								while (serviceController.Status != ServiceControllerStatus.Stopped && millisecondsTimeout != 600)
+								while (serviceController.Status != ServiceControllerStatus.Stopped && pollCount != 600)
 								{
 									serviceController.Refresh();
 									Thread.Sleep(100);
-									millisecondsTimeout++;
+									pollCount++;
 								}
 							}
 						}
@@ -1677,17 +1677,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				{
 					try
 					{
-						int millisecondsTimeout2 = 0;
-						using (ServiceController serviceController2 = new ServiceController(TextDefine.PassageDriveServiceFilter))
+						int pollCount = 0;
+						using (ServiceController serviceController = new ServiceController(TextDefine.PassageDriveServiceFilter))
 						{
-							if (serviceController2.Status != ServiceControllerStatus.Stopped)
+							if (serviceController.Status != ServiceControllerStatus.Stopped)
 							{
-								serviceController2.Stop();
-								while (serviceController2.Status != ServiceControllerStatus.Stopped && millisecondsTimeout2 != 600)
+								serviceController.Stop();
+								while (serviceController.Status != ServiceControllerStatus.Stopped && pollCount != 600)
 								{
-									serviceController2.Refresh();
+									serviceController.Refresh();
 									Thread.Sleep(100);
-									millisecondsTimeout2++;
+									pollCount++;
 								}
 							}
 						}
@@ -1779,8 +1779,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 		{
 			try
 			{
-				AssemblyFileVersionAttribute obj = (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyFileVersionAttribute));
-				ModuleVersion = obj.Version;
+				AssemblyFileVersionAttribute fileVersionAttribute = (AssemblyFileVersionAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyFileVersionAttribute));
+				ModuleVersion = fileVersionAttribute.Version;
 			}
 			catch (Exception e)
 			{
@@ -1799,15 +1799,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			string result = "";
 			try
 			{
-				MD5CryptoServiceProvider mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
-				StringBuilder stringBuilder = new StringBuilder();
+				MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+				StringBuilder sb = new StringBuilder();
 				byte[] bytes = Encoding.GetEncoding("SHIFT_JIS").GetBytes(_data);
-				byte[] array = mD5CryptoServiceProvider.ComputeHash(bytes);
-				for (int i = 0; i < array.Length; i++)
+				byte[] hash = md5.ComputeHash(bytes);
+				for (int i = 0; i < hash.Length; i++)
 				{
-					stringBuilder.Append(array[i].ToString("x2"));
+					sb.Append(hash[i].ToString("x2"));
 				}
-				result = stringBuilder.ToString();
+				result = sb.ToString();
 			}
 			catch (Exception e)
 			{
@@ -1854,11 +1854,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				string[] files = Directory.GetFiles(_src);
 				string[] array = files;
-				foreach (string text in array)
+				foreach (string file in array)
 				{
 					try
 					{
-						File.Copy(text, Path.Combine(_dest, Path.GetFileName(text)), overwrite: true);
+						File.Copy(file, Path.Combine(_dest, Path.GetFileName(file)), overwrite: true);
 					}
 					catch (Exception e2)
 					{
@@ -1868,11 +1868,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				string[] directories = Directory.GetDirectories(_src);
 				string[] array2 = directories;
-				foreach (string text2 in array2)
+				foreach (string directory in array2)
 				{
 					// Recursing through the public wrapper keeps a single running total. The
 					// wrapper's return value is not read here.
-					CopyDirectory(text2, Path.Combine(_dest, Path.GetFileName(text2)));
+					CopyDirectory(directory, Path.Combine(_dest, Path.GetFileName(directory)));
 				}
 			}
 			catch (Exception e3)
@@ -1886,13 +1886,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 		private int UninstallFWPF(string _pathUninstall)
 		{
 			int result = 0;
-			string text = _pathUninstall + "\\fwpfsetup.exe";
+			string fwpfSetupPath = _pathUninstall + "\\fwpfsetup.exe";
 			try
 			{
-				if (File.Exists(text))
+				if (File.Exists(fwpfSetupPath))
 				{
 					string arguments = "/uninstall /id:PassageDrive /trace";
-					result = Utilities.RunProgram(text, arguments);
+					result = Utilities.RunProgram(fwpfSetupPath, arguments);
 				}
 				else
 				{
@@ -1913,7 +1913,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			int result = 0;
 			try
 			{
-				ObservableCollection<ODRAMDrvLetterItemData> observableCollection = new ObservableCollection<ODRAMDrvLetterItemData>();
+				ObservableCollection<ODRAMDrvLetterItemData> selectableLetters = new ObservableCollection<ODRAMDrvLetterItemData>();
 				string[] logicalDrives = Directory.GetLogicalDrives();
 				for (int i = 0; i < logicalDrives.Length; i++)
 				{
@@ -1923,7 +1923,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				// The candidates are D: to Z:, preceded by the automatic entry whose value is "*".
 				// A: to C: are never offered.
-				string[,] array = new string[24, 2]
+				string[,] letters = new string[24, 2]
 				{
 					{ "自動選択", "*" },
 					{ "D:", "D:" },
@@ -1950,16 +1950,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					{ "Y:", "Y:" },
 					{ "Z:", "Z:" }
 				};
-				for (int j = 0; j < array.GetLength(0); j++)
+				for (int j = 0; j < letters.GetLength(0); j++)
 				{
-					ODRAMDrvLetterItemData oDRAMDrvLetterItemData = new ODRAMDrvLetterItemData(array[j, 0], array[j, 1]);
+					ODRAMDrvLetterItemData item = new ODRAMDrvLetterItemData(letters[j, 0], letters[j, 1]);
 					int num = j;
 					// A letter is kept when no drive uses it, or when it is the letter already
 					// requested, so a rerun with the same letter is not dropped.
-					string text = logicalDrives.FirstOrDefault((string a) => string.Compare(a, array[num, 1], ignoreCase: true) == 0);
-					if (text == null || text == App.Params.RAMDiskDriveLetter)
+					string usedDrive = logicalDrives.FirstOrDefault((string a) => string.Compare(a, letters[num, 1], ignoreCase: true) == 0);
+					if (usedDrive == null || usedDrive == App.Params.RAMDiskDriveLetter)
 					{
-						observableCollection.Add(oDRAMDrvLetterItemData);
+						selectableLetters.Add(item);
 					}
 				}
 				// A WorkspaceLocation of 0, or a requested "*", takes the last list entry, which
@@ -1967,7 +1967,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				// Because "*" never matches a drive, the list is never empty, and if D: to Z: are
 				// all taken the result is "*" itself. Any other requested letter is kept as given,
 				// even if it is in use.
-				App.Params.RAMDiskDriveLetter = ((App.Params.WorkspaceLocation == 0) ? observableCollection.Last().Value : ((!(App.Params.RAMDiskDriveLetter == "*")) ? App.Params.RAMDiskDriveLetter : observableCollection.Last().Value));
+				App.Params.RAMDiskDriveLetter = ((App.Params.WorkspaceLocation == 0) ? selectableLetters.Last().Value : ((!(App.Params.RAMDiskDriveLetter == "*")) ? App.Params.RAMDiskDriveLetter : selectableLetters.Last().Value));
 				// Null is reached only when the requested letter was null and WorkspaceLocation is
 				// nonzero.
 				if (App.Params.RAMDiskDriveLetter == null)
