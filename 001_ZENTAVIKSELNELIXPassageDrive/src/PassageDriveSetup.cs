@@ -943,15 +943,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					{
 						try
 						{
-							string path = PathTemp + "\\psgduserdata";
-							DirectoryInfo directoryInfo = new DirectoryInfo(path);
+							DirectoryInfo directoryInfo = new DirectoryInfo(PathTemp + "\\psgduserdata");
 							if (directoryInfo.Exists)
 							{
 								FileInfo[] files = directoryInfo.GetFiles();
 								foreach (FileInfo fileInfo in files)
 								{
-									string destFileName = PathInstallDir + "\\" + fileInfo.Name;
-									File.Copy(fileInfo.FullName, destFileName);
+									File.Copy(fileInfo.FullName, PathInstallDir + "\\" + fileInfo.Name);
 								}
 							}
 						}
@@ -1125,8 +1123,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					{
 						// Quoted so that a path with spaces, such as one under Program Files, is
 						// read as one program path.
-						string value = "\"" + PathInstallDir + "\\psgdinit.exe\"";
-						registryKey.SetValue("StubPath", value);
+						registryKey.SetValue("StubPath", "\"" + PathInstallDir + "\\psgdinit.exe\"");
 						registryKey.SetValue(null, "Passage Drive");
 						registryKey.Close();
 						registryKey = null;
@@ -1153,8 +1150,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						registryKey = Registry.LocalMachine.CreateSubKey(TextDefine.LocalMachineCurrentVersionRunPath, true);
 						if (registryKey != null)
 						{
-							string value2 = "\"" + PathInstallDir + "\\psgdplate.exe\"";
-							registryKey.SetValue(TextDefine.PassageDriveTitle, value2);
+							registryKey.SetValue(TextDefine.PassageDriveTitle, "\"" + PathInstallDir + "\\psgdplate.exe\"");
 							registryKey.Close();
 							registryKey = null;
 						}
@@ -1468,8 +1464,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				{
 					try
 					{
-						string subkey = TextDefine.ServiceGroupPath;
-						using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(subkey, writable: true))
+						using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(TextDefine.ServiceGroupPath, writable: true))
 						{
 							if (registryKey != null)
 							{
@@ -1480,8 +1475,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 								List<string> keptGroups = new List<string>();
 								if (groups != null)
 								{
-									string[] array2 = groups;
-									foreach (string group in array2)
+									foreach (string group in groups)
 									{
 										if (string.Compare(group, "PassageDrive", ignoreCase: true) != 0)
 										{
@@ -1732,8 +1726,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				// ServiceName is matched case-insensitively, and any enumeration error reads as
 				// not existing.
 				ServiceController[] services = ServiceController.GetServices();
-				ServiceController[] array = services;
-				foreach (ServiceController serviceController in array)
+				foreach (ServiceController serviceController in services)
 				{
 					if (string.Compare(serviceController.ServiceName, _service, ignoreCase: true) == 0)
 					{
@@ -1853,8 +1846,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					CopyDirectoryStatus += 256u;
 				}
 				string[] files = Directory.GetFiles(_src);
-				string[] array = files;
-				foreach (string file in array)
+				foreach (string file in files)
 				{
 					try
 					{
@@ -1867,8 +1859,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					}
 				}
 				string[] directories = Directory.GetDirectories(_src);
-				string[] array2 = directories;
-				foreach (string directory in array2)
+				foreach (string directory in directories)
 				{
 					// Recursing through the public wrapper keeps a single running total. The
 					// wrapper's return value is not read here.
@@ -1891,8 +1882,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			{
 				if (File.Exists(fwpfSetupPath))
 				{
-					string arguments = "/uninstall /id:PassageDrive /trace";
-					result = Utilities.RunProgram(fwpfSetupPath, arguments);
+					result = Utilities.RunProgram(fwpfSetupPath, "/uninstall /id:PassageDrive /trace");
 				}
 				else
 				{
@@ -1953,10 +1943,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				for (int j = 0; j < letters.GetLength(0); j++)
 				{
 					ODRAMDrvLetterItemData item = new ODRAMDrvLetterItemData(letters[j, 0], letters[j, 1]);
-					int num = j;
 					// A letter is kept when no drive uses it, or when it is the letter already
 					// requested, so a rerun with the same letter is not dropped.
-					string usedDrive = logicalDrives.FirstOrDefault((string a) => string.Compare(a, letters[num, 1], ignoreCase: true) == 0);
+					string usedDrive = logicalDrives.FirstOrDefault((string a) => string.Compare(a, letters[j, 1], ignoreCase: true) == 0);
 					if (usedDrive == null || usedDrive == App.Params.RAMDiskDriveLetter)
 					{
 						selectableLetters.Add(item);
