@@ -151,7 +151,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // The drive-letter check runs only for silent runs with a nonzero
                 // WorkspaceLocation. Its code 1 can be overwritten by the parameter checks below;
                 // when several fail, the last one wins (14 over 2 over 1).
-                if (result == 0 && App.Params.Silent != 0 && App.Params.WorkspaceLocation != 0)
+                if (result == 0 && App.Params.Silent != 0 && App.Params.WorkspaceLocation != App.DeployType_LocalHDD)
                 {
                     ret = ConfirmParameterDriveLetter();
                     if (ret != 0)
@@ -826,11 +826,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 							registryKey.SetValue(TextDefine.WorkspaceLocation, App.Params.WorkspaceLocation, RegistryValueKind.DWord);
 							// RAM-disk size and letter are stored only for a nonzero
 							// WorkspaceLocation, and DestinationDrive only when it is 2.
-							if (App.Params.WorkspaceLocation != 0)
+							if (App.Params.WorkspaceLocation != App.DeployType_LocalHDD)
 							{
 								registryKey.SetValue(TextDefine.RamDiskSize, App.Params.RAMDiskSize, RegistryValueKind.DWord);
 								registryKey.SetValue(TextDefine.RamDiskDriveLetter, App.Params.RAMDiskDriveLetter, RegistryValueKind.String);
-								if (App.Params.WorkspaceLocation == 2)
+								if (App.Params.WorkspaceLocation == App.DeployType_VirtualDisk)
 								{
 									registryKey.SetValue(TextDefine.DestinationDrive, App.Params.DestinationDrive, RegistryValueKind.String);
 								}
@@ -1956,7 +1956,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				// Because "*" never matches a drive, the list is never empty, and if D: to Z: are
 				// all taken the result is "*" itself. Any other requested letter is kept as given,
 				// even if it is in use.
-				App.Params.RAMDiskDriveLetter = ((App.Params.WorkspaceLocation == 0) ? selectableLetters.Last().Value : ((!(App.Params.RAMDiskDriveLetter == "*")) ? App.Params.RAMDiskDriveLetter : selectableLetters.Last().Value));
+				App.Params.RAMDiskDriveLetter = ((App.Params.WorkspaceLocation == App.DeployType_LocalHDD) ? selectableLetters.Last().Value : ((!(App.Params.RAMDiskDriveLetter == "*")) ? App.Params.RAMDiskDriveLetter : selectableLetters.Last().Value));
 				// Null is reached only when the requested letter was null and WorkspaceLocation is
 				// nonzero.
 				if (App.Params.RAMDiskDriveLetter == null)
