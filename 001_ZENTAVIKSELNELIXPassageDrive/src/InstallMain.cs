@@ -2062,9 +2062,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     WorkspaceTypeItemData Item3 = new WorkspaceTypeItemData("使用しない", App.WorkspaceTypeNotUse);
                     P3_WorkspaceType.Add(Item3);
 
-                    WorkspaceModeTypeItemData ModeItem0 = new WorkspaceModeTypeItemData("シングルモード", 1);
+                    WorkspaceModeTypeItemData ModeItem0 = new WorkspaceModeTypeItemData("シングルモード", App.WorkspaceMode_Single);
                     P3_WorkspaceModeType.Add(ModeItem0);
-                    WorkspaceModeTypeItemData ModeItem1 = new WorkspaceModeTypeItemData("マルチモード", 0);
+                    WorkspaceModeTypeItemData ModeItem1 = new WorkspaceModeTypeItemData("マルチモード", App.WorkspaceMode_Multi);
                     P3_WorkspaceModeType.Add(ModeItem1);
 
                     WorkspaceLocationItemData LocItem0 = new WorkspaceLocationItemData("ローカルHDD", 0);
@@ -2090,9 +2090,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     WorkspaceTypeItemData Item3 = new WorkspaceTypeItemData("Unused", App.WorkspaceTypeNotUse);
                     P3_WorkspaceType.Add(Item3);
 
-                    WorkspaceModeTypeItemData ModeItem0 = new WorkspaceModeTypeItemData("Single Mode", 1);
+                    WorkspaceModeTypeItemData ModeItem0 = new WorkspaceModeTypeItemData("Single Mode", App.WorkspaceMode_Single);
                     P3_WorkspaceModeType.Add(ModeItem0);
-                    WorkspaceModeTypeItemData ModeItem1 = new WorkspaceModeTypeItemData("Multi Mode", 0);
+                    WorkspaceModeTypeItemData ModeItem1 = new WorkspaceModeTypeItemData("Multi Mode", App.WorkspaceMode_Multi);
                     P3_WorkspaceModeType.Add(ModeItem1);
 
                     WorkspaceLocationItemData LocItem0 = new WorkspaceLocationItemData("Local HDD", 0);
@@ -2623,7 +2623,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     case App.DeployType_VirtualDisk:
                         // Only VolatileType 1 maps to the volatile entry; any other value shows
                         // the non-volatile one. An unknown location also lands on entry 3.
-                        if (App.Params.VolatileType == 1)
+                        if (App.Params.VolatileType == App.VolatileType_Volatile)
                         {
                             // 揮発性
                             P3_WorkspaceLocationItem = 2;
@@ -2756,7 +2756,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 deployname = " RAMディスク";
                                 break;
                             case App.DeployType_VirtualDisk:
-                                if (App.Params.VolatileType == 0)
+                                if (App.Params.VolatileType == App.VolatileType_Inunification)
                                 {
                                     deployname = "仮想ディスク(不揮発)";
                                 }
@@ -2817,7 +2817,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 deployname = "Ram Disk";
                                 break;
                             case App.DeployType_VirtualDisk:
-                                if (App.Params.VolatileType == 0)
+                                if (App.Params.VolatileType == App.VolatileType_Inunification)
                                 {
                                     deployname = "Virtual Disk(Non-volatile)";
                                 }
