@@ -2116,7 +2116,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 if (App.Params.Silent == 0)
                 {
                     // GUI用 RAMディスクドライブ文字初期化
-                    InitializeV1300();
+                    InitializeDriveLetterLists();
                 }
 
                 setup = new PassageDriveSetup();
@@ -2653,7 +2653,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     P3_ManagementFolderEnable = false;
                 }
 
-                // The saved letter is selected only if it is still in the list. InitializeV1300
+                // The saved letter is selected only if it is still in the list. InitializeDriveLetterLists
                 // drops letters already in use, and silent runs never fill the list, so the
                 // selection can stay null.
                 foreach (ODRAMDrvLetterItemData item in P3_RAMDiskLetterList)
@@ -3453,7 +3453,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// Fills the drive-letter lists. The constructor calls it only in GUI mode, so silent runs
         /// keep both lists empty.
         /// </summary>
-        private void InitializeV1300()
+        private void InitializeDriveLetterLists()
         {
             try
             {
