@@ -192,16 +192,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
         }
 
-        private String _MessageDlgTextm;
+        private String _MessageDlgText;
         public String MessageDlgText
         {
             get
             {
-                return _MessageDlgTextm;
+                return _MessageDlgText;
             }
             set
             {
-                _MessageDlgTextm = value;
+                _MessageDlgText = value;
                 NotifyPropertyChanged("MessageDlgText");
             }
         }
@@ -3264,24 +3264,24 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             else
                             {
                                 // WindowsAPIで許可されている予約文字前方一致はNG（Window 95/98/Me）
-                                var file = P3_Group_Value.Split('.', ' ')[0];
-                                System.Console.WriteLine("[" + file + "]");
-                                if (file.Length == 3)
+                                var baseName = P3_Group_Value.Split('.', ' ')[0];
+                                System.Console.WriteLine("[" + baseName + "]");
+                                if (baseName.Length == 3)
                                 {
-                                    if (string.Compare("CON", file, true) == 0 || string.Compare("AUX", file, true) == 0
-                                       || string.Compare("PRN", file, true) == 0 || string.Compare("NUL", file, true) == 0)
+                                    if (string.Compare("CON", baseName, true) == 0 || string.Compare("AUX", baseName, true) == 0
+                                       || string.Compare("PRN", baseName, true) == 0 || string.Compare("NUL", baseName, true) == 0)
                                     {
                                         ret = 9;
                                     }
                                 }
-                                if (file.Length == 4)
+                                if (baseName.Length == 4)
                                 {
                                     // Four characters starting with COM or LPT and ending in a
                                     // number are rejected, so "COM1" and "LPT9.x" fail. StartsWith
                                     // with InvariantCulture is case-sensitive.
-                                    if (file.StartsWith("COM", System.StringComparison.InvariantCulture) || file.StartsWith("LPT", System.StringComparison.InvariantCulture))
+                                    if (baseName.StartsWith("COM", System.StringComparison.InvariantCulture) || baseName.StartsWith("LPT", System.StringComparison.InvariantCulture))
                                     {
-                                        if (char.IsNumber(file[3]))
+                                        if (char.IsNumber(baseName[3]))
                                         {
                                             ret = 7;
                                         }
@@ -3457,12 +3457,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             try
             {
-                string[] AlreadyDriveLetter = System.IO.Directory.GetLogicalDrives();
-                for (int i = 0; i < AlreadyDriveLetter.Length; i++)
+                string[] usedDriveLetters = System.IO.Directory.GetLogicalDrives();
+                for (int i = 0; i < usedDriveLetters.Length; i++)
                 {
                     // GetLogicalDrives returns entries like "C:\"; the trailing backslash is
                     // trimmed so they match list values such as "C:".
-                    AlreadyDriveLetter[i] = AlreadyDriveLetter[i].TrimEnd(new[] { '\\' });
+                    usedDriveLetters[i] = usedDriveLetters[i].TrimEnd(new[] { '\\' });
                 }
 
 
@@ -3481,10 +3481,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         ODRAMDrvLetterItemData item = new ODRAMDrvLetterItemData(letters[i, 0], letters[i, 1]);
 
                         // 使用されているドライブレターは表示しない。
-                        string str = AlreadyDriveLetter.FirstOrDefault(a => string.Compare(a, letters[i, 1], true) == 0);
+                        string usedDrive = usedDriveLetters.FirstOrDefault(a => string.Compare(a, letters[i, 1], true) == 0);
                         // Letters already in use are left out, and C: is never offered for the
                         // sync drive. The order is kept because "*" resolves to the last entry.
-                        if (str == null)
+                        if (usedDrive == null)
                         {
                             P3_RAMDiskLetterList.Add(item);
                         }
@@ -3505,8 +3505,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         ODRAMDrvLetterItemData item = new ODRAMDrvLetterItemData(letters[i, 0], letters[i, 1]);
 
                         // 使用されているドライブレターは表示しない。
-                        string str = AlreadyDriveLetter.FirstOrDefault(a => string.Compare(a, letters[i, 1], true) == 0);
-                        if (str == null)
+                        string usedDrive = usedDriveLetters.FirstOrDefault(a => string.Compare(a, letters[i, 1], true) == 0);
+                        if (usedDrive == null)
                         {
                             P3_RAMDiskLetterList.Add(item);
                         }
