@@ -2986,8 +2986,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (App.Params.Silent == 0)
                     {
-                        string message = P6_Message_Success_Reboot;
-                        P6_Message = message;
+                        P6_Message = P6_Message_Success_Reboot;
 
                         P6_AutoMessageVisibility = System.Windows.Visibility.Visible;
                         // Counts from Reboot down to 0 inclusive, one second per step. Reboot = 10
