@@ -89,7 +89,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int rtn = 0;
             int ret = 0;
-            int ret2 = 0;
+            int ret_rollback = 0;
             int ret12 = 0;
             int err_catagory = 0;
             int err_line = 0;
@@ -183,14 +183,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         err_line = 5;
                         // Puts back the files already moved before the failure. rtn becomes 6 only
                         // if that restore also fails.
-                        ret2 = RestoreOldVerFiles(path_backup, path_install, list_old_files);
-                        if (ret2 != 0)
+                        ret_rollback = RestoreOldVerFiles(path_backup, path_install, list_old_files);
+                        if (ret_rollback != 0)
                         {
                             rtn = 6;
                             err_catagory = 0;
                             err_line = 6;
                         }
-                        logger.WriteLog(App.LogLevels.Debug, String.Format("  Backup old version files / Status({0}) Status2({1}) / rtn({2})", ret, ret2, rtn));
+                        logger.WriteLog(App.LogLevels.Debug, String.Format("  Backup old version files / Status({0}) Status2({1}) / rtn({2})", ret, ret_rollback, rtn));
                     }
                     else
                     {
@@ -213,24 +213,24 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         // Rollback order matters. The new copies are deleted first because
                         // File.Move in RestoreOldVerFiles throws when the destination already
                         // exists. If any delete fails, the restore is skipped and rtn stays 8.
-                        ret2 = DeleteNewVerFiles(dest);
-                        if (ret2 != 0)
+                        ret_rollback = DeleteNewVerFiles(dest);
+                        if (ret_rollback != 0)
                         {
                             rtn = 8;
                             err_catagory = 0;
                             err_line = 8;
                         }
-                        if (ret2 == 0)
+                        if (ret_rollback == 0)
                         {
-                            ret2 = RestoreOldVerFiles(path_backup, path_install, list_old_files);
-                            if (ret2 != 0)
+                            ret_rollback = RestoreOldVerFiles(path_backup, path_install, list_old_files);
+                            if (ret_rollback != 0)
                             {
                                 rtn = 9;
                                 err_catagory = 0;
                                 err_line = 9;
                             }
                         }
-                        logger.WriteLog(App.LogLevels.Debug, String.Format("  Set new version files / Status({0}) Status2({1}) / rtn({2})", ret, ret2, rtn));
+                        logger.WriteLog(App.LogLevels.Debug, String.Format("  Set new version files / Status({0}) Status2({1}) / rtn({2})", ret, ret_rollback, rtn));
                     }
                     else
                     {
@@ -372,8 +372,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     {
                         // Uninstall results are only logged and never change rtn, so a failed
                         // uninstall does not stop the upgrade.
-                        int ret_PsgdFlt = Utilities.UninstallVDisk(true);
-                        App.logger.WriteLog(App.LogLevels.Debug, String.Format("  Uninstall VDisk={0},{1}", ret_PsgdFlt, rtn));
+                        int ret_VDisk = Utilities.UninstallVDisk(true);
+                        App.logger.WriteLog(App.LogLevels.Debug, String.Format("  Uninstall VDisk={0},{1}", ret_VDisk, rtn));
                     }
 
                     if (rtn == 0)
@@ -510,14 +510,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 for (int l = 0; l < letters.GetLength(0); l++)
                 {
-                    var Data = new ODRAMDrvLetterItemData(letters[l, 0], letters[l, 1]);
+                    var item = new ODRAMDrvLetterItemData(letters[l, 0], letters[l, 1]);
                     // Case-insensitive, so "d:" and "D:" count as the same drive.
-                    string dv = Array.Find(drives, a => string.Compare(a, letters[l, 1], true) == 0);
+                    string usedDrive = Array.Find(drives, a => string.Compare(a, letters[l, 1], true) == 0);
                     // A letter already in use stays selectable only when it is the letter
                     // currently configured. That lets an existing RAM disk keep its own drive.
-                    if (dv == null || dv == App.Params.RAMDiskDriveLetter)
+                    if (usedDrive == null || usedDrive == App.Params.RAMDiskDriveLetter)
                     {
-                        List_RAMDrvLetter.Add(Data);
+                        List_RAMDrvLetter.Add(item);
                     }
                 }
 
@@ -860,8 +860,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (rkey != null)
                     {
-                        Object tmp = rkey.GetValue(_name);
-                        if (tmp == null)
+                        Object existing = rkey.GetValue(_name);
+                        if (existing == null)
                         {
                             rkey.SetValue(_name, _value, kind);
                         }
@@ -940,8 +940,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     try
                     {
                         string dest_file = _dest + "\\" + file.Name;
-                        bool ret2 = Win32Api.MoveFileEx(file.FullName, dest_file, Win32Api.MoveFileFlags.ReplaceExisting);
-                        if (!ret2)
+                        bool moved = Win32Api.MoveFileEx(file.FullName, dest_file, Win32Api.MoveFileFlags.ReplaceExisting);
+                        if (!moved)
                         {
                             if (File.Exists(dest_file))
                             {
@@ -950,11 +950,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 // reboot, then the move is retried. Only the result of that retry
                                 // decides success. For example, a locked "x.dll" in the backup
                                 // becomes "x.dll.bak" and vanishes after restart.
-                                ret2 = Win32Api.MoveFileEx(dest_file, dest_file + ".bak", Win32Api.MoveFileFlags.ReplaceExisting);
-                                ret2 = Win32Api.MoveFileEx(dest_file + ".bak", null, Win32Api.MoveFileFlags.DelayUntilReboot);
-                                ret2 = Win32Api.MoveFileEx(file.FullName, dest_file, Win32Api.MoveFileFlags.ReplaceExisting);
+                                moved = Win32Api.MoveFileEx(dest_file, dest_file + ".bak", Win32Api.MoveFileFlags.ReplaceExisting);
+                                moved = Win32Api.MoveFileEx(dest_file + ".bak", null, Win32Api.MoveFileFlags.DelayUntilReboot);
+                                moved = Win32Api.MoveFileEx(file.FullName, dest_file, Win32Api.MoveFileFlags.ReplaceExisting);
                             }
-                            if (!ret2)
+                            if (!moved)
                             {
                                 throw new Win32Exception(Win32Api.GetLastError(), "MoveFileEx faild.");
                             }
@@ -1238,7 +1238,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private bool IsExistVDisk()
         {
-            bool b = false;
+            bool exists = false;
             try
             {
 #pragma warning disable S3966
@@ -1246,10 +1246,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (rkey != null)
                     {
-                        var v = rkey.GetValue("DisplayName");
-                        if (v != null)
+                        var displayName = rkey.GetValue("DisplayName");
+                        if (displayName != null)
                         {
-                            b = true;
+                            exists = true;
                         }
                     }
                 }
@@ -1259,7 +1259,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 App.logger.WriteLog(App.LogLevels.Debug, ex.ToString());
             }
-            return b;
+            return exists;
         }
 
         /// <summary>
@@ -1381,14 +1381,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     (UInt32)App.Params.VolatileType);
                 SetSetupRegistryValueDword(TextDefine.VolatileType, (UInt32)App.Params.VolatileType);
 
-                string RegistVal = GetRegistryValueSZ(TextDefine.LocalMachinePassageDrivePath, TextDefine.Version);
+                string installedVersion = GetRegistryValueSZ(TextDefine.LocalMachinePassageDrivePath, TextDefine.Version);
 
                 // SetNewVersionInfo runs only after this method, so the value read here is still
                 // the version installed before the upgrade. The extra flag is written only when
                 // that version equals exactly 1.5.3.0. A stored "1.5.3" does not match, because
                 // its Revision is -1 rather than 0. A missing or malformed value throws here, so
                 // the method returns 10000 and Update reports step 14.
-                if (new System.Version(RegistVal).CompareTo(new Version(1, 5, 3, 0)) == 0)
+                if (new System.Version(installedVersion).CompareTo(new Version(1, 5, 3, 0)) == 0)
                 {
                     SetRegistryValueDword(TextDefine.LocalMachinePassageDrivePath, TextDefine.RegValueNameBitLockerSyncDrive,
                         1);
