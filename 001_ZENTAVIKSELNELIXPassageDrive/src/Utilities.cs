@@ -783,7 +783,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     // Each listed file gets one delete attempt, followed by a 1000 ms wait if it
                     // fails.
-                    string[] _path = {
+                    string[] _driverFiles = {
                             System.Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\drivers\psgdflt.sys"),
                             _pathInstallDir + @"\" + _bitDir + @"\psgdflt.cat",
                             _pathInstallDir + @"\" + _bitDir + @"\psgdflt.inf",
@@ -794,12 +794,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             _pathInstallDir + ".old" + @"\" + _bitDir + @"\psgdflt.sys",
                             _pathInstallDir + ".old" + @"\" + _bitDir + @"\psgdfltu.dll"
                         };
-                    foreach (string _path1 in _path)
+                    foreach (string _driverFile in _driverFiles)
                     {
-                        if (File.Exists(_path1))
+                        if (File.Exists(_driverFile))
                         {
-                            int _result = DeleteFile(_path1, 1, 1000);
-                            App.logger.WriteLog(App.LogLevels.Debug, String.Format("{0} is exist. result={1}", _path1, _result));
+                            int _result = DeleteFile(_driverFile, 1, 1000);
+                            App.logger.WriteLog(App.LogLevels.Debug, String.Format("{0} is exist. result={1}", _driverFile, _result));
                         }
                     }
                 }
@@ -849,8 +849,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 for (int _ch = 3; _ch < 26; _ch++)
                 {
                     string DriveLetter = ((char)('A' + _ch)).ToString() + ":";
-                    string _result = _list.FirstOrDefault((a) => string.Compare(a, DriveLetter, true) == 0);
-                    if (_result == null)
+                    string _usedDrive = _list.FirstOrDefault((a) => string.Compare(a, DriveLetter, true) == 0);
+                    if (_usedDrive == null)
                     {
                         _unUseList.Add(DriveLetter);
                     }
