@@ -57,7 +57,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                                 try
                                 {
-                                    bool bFind = true;
+                                    bool lookingForSection = true;
                                     bool bFound = false;
                                     string str = "";
 
@@ -76,34 +76,34 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                             // not match section Main.
                                             if (Regex.Match(str, "^\\[.+\\]").Success)
                                             {
-                                                if (!bFind) break;
+                                                if (!lookingForSection) break;
 
                                                 if (string.Compare(str, "[" + lpAppName + "]", true) == 0)
                                                 {
-                                                    bFind = false;
+                                                    lookingForSection = false;
                                                 }
 
 
                                             }
-                                            else if (!bFind)
+                                            else if (!lookingForSection)
                                             {
 
                                                 // Splits at the first '=' only, so a value may
                                                 // contain '=': "Url=a=b" gives key "Url" and value
                                                 // "a=b". Lines without '=' are skipped.
-                                                string[] sarray = str.Split(new char[] { '=' }, 2);
+                                                string[] keyValue = str.Split(new char[] { '=' }, 2);
 
-                                                if (sarray.Length != 2 && sr.EndOfStream) break;
-                                                if (sarray.Length != 2) continue;
+                                                if (keyValue.Length != 2 && sr.EndOfStream) break;
+                                                if (keyValue.Length != 2) continue;
 
-                                                sarray[0] = sarray[0].Trim(new char[] { '\0', '\r', '\n', '\t', ' ' });
+                                                keyValue[0] = keyValue[0].Trim(new char[] { '\0', '\r', '\n', '\t', ' ' });
                                                 // Spaces are trimmed from the key but not from the
                                                 // value, so "Key = v " yields " v " with its spaces
                                                 // kept.
-                                                sarray[1] = sarray[1].Trim(new char[] { '\0', '\r', '\n', '\t' });
+                                                keyValue[1] = keyValue[1].Trim(new char[] { '\0', '\r', '\n', '\t' });
 
 
-                                                if (sarray.Length == 2 && string.Compare(sarray[0], lpKeyName, true) == 0)
+                                                if (keyValue.Length == 2 && string.Compare(keyValue[0], lpKeyName, true) == 0)
                                                 {
                                                     //keyname一致
 
@@ -113,7 +113,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                     try
                                                     {
 
-                                                        lpReturnedString.Append(sarray[1]);
+                                                        lpReturnedString.Append(keyValue[1]);
 
 
                                                         // The first matching key wins; later duplicates in
@@ -241,22 +241,22 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             try
             {
-                AssemblyProductAttribute ap = (AssemblyProductAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyProductAttribute));
+                AssemblyProductAttribute productAttribute = (AssemblyProductAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyProductAttribute));
 
                 id = TextDefine.id;
                 familyName = TextDefine.familyName;
                 shortName = TextDefine.shortName;
                 fullName = TextDefine.fullName;
 
-                if (ap != null && ap.Product != null)
+                if (productAttribute != null && productAttribute.Product != null)
                 {
-                    string tmp = ap.Product.ToUpper();
+                    string productName = productAttribute.Product.ToUpper();
 
-                    if (tmp.IndexOf("PASSAGE") >= 0 && tmp.IndexOf("DRIVE") >= 0)
+                    if (productName.IndexOf("PASSAGE") >= 0 && productName.IndexOf("DRIVE") >= 0)
                     {
                         // This is checked inside the Passage Drive branch, so a product name with
                         // "FOR BOX" must also contain "PASSAGE" and "DRIVE".
-                        if (tmp.IndexOf("FOR BOX") >= 0)
+                        if (productName.IndexOf("FOR BOX") >= 0)
                         {
                             id = "700";
                             familyName = "Flex Work Place";
@@ -272,7 +272,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         }
 
                     }
-                    else if (tmp.IndexOf("ZERO") >= 0 && tmp.IndexOf("DATA") >= 0 && tmp.IndexOf("DRIVE") >= 0)
+                    else if (productName.IndexOf("ZERO") >= 0 && productName.IndexOf("DATA") >= 0 && productName.IndexOf("DRIVE") >= 0)
                     {
                         id = "600";
                         familyName = "";
@@ -329,7 +329,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                                 try
                                 {
-                                    bool bFind = true;
+                                    bool lookingForSection = true;
                                     bool bKeyFound = false;
                                     string str = "";
 
@@ -348,27 +348,27 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         {
                                             if (Regex.Match(str, "^\\[.+\\]").Success)
                                             {
-                                                if (!bFind) break;
+                                                if (!lookingForSection) break;
 
                                                 if (string.Compare(str, "[" + lpAppName + "]", true) == 0)
                                                 {
-                                                    bFind = false;
+                                                    lookingForSection = false;
                                                 }
 
                                             }
-                                            else if (!bFind)
+                                            else if (!lookingForSection)
                                             {
 
-                                                string[] sarray = str.Split(new char[] { '=' }, 2);
+                                                string[] keyValue = str.Split(new char[] { '=' }, 2);
 
-                                                if (sarray.Length != 2 && sr.EndOfStream) break;
-                                                if (sarray.Length != 2) continue;
-
-
-                                                sarray[0] = sarray[0].Trim(new char[] { '\0', '\r', '\n', '\t', ' ' });
+                                                if (keyValue.Length != 2 && sr.EndOfStream) break;
+                                                if (keyValue.Length != 2) continue;
 
 
-                                                if (sarray.Length == 2 && string.Compare(sarray[0], lpKeyName, true) == 0)
+                                                keyValue[0] = keyValue[0].Trim(new char[] { '\0', '\r', '\n', '\t', ' ' });
+
+
+                                                if (keyValue.Length == 2 && string.Compare(keyValue[0], lpKeyName, true) == 0)
                                                 {
                                                     //keyname and Replace str value.  lineは、目的のLine番号が設定される
 
