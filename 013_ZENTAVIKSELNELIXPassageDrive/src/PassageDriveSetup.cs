@@ -270,8 +270,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             int infRet = 0;
             int ret = 0;
-            int num1 = 0;
-            int num2 = 0;
+            int messageRow = 0;
+            int messageIndex = 0;
             Users users = null;
             try
             {
@@ -286,8 +286,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     if (ret != 0)
                     {
                         infRet = 1;
-                        num1 = 0;
-                        num2 = 0;
+                        messageRow = 0;
+                        messageIndex = 0;
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Delete Media={0},{1}", ret, infRet));
                 }
@@ -300,8 +300,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (infRet == 0)
                         {
                             infRet = 2;
-                            num1 = 0;
-                            num2 = 1;
+                            messageRow = 0;
+                            messageIndex = 1;
                         }
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Delete Temporary Directory={0},{1}", ret, infRet));
@@ -324,8 +324,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (infRet == 0)
                         {
                             infRet = 5;
-                            num1 = 0;
-                            num2 = 4;
+                            messageRow = 0;
+                            messageIndex = 4;
                         }
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Uninstall FWPF={0},{1}", ret, infRet));
@@ -347,8 +347,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             if (infRet == 0)
                             {
                                 infRet = 7;
-                                num1 = 0;
-                                num2 = 5;
+                                messageRow = 0;
+                                messageIndex = 5;
                             }
                         }
                     }
@@ -365,8 +365,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             if (infRet == 0)
                             {
                                 infRet = 8;
-                                num1 = 0;
-                                num2 = 6;
+                                messageRow = 0;
+                                messageIndex = 6;
                             }
                         }
                     }
@@ -381,8 +381,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (infRet == 0)
                         {
                             infRet = 9;
-                            num1 = 0;
-                            num2 = 7;
+                            messageRow = 0;
+                            messageIndex = 7;
                         }
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Registry={0},{1}", ret, infRet));
@@ -396,8 +396,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (infRet == 0)
                         {
                             infRet = 10;
-                            num1 = 0;
-                            num2 = 8;
+                            messageRow = 0;
+                            messageIndex = 8;
                         }
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Directory={0},{1}", ret, infRet));
@@ -411,8 +411,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (infRet == 0)
                         {
                             infRet = 11;
-                            num1 = 0;
-                            num2 = 9;
+                            messageRow = 0;
+                            messageIndex = 9;
                         }
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Unset Prog And Func={0},{1}", ret, infRet));
@@ -424,8 +424,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     if (infRet == 0)
                     {
                         infRet = 12;
-                        num1 = 0;
-                        num2 = 10;
+                        messageRow = 0;
+                        messageIndex = 10;
                     }
                 }
                 App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Undeploy Userdata Migration Tool={0},{1}", ret, infRet));
@@ -438,8 +438,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (infRet == 0)
                         {
                             infRet = 13;
-                            num1 = 0;
-                            num2 = 11;
+                            messageRow = 0;
+                            messageIndex = 11;
                         }
                     }
                     App.logger.WriteLog(App.LogLevels.Debug, string.Format("  Remove Passage Drive User Info={0},{1}", ret, infRet));
@@ -461,7 +461,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
                 else
                 {
-                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  {0} : Return code({1})", TextDefine.UninstallErrorMessages[num1, num2], infRet));
+                    App.logger.WriteLog(App.LogLevels.Debug, string.Format("  {0} : Return code({1})", TextDefine.UninstallErrorMessages[messageRow, messageIndex], infRet));
                 }
             }
             catch (Exception ex)
