@@ -796,14 +796,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             if (imagestream != null)
                             {
                                 int intCount = 1024;
-                                byte[] ret1024 = new byte[1025];
+                                byte[] buffer = new byte[1025];
 
                                 while (intCount >= 1024)
                                 {
-                                    intCount = imagestream.Read(ret1024, 0, 1024);
+                                    intCount = imagestream.Read(buffer, 0, 1024);
                                     if (intCount <= 0) break;
 
-                                    Writer.Write(ret1024, 0, intCount);
+                                    Writer.Write(buffer, 0, intCount);
                                 }
                                 imagestream.Close();
                             }
