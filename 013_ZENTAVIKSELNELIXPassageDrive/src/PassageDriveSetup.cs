@@ -2251,8 +2251,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     try
                     {
-                        string RegistryKeyRead = TextDefine.ServiceGroupPath;
-                        using (RegistryKey subkey = Registry.LocalMachine.OpenSubKey(RegistryKeyRead, true))
+                        using (RegistryKey subkey = Registry.LocalMachine.OpenSubKey(TextDefine.ServiceGroupPath, true))
                         {
                             if (subkey != null)
                             {
@@ -2432,8 +2431,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         }
         private bool IsOldVersion()
         {
-            string MyVersion = GetRegistryValueSZ(TextDefine.LocalMachinePassageDrivePath, "Version");
-            if (ConvertToVersion(MyVersion).Minor > 3)
+            if (ConvertToVersion(GetRegistryValueSZ(TextDefine.LocalMachinePassageDrivePath, "Version")).Minor > 3)
             {
                 return false;
             }
