@@ -722,7 +722,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             try
             {
-                bool retry = false;
+                bool installed = false;
 
                 // Uninstall psgdflt filter driver
                 // Check driver is install
@@ -732,7 +732,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     scDrivers = ServiceController.GetDevices();
                     // Errors in the lookup are swallowed and read as not installed.
-                    retry = scDrivers.Where(sc => string.Compare(sc.ServiceName, "psgdflt", true) == 0).Count() > 0;
+                    installed = scDrivers.Where(sc => string.Compare(sc.ServiceName, "psgdflt", true) == 0).Count() > 0;
                 }
                 catch
                 {
@@ -748,7 +748,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 // The INF under the "<install dir>.old" sibling is preferred, and the current
                 // install directory is the fallback.
-                if (retry == true)
+                if (installed == true)
                 {
                     // PsgdFlt is Exist.
                     // Uninstallation of PsgdFlt
