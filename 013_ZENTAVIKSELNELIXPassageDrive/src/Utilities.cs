@@ -488,10 +488,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 if (File.Exists(_updatePath))
                 {
                     DateTime now = DateTime.Now;
-                    string srt_date = String.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}"
+                    string strDate = String.Format("{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}"
                         , now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
 
-                    string logFile = "fwpfsetup_UpdateLog_" + srt_date + ".txt";
+                    string logFile = "fwpfsetup_UpdateLog_" + strDate + ".txt";
                     string updateLog = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentSystemRootTempPath + "\\" + logFile);
                     string strArgs = "/update"
                         + " /trace /LogFile:" + updateLog + " /LogLevel:3";
