@@ -685,20 +685,20 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
 
                     // Delete the VDisk directory
-                    string driverTemp = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentProgramFilePath + "\\" + TextDefine.PassageDriveVDiskPath);
-                    if (Directory.Exists(driverTemp))
+                    string vdiskDir = Environment.ExpandEnvironmentVariables(TextDefine.EnvironmentProgramFilePath + "\\" + TextDefine.PassageDriveVDiskPath);
+                    if (Directory.Exists(vdiskDir))
                     {
-                        App.logger.WriteLog(App.LogLevels.Debug, driverTemp + " is exist.");
+                        App.logger.WriteLog(App.LogLevels.Debug, vdiskDir + " is exist.");
                         try
                         {
-                            Directory.Delete(driverTemp, true);
+                            Directory.Delete(vdiskDir, true);
                         }
                         catch (Exception ex)
                         {
                             // If the directory cannot be deleted now, it is registered for
                             // deletion at the next restart instead.
                             App.logger.WriteLog(App.LogLevels.Debug, ex.ToString());
-                            Win32Api.MoveFileEx(driverTemp, null, Win32Api.MoveFileFlags.DelayUntilReboot);
+                            Win32Api.MoveFileEx(vdiskDir, null, Win32Api.MoveFileFlags.DelayUntilReboot);
                         }
                     }
                 }
