@@ -173,16 +173,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				_ButtonTitle_OK = value;
 			}
 		}
-		private string _MessageDlgTextm;
+		private string _MessageDlgText;
 		public string MessageDlgText
 		{
 			get
 			{
-				return _MessageDlgTextm;
+				return _MessageDlgText;
 			}
 			set
 			{
-				_MessageDlgTextm = value;
+				_MessageDlgText = value;
 				NotifyPropertyChanged(nameof(MessageDlgText));
 			}
 		}
