@@ -610,8 +610,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						{
 							// [Cancel]ボタンのクリックはクリック＝アンインストール中止とみなし、exitcodeを返す
 							ExitCode = EXITCODE_GUICANCEL;
-							AppCloseEventHandlerArg arg = new AppCloseEventHandlerArg() { Dummy = 0 };
-							CallAppClose(arg);
+							CallAppClose(new AppCloseEventHandlerArg() { Dummy = 0 });
 						}
 					}
 					else if (string.Compare(_param, "PREV", true) == 0)
@@ -638,22 +637,19 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 							else
 							{
 								// 次ページへ
-								PageEventHandlerArg arg = new PageEventHandlerArg() { Dummy = 0 };
-								CallNextPage(arg);
+								CallNextPage(new PageEventHandlerArg() { Dummy = 0 });
 							}
 						}
 						else
 						{
 							// 次ページへ
-							PageEventHandlerArg arg = new PageEventHandlerArg() { Dummy = 0 };
-							CallNextPage(arg);
+							CallNextPage(new PageEventHandlerArg() { Dummy = 0 });
 						}
 					}
 					else if (string.Compare(_param, "P2_NEXT", true) == 0)
 					{
 						// 次ページへ
-						PageEventHandlerArg arg = new PageEventHandlerArg() { Dummy = 0 };
-						CallNextPage(arg);
+						CallNextPage(new PageEventHandlerArg() { Dummy = 0 });
 					}
 					else if (string.Compare(_param, "ENDNOW", true) == 0)
 					{
@@ -662,15 +658,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						App.logger.WriteLog(App.LogLevels.Debug, @"  Exec Reboot=Manual");
 
 						// close
-						AppCloseEventHandlerArg arg = new AppCloseEventHandlerArg() { Dummy = 0 };
-						CallAppClose(arg);
+						CallAppClose(new AppCloseEventHandlerArg() { Dummy = 0 });
 					}
 					else if (string.Compare(_param, "ENDAFTER", true) == 0)
 					{
 						// 後でPCを再起動
 						// close
-						AppCloseEventHandlerArg arg = new AppCloseEventHandlerArg() { Dummy = 0 };
-						CallAppClose(arg);
+						CallAppClose(new AppCloseEventHandlerArg() { Dummy = 0 });
 					}
 				}
 				catch (Exception ex)
