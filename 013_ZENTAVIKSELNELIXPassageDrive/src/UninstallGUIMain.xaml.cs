@@ -118,8 +118,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                 SetPage();
 
-                Storyboard sb = FindResource("Storyboard_OpenShutter") as Storyboard;
-                BeginStoryboard(sb);
+                BeginStoryboard(FindResource("Storyboard_OpenShutter") as Storyboard);
 
             }
             catch (Exception error)
@@ -156,8 +155,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     return;
                 }
 
-                Storyboard sb = FindResource("Storyboard_EndApplication") as Storyboard;
-                BeginStoryboard(sb);
+                BeginStoryboard(FindResource("Storyboard_EndApplication") as Storyboard);
 
             }
             catch (Exception error)
@@ -192,8 +190,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                     PageIndex = PageIndex + 1;
 
-                    Storyboard sb = FindResource("Storyboard_CloseShutter") as Storyboard;
-                    BeginStoryboard(sb);
+                    BeginStoryboard(FindResource("Storyboard_CloseShutter") as Storyboard);
 
                 }
             }
