@@ -67,17 +67,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (list.Count > 1)
                     {
-                        GroupInfo _val = (GroupInfo)list[0];
+                        GroupInfo latest = (GroupInfo)list[0];
                         for (i = 1; i < list.Count; i++)
                         {
-                            GroupInfo _val2 = (GroupInfo)list[i];
-                            if (DateTime.Compare(_val.SettingDate, _val2.SettingDate) < 0)
+                            GroupInfo candidate = (GroupInfo)list[i];
+                            if (DateTime.Compare(latest.SettingDate, candidate.SettingDate) < 0)
                             {
                                 // 大きい(タイムスタンプが後の)
-                                _val = (GroupInfo)list[i];
+                                latest = (GroupInfo)list[i];
                             }
                         }
-                        _result = _val;
+                        _result = latest;
                     }
                     else
                     {
