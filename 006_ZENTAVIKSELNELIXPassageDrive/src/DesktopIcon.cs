@@ -492,7 +492,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // The list's runtime type picks the mode. A List<IconNamePos> gets names and
                     // positions; any other list is treated as a List<IconNameInfo> and gets names
                     // only.
-                    bool isGetItemCount = !(list.GetType() == typeof(List<IconNamePos>));
+                    bool isNamesOnly = !(list.GetType() == typeof(List<IconNamePos>));
                     for (int pos = 0; pos < itemCount; pos++)
                     {
                         Win32API.POINT iconPos = new Win32API.POINT(0, 0);
@@ -521,7 +521,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             // into the same value name.
                             string fileName = System.IO.Path.GetFileNameWithoutExtension(pBuff);
                             string fileExt = System.IO.Path.GetExtension(pBuff);
-                            if (isGetItemCount)
+                            if (isNamesOnly)
                             {
                                 List<IconNameInfo> IconShortName = list as List<IconNameInfo>;
                                 Log.Write(LogLevels.DeepDebug, LogTypes.Information, pos, pBuff);
