@@ -515,16 +515,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         {
                             uint dwBytesRead = 0;
                             Win32API.ReadProcessMemory(hProcess, iBuffAlloc, iBuff, LvItem.cchTextMax * 2, ref dwBytesRead);
-                            string pBuff = Marshal.PtrToStringAuto(iBuff);
+                            string itemText = Marshal.PtrToStringAuto(iBuff);
                             // Path splits the display text. For example, "Report.txt" gives Name
                             // "Report" and Ext ".txt" with the dot, and SaveConfig joins them back
                             // into the same value name.
-                            string fileName = System.IO.Path.GetFileNameWithoutExtension(pBuff);
-                            string fileExt = System.IO.Path.GetExtension(pBuff);
+                            string fileName = System.IO.Path.GetFileNameWithoutExtension(itemText);
+                            string fileExt = System.IO.Path.GetExtension(itemText);
                             if (isNamesOnly)
                             {
                                 List<IconNameInfo> IconShortName = list as List<IconNameInfo>;
-                                Log.Write(LogLevels.DeepDebug, LogTypes.Information, pos, pBuff);
+                                Log.Write(LogLevels.DeepDebug, LogTypes.Information, pos, itemText);
                                 IconShortName.Add(new IconNameInfo(fileName, fileExt));
                             }
                             else
@@ -537,7 +537,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 {
                                     iconPos = new Win32API.POINT(0, 0);
                                 }
-                                Log.Write(LogLevels.Debug, LogTypes.Information, pos, string.Format("[{0}]([{1}][{2}]) X:{3} Y:{4}", pBuff, fileName, fileExt, iconPos?.X, iconPos?.Y));
+                                Log.Write(LogLevels.Debug, LogTypes.Information, pos, string.Format("[{0}]([{1}][{2}]) X:{3} Y:{4}", itemText, fileName, fileExt, iconPos?.X, iconPos?.Y));
                                 (list as List<IconNamePos>).Add(new IconNamePos(fileName, fileExt, iconPos.X, iconPos.Y, pos));
                             }
                         }
