@@ -523,9 +523,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             string fileExt = System.IO.Path.GetExtension(itemText);
                             if (isNamesOnly)
                             {
-                                List<IconNameInfo> IconShortName = list as List<IconNameInfo>;
+                                List<IconNameInfo> nameList = list as List<IconNameInfo>;
                                 Log.Write(LogLevels.DeepDebug, LogTypes.Information, pos, itemText);
-                                IconShortName.Add(new IconNameInfo(fileName, fileExt));
+                                nameList.Add(new IconNameInfo(fileName, fileExt));
                             }
                             else
                             {
