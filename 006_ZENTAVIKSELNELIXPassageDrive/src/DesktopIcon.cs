@@ -637,9 +637,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
                     // LVM_SETITEMPOSITION reads X from the low word and Y from the high word of
                     // lParam, so each coordinate has to fit in 16 bits.
-                    IntPtr hWnd = Win32API.SendMessage(DesktopWindowHandle, (uint)Win32API.LVM.SETITEMPOSITION,
+                    IntPtr sendResult = Win32API.SendMessage(DesktopWindowHandle, (uint)Win32API.LVM.SETITEMPOSITION,
                         index, Win32API.MakeLParam(iconPos.X, iconPos.Y));
-                    Log.Write(LogLevels.Debug, LogTypes.Information, hWnd.ToInt32(), "SendMessage");
+                    Log.Write(LogLevels.Debug, LogTypes.Information, sendResult.ToInt32(), "SendMessage");
                 }
             }
             catch
@@ -859,7 +859,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             object ret = null;
             Log.Write(LogLevels.Debug, LogTypes.Enter, (int)LocalErr.Success);
-            IntPtr hWnd = IntPtr.Zero;
+            IntPtr sendResult = IntPtr.Zero;
             IntPtr pItem = IntPtr.Zero;
             try
             {
@@ -870,8 +870,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // Copy in, send, copy back: the list view reads and fills the struct in its own
                 // address space, and the result is unmarshalled from the copy read back.
                 Win32API.WriteProcessMemory(hProcess, pItemAlloc, pItem, itemSize, ref lpNumberOfBytesRead);
-                hWnd = Win32API.SendMessage(DesktopWindowHandle, msg, wParam, pItemAlloc);
-                Log.Write(LogLevels.Debug, LogTypes.Information, hWnd.ToInt32(), "SendMessage");
+                sendResult = Win32API.SendMessage(DesktopWindowHandle, msg, wParam, pItemAlloc);
+                Log.Write(LogLevels.Debug, LogTypes.Information, sendResult.ToInt32(), "SendMessage");
                 Win32API.ReadProcessMemory(hProcess, pItemAlloc, pItem, itemSize, ref lpNumberOfBytesRead);
                 // Returns a new boxed struct of lParam's type, or null when any step threw;
                 // callers treat null as a failed read.
