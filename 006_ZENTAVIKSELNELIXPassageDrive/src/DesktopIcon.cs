@@ -308,10 +308,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// <summary>
         /// [Method:Constructor]
         /// </summary>
-        public DesktopIcon(string _desktopName)
+        public DesktopIcon(string desktopName)
         {
             // Goes through the property so that a blank name becomes "Desktop".
-            DesktopName = _desktopName;
+            DesktopName = desktopName;
         }
 
         /// <summary>
