@@ -421,23 +421,23 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			// must be set whenever BoxLocation is.
 			if (!string.IsNullOrEmpty(this.BoxLocation?.ExpandPath) && this.UserFolder.ExpandPath.Contains(this.BoxLocation.ExpandPath))
 			{
-				RegistryKey regKey = null;
+				RegistryKey hiveKey = null;
 				try
 				{
 					// In the system account with a SID, the target user's hive under HKEY_USERS is
 					// edited. Otherwise the current user's hive is used.
 					if (Env.User.IsSystem && userSid.Length > 0)
 					{
-						regKey = Registry.Users.OpenSubKey(userSid, true);
+						hiveKey = Registry.Users.OpenSubKey(userSid, true);
 					}
 					else
 					{
-						regKey = Registry.CurrentUser;
+						hiveKey = Registry.CurrentUser;
 					}
 
-					if (regKey != null)
+					if (hiveKey != null)
 					{
-						using (RegistryKey regkey = regKey.OpenSubKey("Software\\Box\\Box\\preferences", true))
+						using (RegistryKey regkey = hiveKey.OpenSubKey("Software\\Box\\Box\\preferences", true))
 						{
 							if (regkey != null)
 							{
@@ -456,7 +456,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				try
 				{
 					// Like the step above, this targets the hive chosen for userSid.
-					using (RegistryKey regkey = regKey?.OpenSubKey(@"Software\Box\Box", true))
+					using (RegistryKey regkey = hiveKey?.OpenSubKey(@"Software\Box\Box", true))
 					{
 						if (regkey != null)
 						{
@@ -469,9 +469,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					Log.WriteException(ex.HResult, ex);
 				}
 
-				if (regKey != null)
+				if (hiveKey != null)
 				{
-					regKey.Close();
+					hiveKey.Close();
 				}
 			}
 
