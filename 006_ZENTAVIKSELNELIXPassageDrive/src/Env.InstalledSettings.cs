@@ -157,7 +157,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             PsgdErr ret = PsgdErr.Success_Start;
             Log.Write(LogLevels.Debug, LogTypes.Enter, 0, updateSettingsFilePath);
 
-            string tempfile_path = null;
+            string backupFilePath = null;
 
             // 更新用config.iniファイルの変更
             if (!String.IsNullOrEmpty(updateSettingsFilePath) && File.Exists(updateSettingsFilePath))
@@ -179,9 +179,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             Log.Write(LogLevels.Debug, LogTypes.Information, 0, "Backup old settings.");
                             // Any older .bak is deleted first because File.Move fails when the
                             // destination already exists.
-                            tempfile_path = SettingsIniPath + ".bak";
-                            File.Delete(tempfile_path);
-                            File.Move(SettingsIniPath, tempfile_path);
+                            backupFilePath = SettingsIniPath + ".bak";
+                            File.Delete(backupFilePath);
+                            File.Move(SettingsIniPath, backupFilePath);
                         }
                     }
                     catch (Exception e)
@@ -204,9 +204,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     {
                         // The backup is moved back only when no settings file is left at the
                         // target, so an existing file is never overwritten by it.
-                        if (!String.IsNullOrEmpty(tempfile_path) && !File.Exists(SettingsIniPath) && File.Exists(tempfile_path))
+                        if (!String.IsNullOrEmpty(backupFilePath) && !File.Exists(SettingsIniPath) && File.Exists(backupFilePath))
                         {
-                            File.Move(tempfile_path, SettingsIniPath);
+                            File.Move(backupFilePath, SettingsIniPath);
                         }
                     }
                     catch
