@@ -232,15 +232,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 string ret = null;
 
                 try {
-                    using (RegistryKey rkSubGuest = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer"))
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer"))
                     {
                         try
                         {
-                            if (rkSubGuest != null)
+                            if (key != null)
                             {
                                 // An absent value reads as "" and, like a stored empty string, is
                                 // returned as null.
-                                ret = (String)rkSubGuest.GetValue(valueName, "");
+                                ret = (String)key.GetValue(valueName, "");
                                 if(ret.Length <= 0)
                                 {
                                     ret = null;
@@ -272,20 +272,20 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     // Opened without create: if the key does not exist, nothing is written and the
                     // directories stay as they were.
-                    using (RegistryKey rkSubGuest = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer", true))
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer", true))
                     {
                         try
                         {
-                            if (rkSubGuest != null)
+                            if (key != null)
                             {
                                 // Null deletes the value instead of storing an empty string.
                                 if (value != null)
                                 {
-                                    rkSubGuest.SetValue(valueName, value, RegistryValueKind.String);
+                                    key.SetValue(valueName, value, RegistryValueKind.String);
                                 }
                                 else
                                 {
-                                    rkSubGuest.DeleteValue(valueName, false);
+                                    key.DeleteValue(valueName, false);
                                 }
 
                                 // Rebuilds the UNC directories so they follow the new names.
@@ -312,14 +312,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 bool ret = false;
 
                 try {
-                    using (RegistryKey rkSubGuest = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer"))
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer"))
                     {
                         try
                         {
-                            if (rkSubGuest != null)
+                            if (key != null)
                             {
                                 // Only a value above 0 counts as true; an absent value reads as 0.
-                                if ((int)rkSubGuest.GetValue(valueName, 0) > 0)
+                                if ((int)key.GetValue(valueName, 0) > 0)
                                 {
                                     ret = true;
                                 }
@@ -349,11 +349,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 try
                 {
                     // As in SetterString, a missing key means nothing is written.
-                    using (RegistryKey rkSubGuest = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer", true))
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\ZENTAVIK\Flex Work Place\PassageDrive\" + "WindowsFileServer", true))
                     {
                         try
                         {
-                            if (rkSubGuest != null)
+                            if (key != null)
                             {
                                 // true is stored as DWORD 1 and false as 0; null removes the
                                 // value.
@@ -361,16 +361,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 {
                                     if (value == true)
                                     {
-                                        rkSubGuest.SetValue(valueName, 1, RegistryValueKind.DWord);
+                                        key.SetValue(valueName, 1, RegistryValueKind.DWord);
                                     }
                                     else
                                     {
-                                        rkSubGuest.SetValue(valueName, 0, RegistryValueKind.DWord);
+                                        key.SetValue(valueName, 0, RegistryValueKind.DWord);
                                     }
                                 }
                                 else
                                 {
-                                    rkSubGuest.DeleteValue(valueName, false);
+                                    key.DeleteValue(valueName, false);
                                 }
                             }
                         }
