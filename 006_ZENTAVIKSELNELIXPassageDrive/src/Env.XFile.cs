@@ -110,9 +110,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// <summary>
         /// ディレクトリー作成(エラー詳細有り)
         /// </summary>
-        /// <param name="_errReason">エラー詳細（out)</param>
+        /// <param name="errReason">エラー詳細（out)</param>
         /// <returns></returns>
-        public int Create(ref string _errReason)
+        public int Create(ref string errReason)
         {
             int ret = 0;
 
@@ -128,7 +128,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             catch (Exception e)
             {
                 ret = 1;
-                _errReason = e.Message;
+                errReason = e.Message;
             }
 
             Log.Write(LogLevels.Debug, LogTypes.Exit, ret);
