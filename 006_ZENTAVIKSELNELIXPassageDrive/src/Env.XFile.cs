@@ -198,8 +198,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     Path = filePath;
                     ExpandPath = Environment.ExpandEnvironmentVariables(Path);
                     // The directory is taken from the unexpanded path; XDir expands it itself.
-                    string strDir = System.IO.Path.GetDirectoryName(filePath);
-                    DirPath = new XDir(strDir);
+                    DirPath = new XDir(System.IO.Path.GetDirectoryName(filePath));
                 }
             }
             catch (Exception e)
