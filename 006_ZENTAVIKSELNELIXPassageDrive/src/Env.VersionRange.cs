@@ -40,8 +40,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             bool ret = true;
             try
             {
-                Version ver = new Version(version);
-                ret = Compare(ver);
+                ret = Compare(new Version(version));
             }
             catch (Exception e)
             {
