@@ -90,16 +90,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             try
             {
-                var _env = Settings.SystemLogLevel;
+                var configuredLevel = Settings.SystemLogLevel;
 
-                if (_env == LogLevels.None)
+                if (configuredLevel == LogLevels.None)
                 {
                     return;
                 }
 
                 // Higher values are more verbose. With Debug configured, Normal and Debug messages
                 // are kept and DeepDebug is dropped.
-                if (LogLevel <= _env)
+                if (LogLevel <= configuredLevel)
                 {
                     var processname = Process.GetCurrentProcess().ProcessName;
 
@@ -136,7 +136,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         // file holds the full stream.
                         SELNELIXFramework.Log.WriteLogFile(now, logpath + logname + date + ".txt", msg);
 
-                        if (_env >= LogLevels.Debug)
+                        if (configuredLevel >= LogLevels.Debug)
                         {
                             SELNELIXFramework.Log.WriteLogFile(now, logpath + "dbg" + logname + date + ".txt", msg);
                         }
@@ -183,17 +183,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         public static void WriteException(int status, Exception ex, [CallerMemberName] string callerMemberName = "")
         {
-            var _env = Settings.SystemLogLevel;
+            var configuredLevel = Settings.SystemLogLevel;
 
             // Exceptions are recorded only at Debug or DeepDebug. DeepDebug records ToString with
             // the stack trace; Debug records only the message.
-            if (_env == LogLevels.None || _env == LogLevels.Normal)
+            if (configuredLevel == LogLevels.None || configuredLevel == LogLevels.Normal)
             {
                 return;
             }
 
             // Logged at the configured level itself, so it always passes the level check in Write.
-            Write(_env, LogTypes.Exception, status, (_env == LogLevels.DeepDebug) ? ex.ToString() : ex.Message, callerMemberName);
+            Write(configuredLevel, LogTypes.Exception, status, (configuredLevel == LogLevels.DeepDebug) ? ex.ToString() : ex.Message, callerMemberName);
         }
     }
 }
