@@ -768,9 +768,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         ret = 1;
                     }
                 }
-                foreach (string dirPath2 in Directory.GetDirectories(dirPath))
+                foreach (string subDirPath in Directory.GetDirectories(dirPath))
                 {
-                    ret = DeleteDirTree(dirPath2, true);
+                    ret = DeleteDirTree(subDirPath, true);
                 }
             }
             catch (Exception e)
