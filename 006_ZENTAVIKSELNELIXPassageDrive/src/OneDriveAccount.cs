@@ -681,11 +681,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 string path = UserFolder.PathWithoutBackslash;
                 //検索条件
                 string find = Path.GetFileName(path) + "_#backup#*";
-                string renameFolderTarget = Path.GetDirectoryName(path);
-                DirectoryInfo directoryInfo = new DirectoryInfo(renameFolderTarget);
+                string searchDir = Path.GetDirectoryName(path);
+                DirectoryInfo directoryInfo = new DirectoryInfo(searchDir);
                 DirectoryInfo[] di = directoryInfo.GetDirectories(find, SearchOption.TopDirectoryOnly);
                 Log.Write(LogLevels.Normal, LogTypes.Information, ret
-                    , $"path={renameFolderTarget}, find={find}, count={di.Length}", nameof(DelayDeleteUserFolder));
+                    , $"path={searchDir}, find={find}, count={di.Length}", nameof(DelayDeleteUserFolder));
                 foreach (var d in di)
                 {
                     Log.Write(LogLevels.Normal, LogTypes.Information, ret
