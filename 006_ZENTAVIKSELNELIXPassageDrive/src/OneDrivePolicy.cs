@@ -577,14 +577,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         public PsgdErr CheckSystemRequirements()
         {
-            PsgdErr right = PsgdErr.Success_Start;
+            PsgdErr err = PsgdErr.Success_Start;
             Log.Write(LogLevels.Debug, LogTypes.Enter, 0, null, "CheckSystemRequirements");
             // The version check runs only when the app is installed, so a missing app always
             // reports SyncAppNotInstalled.
             if (Env.RemoteStorageApp.AppInstalled == false)
             {
-                right = PsgdErr.SyncAppNotInstalled;
-                Log.Write(LogLevels.Normal, LogTypes.Error, (int)right, "Reason[OneDrive does not install]", "CheckSystemRequirements");
+                err = PsgdErr.SyncAppNotInstalled;
+                Log.Write(LogLevels.Normal, LogTypes.Error, (int)err, "Reason[OneDrive does not install]", "CheckSystemRequirements");
             }
             else
             {
@@ -593,12 +593,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // version.
                 if (Settings.ConditionOneDriveVersion.Compare(current) == false)
                 {
-                    right = PsgdErr.WorkspaceTypeVersionNotSupported;
-                    Log.Write(LogLevels.Normal, LogTypes.Error, (int)right, "Reason[OneDrive Version]", "CheckSystemRequirements");
+                    err = PsgdErr.WorkspaceTypeVersionNotSupported;
+                    Log.Write(LogLevels.Normal, LogTypes.Error, (int)err, "Reason[OneDrive Version]", "CheckSystemRequirements");
                 }
             } // end of if
-            Log.Write(LogLevels.Debug, LogTypes.Exit, (int)right, null, "CheckSystemRequirements");
-            return right;
+            Log.Write(LogLevels.Debug, LogTypes.Exit, (int)err, null, "CheckSystemRequirements");
+            return err;
         }
         
         public int SetProtect()
