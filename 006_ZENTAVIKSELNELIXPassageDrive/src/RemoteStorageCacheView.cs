@@ -415,7 +415,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                     foreach (WorkspaceInfo workspace in Workspaces)
                     {
-                        int a = 0;
+                        int written = 0;
                         string dir_workspace = User.RemoteStorageAccount.UserFolder.ExpandPathWithoutBackslash + @"\" +
                             Env.WORKSPACE_ROOT_FOLDERNAME + @"\" + workspace.FolderName;
                         // Both sides get a trailing backslash so that a workspace folder matches
@@ -433,7 +433,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     // Entries are written newest first, up to PlateItemMaxDisplay
                                     // lines. If the setting is zero or less, nothing is written,
                                     // but entries are still marked Saved.
-                                    if (Settings.PlateItemMaxDisplay > 0 && a < Settings.PlateItemMaxDisplay)
+                                    if (Settings.PlateItemMaxDisplay > 0 && written < Settings.PlateItemMaxDisplay)
                                     {
                                         //存在チェック
                                         if (chk_plate_file_exits == true && File.Exists(i.FilePath) == false)
@@ -444,7 +444,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                             // while it is being enumerated throws.
                                             i.Saved = true;
                                             plate_file_not_exits.Add(i);
-                                            // Skipping the line also skips a++, so missing files
+                                            // Skipping the line also skips written++, so missing files
                                             // do not use up the display quota.
                                             continue;
                                         }
@@ -464,7 +464,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         record += "|" + i.FileSize.ToString();
                                         record += "|" + ((int)i.Status).ToString();
                                         sw_ws.WriteLine(record);
-                                        a++;
+                                        written++;
                                     }
                                     // Every entry under the workspace is marked Saved, including
                                     // those past the quota. With a quota of 20 and 30 matches, 20
@@ -476,7 +476,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         }
                         // LastSaveTime moves only when a line was written, so the existence-check
                         // interval counts from the last save that produced display data.
-                        if (a > 0) //表示データがあれば
+                        if (written > 0) //表示データがあれば
                         {
                             LastSaveTime = System.DateTime.Now;
                         }
@@ -491,11 +491,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     {
                         using (StreamWriter sw_ws = new StreamWriter(dir + @"\view_00000000.txt"))
                         {
-                            int a = 0;
+                            int written = 0;
                             var rt_sort = ancestor_rt.OrderByDescending(i => i.RecordDate);
                             foreach (RemoteStorageCacheViewInfo i in rt_sort)
                             {
-                                if (Settings.PlateItemMaxDisplay > 0 && a < Settings.PlateItemMaxDisplay)
+                                if (Settings.PlateItemMaxDisplay > 0 && written < Settings.PlateItemMaxDisplay)
                                 {
                                     //存在チェック
                                     if (chk_plate_file_exits == true && File.Exists(i.FilePath) == false)
@@ -515,11 +515,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     record += "|" + i.FileSize.ToString(); 
                                     record += "|" + ((int)i.Status).ToString();
                                     sw_ws.WriteLine(record);
-                                    a++;
+                                    written++;
                                 }
                                 i.Saved = true;
                             }
-                            if (a > 0) //表示データがあれば
+                            if (written > 0) //表示データがあれば
                             {
                                 LastSaveTime = System.DateTime.Now;
                             }
