@@ -731,13 +731,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 // Upper-casing both sides and appending a backslash makes "c:\a" match "C:\A\b"
                 // but not "C:\AB". A null argument throws, is logged, and yields false.
-                string char_1 = dir.ToUpper();
-                string char_2 = dirCheck.ToUpper();
-                if (!char_1.EndsWith(@"\") == true)
-                    char_1 += @"\";
-                if (!char_2.EndsWith(@"\") == true)
-                    char_2 += @"\";
-                rt = char_1.StartsWith(char_2);
+                string upperDir = dir.ToUpper();
+                string upperDirCheck = dirCheck.ToUpper();
+                if (!upperDir.EndsWith(@"\") == true)
+                    upperDir += @"\";
+                if (!upperDirCheck.EndsWith(@"\") == true)
+                    upperDirCheck += @"\";
+                rt = upperDir.StartsWith(upperDirCheck);
 
             }
             catch (Exception ex)
