@@ -234,12 +234,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             try
             {
                 // Every entry with the old path, compared without case, is renamed.
-                var old_filepath = this.Where(i => string.Compare(oldFilePath, i.FilePath, true) == 0);
-                if (old_filepath != null)
+                var oldFileEntries = this.Where(i => string.Compare(oldFilePath, i.FilePath, true) == 0);
+                if (oldFileEntries != null)
                 {
-                    if (old_filepath.Count() > 0)
+                    if (oldFileEntries.Count() > 0)
                     {
-                        foreach (var ori in old_filepath)
+                        foreach (var ori in oldFileEntries)
                         {
                             if (ori.RenameFile(newFilePath) != 0)
                             {
