@@ -316,23 +316,23 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // returned unchanged. "a"b" gives a"b.
             string trim(string v)
             {
-                string wode = v.Trim();
+                string trimmed = v.Trim();
 
-                if (wode.StartsWith("\"") && wode.EndsWith("\""))
+                if (trimmed.StartsWith("\"") && trimmed.EndsWith("\""))
                 {
                     // Three characters is the shortest quoted value with content; anything shorter
                     // that starts and ends with a quote is only quotes.
-                    if (wode.Length >= 3)
+                    if (trimmed.Length >= 3)
                     {
-                        wode = wode.Substring(1, wode.Length - 2);
+                        trimmed = trimmed.Substring(1, trimmed.Length - 2);
                     }
                     else
                     {
-                        wode = "";
+                        trimmed = "";
                     }
                 }
 
-                return wode;
+                return trimmed;
             }
 
             PsgdErr rv = PsgdErr.Success_Start;
@@ -2075,21 +2075,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // Same quote-stripping rule as the helper in Load.
             string trim(string v)
             {
-                string wode = v.Trim();
+                string trimmed = v.Trim();
 
-                if (wode.StartsWith("\"") && wode.EndsWith("\""))
+                if (trimmed.StartsWith("\"") && trimmed.EndsWith("\""))
                 {
-                    if (wode.Length >= 3)
+                    if (trimmed.Length >= 3)
                     {
-                        wode = wode.Substring(1, wode.Length - 2);
+                        trimmed = trimmed.Substring(1, trimmed.Length - 2);
                     }
                     else
                     {
-                        wode = "";
+                        trimmed = "";
                     }
                 }
 
-                return wode;
+                return trimmed;
             }
 
             PsgdErr rv = PsgdErr.Success_Start;
