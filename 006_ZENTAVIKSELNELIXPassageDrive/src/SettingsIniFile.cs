@@ -1978,18 +1978,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             // trimmed from each part, and the flag is true only when the second
                             // part is exactly 1. Example: C:\Work|1 maps C:\Work to true, and
                             // C:\Work alone maps it to false.
-                            var tmp = s.Split(new char[] { '|' }, 2);
-                            string str = tmp[0].Trim(new char[] {(char)0,'\r','\n','\t' });
-                            bool flg = false;
-                            if (tmp.Length > 1)
+                            var parts = s.Split(new char[] { '|' }, 2);
+                            string folderPath = parts[0].Trim(new char[] {(char)0,'\r','\n','\t' });
+                            bool includeSubfolders = false;
+                            if (parts.Length > 1)
                             {
-                                flg = tmp[1].Trim(new char[] { (char)0, '\r', '\n', '\t' }) == "1" ? true : false;
+                                includeSubfolders = parts[1].Trim(new char[] { (char)0, '\r', '\n', '\t' }) == "1" ? true : false;
                             }
                             // The first line for a path wins. Later lines with the same path are
                             // ignored, whatever their flag.
-                            if (!AutoPinFolderPathList.ContainsKey(str))
+                            if (!AutoPinFolderPathList.ContainsKey(folderPath))
                             {
-                                AutoPinFolderPathList.Add(str, flg);
+                                AutoPinFolderPathList.Add(folderPath, includeSubfolders);
                             }
                         }
                     }
