@@ -580,43 +580,37 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             // "" adds an empty entry.
                             if (settingsSection == SettingsSection.AdminUserList)
                             {
-                                string key = trim(line);
-                                tmpAdminUserList.Add(key);
+                                tmpAdminUserList.Add(trim(line));
                                 continue;
                             }
 
                             if (settingsSection == SettingsSection.OneDriveAllowTenantList)
                             {
-                                string key = trim(line);
-                                tmpAllowTenantList.Add(key);
+                                tmpAllowTenantList.Add(trim(line));
                                 continue;
                             }
 
                             if (settingsSection == SettingsSection.OneDriveBlockTenantList)
                             {
-                                string key = trim(line);
-                                tmpBlockTenantList.Add(key);
+                                tmpBlockTenantList.Add(trim(line));
                                 continue;
                             }
 
                             if (settingsSection == SettingsSection.WritableDirList)
                             {
-                                string key = trim(line);
-                                tmpWritableDirList.Add(key);
+                                tmpWritableDirList.Add(trim(line));
                                 continue;
                             }
 
                             if (settingsSection == SettingsSection.AutoPinFile)
                             {
-                                string key = trim(line);
-                                tmpAutoPinFileList.Add(key);
+                                tmpAutoPinFileList.Add(trim(line));
                                 continue;
                             }
 
                             if(settingsSection == SettingsSection.AutoPinFolderPath)
                             {
-                                string key = trim(line);
-                                tmpAutoPinFolderPathList.Add(key);
+                                tmpAutoPinFolderPathList.Add(trim(line));
                                 continue;
                             }
                         }
