@@ -110,23 +110,23 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             var bret = true;
             try
             {
-                string[] array = null;
+                string[] files = null;
                 string[] subDirs = null;
                 if (source.IndexOf("*") >= 0)
                 {
                     //ワイルドカードが入っているので特殊な処理
                     var parent = Path.GetDirectoryName(source);
                     var name = Path.GetFileName(source);
-                    array = Directory.GetFiles(parent, name);
+                    files = Directory.GetFiles(parent, name);
                     subDirs = Directory.GetDirectories(parent, name);
                 }
                 else
                 {
-                    array = Directory.GetFiles(source);
+                    files = Directory.GetFiles(source);
                     subDirs = Directory.GetDirectories(source);
                 }
 
-                if (array.Length == 0 && subDirs.Length == 0)
+                if (files.Length == 0 && subDirs.Length == 0)
                 {
                     Log.Write(LogLevels.Normal, LogTypes.Information, 0, source + " is not found.");
                 }
@@ -139,7 +139,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     }
 
                     //ファイルコピー
-                    foreach (var item in array)
+                    foreach (var item in files)
                     {
                         try
                         {
