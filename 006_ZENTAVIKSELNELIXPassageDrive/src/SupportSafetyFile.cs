@@ -73,10 +73,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// <param name="plainFilePath">暗号化元ファイルパス</param>
         /// <param name="exportFilePath">暗号化先ファイルパス</param>
         /// <param name="fileType">種別</param>
-        /// <param name="passwrod">保存時のパスワード</param>
+        /// <param name="password">保存時のパスワード</param>
         /// <param name="comment">保存時のコメント</param>
         /// <returns>処理結果</returns>
-        public PsgdErr Encrypt(string plainFilePath, string exportFilePath, SafetyFileType fileType = SafetyFileType.Settings, string passwrod = null, string comment = null)
+        public PsgdErr Encrypt(string plainFilePath, string exportFilePath, SafetyFileType fileType = SafetyFileType.Settings, string password = null, string comment = null)
         {
             var err = PsgdErr.Success_Start;
             var hashalg = new MD5CryptoServiceProvider();
@@ -87,13 +87,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
 
             // 鍵
-            if (string.IsNullOrEmpty(passwrod))
+            if (string.IsNullOrEmpty(password))
             {
                 SetDefaultKey();
             }
             else
             {
-                Key = hashalg.ComputeHash(Encoding.UTF8.GetBytes(passwrod));
+                Key = hashalg.ComputeHash(Encoding.UTF8.GetBytes(password));
             }
             if (err == PsgdErr.Success_Start)
             {
@@ -118,11 +118,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// </summary>
         /// <param name="encryptedFilePath">暗号化ファイルパス</param>
         /// <param name="exportFilePath">出力ファイルパス</param>
-        /// <param name="passwrod">パスワード</param>
+        /// <param name="password">パスワード</param>
         /// <returns>処理結果</returns>
-        public PsgdErr Decrypt(string encryptedFilePath, string exportFilePath, string passwrod)
+        public PsgdErr Decrypt(string encryptedFilePath, string exportFilePath, string password)
         {
-            return Decrypt(encryptedFilePath, exportFilePath, SafetyFileType.Settings, passwrod);
+            return Decrypt(encryptedFilePath, exportFilePath, SafetyFileType.Settings, password);
         }
 
         /// <summary>
@@ -131,20 +131,20 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// <param name="encryptedFilePath">暗号化ファイルパス</param>
         /// <param name="exportFilePath">出力ファイルパス</param>
         /// <param name="fileType">種別</param>
-        /// <param name="passwrod">パスワード</param>
+        /// <param name="password">パスワード</param>
         /// <returns>処理結果</returns>
-        public PsgdErr Decrypt(string encryptedFilePath, string exportFilePath, SafetyFileType fileType = SafetyFileType.Settings, string passwrod = null)
+        public PsgdErr Decrypt(string encryptedFilePath, string exportFilePath, SafetyFileType fileType = SafetyFileType.Settings, string password = null)
         {
             var err = PsgdErr.Success_Start;
             var hashalg = new MD5CryptoServiceProvider();
             IV = hashalg.ComputeHash(Encoding.UTF8.GetBytes(IVSeed));
-            if (string.IsNullOrEmpty(passwrod))
+            if (string.IsNullOrEmpty(password))
             {
                 SetDefaultKey();
             }
             else
             {
-                Key = hashalg.ComputeHash(Encoding.UTF8.GetBytes(passwrod));
+                Key = hashalg.ComputeHash(Encoding.UTF8.GetBytes(password));
             }
 
             if (err == PsgdErr.Success_Start)
