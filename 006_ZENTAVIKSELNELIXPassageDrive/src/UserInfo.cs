@@ -255,49 +255,49 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 						// or without a registry value, gets From null.
 						foreach (UserShellFolder userShellFolder in Enum.GetValues(typeof(UserShellFolder)))
 						{
-							string regsubkey = null;
+							string valueName = null;
 							// These three folders are stored under GUID value names rather than
 							// plain names.
 							if (userShellFolder == UserShellFolder.Downloads)
 							{
-								regsubkey = "{374DE290-123F-4565-9164-39C4925E467B}";
+								valueName = "{374DE290-123F-4565-9164-39C4925E467B}";
 							}
 							else if (userShellFolder == UserShellFolder.SavedGames)
 							{
-								regsubkey = "{4C5C32FF-BB9D-43B0-B5B4-2D72E54EAAA4}";
+								valueName = "{4C5C32FF-BB9D-43B0-B5B4-2D72E54EAAA4}";
 							}
 							else if (userShellFolder == UserShellFolder.Contacts)
 							{
-								regsubkey = "{56784854-C6CB-462B-8169-88E350ACB882}";
+								valueName = "{56784854-C6CB-462B-8169-88E350ACB882}";
 							}
 							else if (userShellFolder == UserShellFolder.Desktop)
 							{
-								regsubkey = "Desktop";
+								valueName = "Desktop";
 							}
 							else if (userShellFolder == UserShellFolder.Favorites)
 							{
-								regsubkey = "Favorites";
+								valueName = "Favorites";
 							}
 							else if (userShellFolder == UserShellFolder.Music)
 							{
-								regsubkey = "My Music";
+								valueName = "My Music";
 							}
 							else if (userShellFolder == UserShellFolder.Pictures)
 							{
-								regsubkey = "My Pictures";
+								valueName = "My Pictures";
 							}
 							else if (userShellFolder == UserShellFolder.Videos)
 							{
-								regsubkey = "My Video";
+								valueName = "My Video";
 							}
 							else if (userShellFolder == UserShellFolder.Documents)
 							{
-								regsubkey = "Personal";
+								valueName = "Personal";
 							}
 							string fromPath = null;
-							if(regsubkey != null)
+							if(valueName != null)
 							{
-								fromPath = userShellFoldersRegKey.GetValue(regsubkey, null)?.ToString();
+								fromPath = userShellFoldersRegKey.GetValue(valueName, null)?.ToString();
 							}
 							XDir _migrateUserShellFoldersFromDir = null;
 							if (fromPath != null)
@@ -305,7 +305,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 								_migrateUserShellFoldersFromDir = new XDir(fromPath);
 							}
 							MigrateUserShellFolders.Add(userShellFolder, new MigrateUserShellFolder { From = _migrateUserShellFoldersFromDir, To = null });
-							Log.Write(LogLevels.Debug, LogTypes.Information, 0, "SetMigrateUserShellFoldersFrom " + regsubkey + "=" + fromPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
+							Log.Write(LogLevels.Debug, LogTypes.Information, 0, "SetMigrateUserShellFoldersFrom " + valueName + "=" + fromPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
 						}
 					}
 				}
@@ -334,20 +334,20 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 string fromPath = null;
                 try
                 {
-                    var regsubkey = "{AB5FB87B-7CE2-4F83-915D-550846C9537B}";
-                    fromPath = userShellFoldersRegKey.GetValue(regsubkey, null)?.ToString();
+                    var valueName = "{AB5FB87B-7CE2-4F83-915D-550846C9537B}";
+                    fromPath = userShellFoldersRegKey.GetValue(valueName, null)?.ToString();
                     if (fromPath.StartsWith(ignorePath, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        Log.Write(LogLevels.Debug, LogTypes.Information, 0, "Ignore target name:" + regsubkey + ", path:" + fromPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
-                        userShellFoldersRegKey.DeleteValue(regsubkey);
+                        Log.Write(LogLevels.Debug, LogTypes.Information, 0, "Ignore target name:" + valueName + ", path:" + fromPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                        userShellFoldersRegKey.DeleteValue(valueName);
                     }
 
-                    regsubkey = "{B7BEDE81-DF94-4682-A7D8-57A52620B86F}";
-                    fromPath = userShellFoldersRegKey.GetValue(regsubkey, null)?.ToString();
+                    valueName = "{B7BEDE81-DF94-4682-A7D8-57A52620B86F}";
+                    fromPath = userShellFoldersRegKey.GetValue(valueName, null)?.ToString();
                     if (fromPath.StartsWith(ignorePath, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        Log.Write(LogLevels.Debug, LogTypes.Information, 0, "Ignore target name:" + regsubkey + ", path:" + fromPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
-                        userShellFoldersRegKey.DeleteValue(regsubkey);
+                        Log.Write(LogLevels.Debug, LogTypes.Information, 0, "Ignore target name:" + valueName + ", path:" + fromPath, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                        userShellFoldersRegKey.DeleteValue(valueName);
                     }
                 }
                 catch (Exception e)
