@@ -241,18 +241,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 user.LastUseOneDriveId = dr["LastUseOneDriveId"]?.ToString();
                                 user.LastUseWorkspaceId = dr["LastUseWorkspaceId"]?.ToString();
 
-                                DataRow[] MigrateUserShellFolders = null;
+                                DataRow[] migrateRows = null;
                                 if (xml.Tables["MigrateUserShellFolders"].Rows != null &&
                                     xml.Tables["MigrateUserShellFolders"].Rows.Count > 0)
                                 {
                                     // Doubling single quotes keeps a quote inside a Sid from
                                     // closing the filter literal. For example, a'b becomes 'a''b'.
-                                    MigrateUserShellFolders = xml.Tables["MigrateUserShellFolders"].Select("Sid='" + user.Sid?.Replace("'", "''") + "'");
+                                    migrateRows = xml.Tables["MigrateUserShellFolders"].Select("Sid='" + user.Sid?.Replace("'", "''") + "'");
                                 }
-                                if (MigrateUserShellFolders != null && MigrateUserShellFolders.Length > 0)
+                                if (migrateRows != null && migrateRows.Length > 0)
                                 {
                                     user.MigrateUserShellFolders = new Dictionary<UserShellFolder, MigrateUserShellFolder>();
-                                    foreach (DataRow dr2 in MigrateUserShellFolders)
+                                    foreach (DataRow dr2 in migrateRows)
                                     {
                                         int id = (int)dr2["Id"];
                                         XDir from = new XDir(dr2["From"].ToString());
@@ -280,19 +280,19 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     user.SetMigrateUserShellFoldersFrom();
                                 }
 
-                                DataRow[] OnetimeUserShellFolders = null;
+                                DataRow[] onetimeRows = null;
                                 if (xml.Tables["OnetimeUserShellFolders"].Rows != null &&
                                     xml.Tables["OnetimeUserShellFolders"].Rows.Count > 0)
                                 {
-                                    OnetimeUserShellFolders = xml.Tables["OnetimeUserShellFolders"].Select("Sid='" + user.Sid?.Replace("'", "''") + "'");
+                                    onetimeRows = xml.Tables["OnetimeUserShellFolders"].Select("Sid='" + user.Sid?.Replace("'", "''") + "'");
                                 }
-                                if (OnetimeUserShellFolders != null && OnetimeUserShellFolders.Length > 0)
+                                if (onetimeRows != null && onetimeRows.Length > 0)
                                 {
                                     user.OnetimeUserShellFolders = new Dictionary<UserShellFolder, XDir>();
                                     // Derived from the user's sync-drive root. For example, root R
                                     // gives R\OnetimeWorkspace.
                                     string OnetimeWorkspaceRootPath = user.SyncDriveUserRootPath + @"\OnetimeWorkspace";
-                                    foreach (DataRow dr2 in OnetimeUserShellFolders)
+                                    foreach (DataRow dr2 in onetimeRows)
                                     {
                                         int id = (int)dr2["Id"];
                                         XDir path = new XDir(dr2["Path"].ToString());
@@ -428,14 +428,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             drs[0]["Migrated"] = userInfo.Migrated;
 
                             // 移行情報テーブル
-                            DataRow[] MigrateUserShellFolders = xml.Tables["MigrateUserShellFolders"].Select("Sid='" + userInfo.Sid?.Replace("'", "''") + "'");
+                            DataRow[] migrateRows = xml.Tables["MigrateUserShellFolders"].Select("Sid='" + userInfo.Sid?.Replace("'", "''") + "'");
                             // Only move rows already on file are refreshed. Ids the user gained
                             // since are not added, and one-time rows of a user already on file are
                             // left as they are.
-                            if (MigrateUserShellFolders != null && MigrateUserShellFolders.Length > 0)
+                            if (migrateRows != null && migrateRows.Length > 0)
                             {
                                 // 該当する行があるので、更新する
-                                foreach (DataRow dr2 in MigrateUserShellFolders)
+                                foreach (DataRow dr2 in migrateRows)
                                 {
                                     UserShellFolder id = (UserShellFolder)dr2["Id"];
                                     dr2["To"] = userInfo.MigrateUserShellFolders[id]?.To?.ExpandPath;
@@ -465,22 +465,22 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             xml.Tables["Users"].Rows.Add(dr);
 
                             // 移行情報テーブル
-                            DataRow[] MigrateUserShellFolders = xml.Tables["MigrateUserShellFolders"].Select("Sid='" + userInfo.Sid?.Replace("'", "''") + "'");
-                            if (MigrateUserShellFolders != null && MigrateUserShellFolders.Length > 0)
+                            DataRow[] migrateRows = xml.Tables["MigrateUserShellFolders"].Select("Sid='" + userInfo.Sid?.Replace("'", "''") + "'");
+                            if (migrateRows != null && migrateRows.Length > 0)
                             {
-                                for (int i = MigrateUserShellFolders.Length - 1; i >= 0; i--)
+                                for (int i = migrateRows.Length - 1; i >= 0; i--)
                                 {
-                                    MigrateUserShellFolders[i].Delete();
+                                    migrateRows[i].Delete();
                                 }
                             }
 
                             // ワンタイムワークスペーステーブル
-                            DataRow[] OnetimeUserShellFolders = xml.Tables["OnetimeUserShellFolders"].Select("Sid='" + userInfo.Sid?.Replace("'", "''") + "'");
-                            if (OnetimeUserShellFolders != null && OnetimeUserShellFolders.Length > 0)
+                            DataRow[] onetimeRows = xml.Tables["OnetimeUserShellFolders"].Select("Sid='" + userInfo.Sid?.Replace("'", "''") + "'");
+                            if (onetimeRows != null && onetimeRows.Length > 0)
                             {
-                                for (int i = OnetimeUserShellFolders.Length - 1; i >= 0; i--)
+                                for (int i = onetimeRows.Length - 1; i >= 0; i--)
                                 {
-                                    OnetimeUserShellFolders[i].Delete();
+                                    onetimeRows[i].Delete();
                                 }
                             }
 
