@@ -371,7 +371,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         "Load and Read xml file failed", "Save");
                 }
 
-                if (psgdErr != 0)
+                if (psgdErr != PsgdErr.Success_Start)
                 {
                     // 元のファイルが破損している場合、バックアップファイルを読み込んでみる
                     try
