@@ -25,28 +25,28 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // FindFirstFileW returns -1 when the directory is missing or nothing matches. The
             // method then returns 0 without changing anything.
             IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
-            Win32API.WIN32_FIND_DATAW da;
-            IntPtr ds = INVALID_HANDLE_VALUE;
+            Win32API.WIN32_FIND_DATAW findData;
+            IntPtr findHandle = INVALID_HANDLE_VALUE;
             try
             {
                 // Appends a trailing backslash so the pattern and child paths join correctly, e.g.
                 // "C:\a" becomes "C:\a\*".
                 dir += dir.EndsWith(@"\") ? "" : @"\";
-                ds = Win32API.FindFirstFileW(dir + "*", out da);
-                if (ds != INVALID_HANDLE_VALUE)
+                findHandle = Win32API.FindFirstFileW(dir + "*", out findData);
+                if (findHandle != INVALID_HANDLE_VALUE)
                 {
                     do
                     {
                         // Find enumeration returns "." and ".."; recursing into them would never
                         // end.
-                        if (da.cFileName == "." || da.cFileName == "..")
+                        if (findData.cFileName == "." || findData.cFileName == "..")
                         {
                             continue;
                         }
 
-                        string pathName = dir + da.cFileName;
+                        string pathName = dir + findData.cFileName;
 
-                        if ((da.dwFileAttributes & Win32API.FileAttributes.Directory) != 0)
+                        if ((findData.dwFileAttributes & Win32API.FileAttributes.Directory) != 0)
                         {
                             RemoveReadonlyAttribute(pathName);
                             Win32API.FileAttributes fa1;
@@ -63,7 +63,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             fa2 &= (Win32API.FileAttributes)(0xFFFFFFFF - (uint)Win32API.FileAttributes.Readonly);
                             Win32API.SetFileAttributes(pathName, fa2);
                         }
-                    } while (Win32API.FindNextFile(ds, out da));
+                    } while (Win32API.FindNextFile(findHandle, out findData));
                 }
             }
 
@@ -76,9 +76,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             finally
             {
                 // Each recursion level closes only its own find handle.
-                if (ds != INVALID_HANDLE_VALUE)
+                if (findHandle != INVALID_HANDLE_VALUE)
                 {
-                    Win32API.FindClose(ds);
+                    Win32API.FindClose(findHandle);
                 }
             }
 
@@ -134,23 +134,23 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             int res = 0;
             Log.Write(LogLevels.Debug, LogTypes.Enter, 0, null, "Listing");
             IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
-            Win32API.WIN32_FIND_DATAW da;
-            IntPtr ds = INVALID_HANDLE_VALUE;
+            Win32API.WIN32_FIND_DATAW findData;
+            IntPtr findHandle = INVALID_HANDLE_VALUE;
             try
             {
                 dir += dir.EndsWith(@"\") ? "" : @"\";
-                ds = Win32API.FindFirstFileW(dir + "*", out da);
-                if (ds != INVALID_HANDLE_VALUE)
+                findHandle = Win32API.FindFirstFileW(dir + "*", out findData);
+                if (findHandle != INVALID_HANDLE_VALUE)
                 {
                     do
                     {
-                        if (da.cFileName == "." || da.cFileName == "..")
+                        if (findData.cFileName == "." || findData.cFileName == "..")
                         {
                             continue;
                         }
 
-                        string pathName = dir + da.cFileName;
-                        if ((da.dwFileAttributes & Win32API.FileAttributes.Directory) != 0)
+                        string pathName = dir + findData.cFileName;
+                        if ((findData.dwFileAttributes & Win32API.FileAttributes.Directory) != 0)
                         {
                             Listing(list, pathName, ref listDirs, ref listFiles, ref listSize);
                             listDirs += 1;
@@ -160,13 +160,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             listFiles += 1;
                             // The size comes in two 32-bit halves. High 1 and low 16 give
                             // 4294967312 bytes.
-                            listSize += ((long)da.nFileSizeHigh * 0x100000000 + (long)da.nFileSizeLow);
+                            listSize += ((long)findData.nFileSizeHigh * 0x100000000 + (long)findData.nFileSizeLow);
                             // Flag names come as "Readonly, Archive" and become "Readonly |
                             // Archive". The comma that follows is then the only one before the
                             // path, e.g. "Readonly | Archive,C:\x\a.txt".
-                            list.WriteLine(da.dwFileAttributes.ToString().Replace(",", " |") + "," + pathName);
+                            list.WriteLine(findData.dwFileAttributes.ToString().Replace(",", " |") + "," + pathName);
                         }
-                    } while (Win32API.FindNextFile(ds, out da));
+                    } while (Win32API.FindNextFile(findHandle, out findData));
                 }
             }
             catch (Exception ex)
@@ -176,9 +176,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             }
             finally
             {
-                if (ds != INVALID_HANDLE_VALUE)
+                if (findHandle != INVALID_HANDLE_VALUE)
                 {
-                    Win32API.FindClose(ds);
+                    Win32API.FindClose(findHandle);
                 }
             }
 
