@@ -49,19 +49,19 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if ((findData.dwFileAttributes & Win32API.FileAttributes.Directory) != 0)
                         {
                             RemoveReadonlyAttribute(pathName);
-                            Win32API.FileAttributes fa1;
-                            fa1 = Win32API.GetFileAttributes(pathName);
+                            Win32API.FileAttributes attributes;
+                            attributes = Win32API.GetFileAttributes(pathName);
                             // The mask has every bit set except Readonly, so only that flag is
                             // cleared. For example, Readonly|Archive becomes Archive.
-                            fa1 &= (Win32API.FileAttributes)(0xFFFFFFFF - (uint)Win32API.FileAttributes.Readonly);
-                            Win32API.SetFileAttributes(pathName, fa1);
+                            attributes &= (Win32API.FileAttributes)(0xFFFFFFFF - (uint)Win32API.FileAttributes.Readonly);
+                            Win32API.SetFileAttributes(pathName, attributes);
                         }
                         else
                         {
-                            Win32API.FileAttributes fa2;
-                            fa2 = Win32API.GetFileAttributes(pathName);
-                            fa2 &= (Win32API.FileAttributes)(0xFFFFFFFF - (uint)Win32API.FileAttributes.Readonly);
-                            Win32API.SetFileAttributes(pathName, fa2);
+                            Win32API.FileAttributes attributes;
+                            attributes = Win32API.GetFileAttributes(pathName);
+                            attributes &= (Win32API.FileAttributes)(0xFFFFFFFF - (uint)Win32API.FileAttributes.Readonly);
+                            Win32API.SetFileAttributes(pathName, attributes);
                         }
                     } while (Win32API.FindNextFile(findHandle, out findData));
                 }
