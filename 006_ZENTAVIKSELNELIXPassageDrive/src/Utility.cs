@@ -197,7 +197,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             DriveBits drives = DriveBits.Unknown;
             try
             {
-                drives = (DriveBits)(uint)(1 << (int)(driveLetter.ToString().ToUpper()[0] - 'A'));
+                drives = (DriveBits)(uint)(1 << (driveLetter.ToString().ToUpper()[0] - 'A'));
             }
             catch (Exception excp)
             {
