@@ -90,16 +90,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         /// Restores into OriginalUserFolder. RestoreToMovedOD does the same copy but targets the
         /// account's current UserFolder.
         /// </summary>
-        public static int Restore(IUserInfo _user, IRemoteStorageAccount _oda)
+        public static int Restore(IUserInfo _user, IRemoteStorageAccount account)
         {
             int ret = 0;
             Log.Write(LogLevels.Debug, LogTypes.Enter, 0, null, nameof(Restore));
             try
             {
-                string sourceDir = _user.PsgdUserDataDir.ExpandPathWithoutBackslash + "\\Workspaces\\" + _oda.ConfiguredTenantId;
+                string sourceDir = _user.PsgdUserDataDir.ExpandPathWithoutBackslash + "\\Workspaces\\" + account.ConfiguredTenantId;
                 if (System.IO.Directory.Exists(sourceDir))
                 {
-                    XDir XdirWorkspaceFolder = new XDir(_oda.OriginalUserFolder.ExpandPathWithoutBackslash + "\\" + Env.WORKSPACE_ROOT_FOLDERNAME);
+                    XDir XdirWorkspaceFolder = new XDir(account.OriginalUserFolder.ExpandPathWithoutBackslash + "\\" + Env.WORKSPACE_ROOT_FOLDERNAME);
                     if (XdirWorkspaceFolder.Exists == false
                         && XdirWorkspaceFolder.Create() != 0)
                     {
@@ -113,7 +113,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                         try
                         {
-                            Log.Write(LogLevels.Debug, LogTypes.Information, ret, "Restore RemoteStorageAccount[" + _oda.DisplayName + "] src[" + file + "]" + " dest[" + dest + "]", nameof(Restore));
+                            Log.Write(LogLevels.Debug, LogTypes.Information, ret, "Restore RemoteStorageAccount[" + account.DisplayName + "] src[" + file + "]" + " dest[" + dest + "]", nameof(Restore));
                             // Live files with the same name are overwritten by the backup copy.
                             System.IO.File.Copy(file, dest, true);
                         }
@@ -134,16 +134,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             return ret;
         }
 
-        public static int RestoreToMovedOD(IUserInfo _user, IRemoteStorageAccount _oda)
+        public static int RestoreToMovedOD(IUserInfo _user, IRemoteStorageAccount account)
         {
             int ret = 0;
             Log.Write(LogLevels.Debug, LogTypes.Enter, 0, null, nameof(RestoreToMovedOD));
             try
             {
-                string sourceDir = _user.PsgdUserDataDir.ExpandPathWithoutBackslash + "\\Workspaces\\" + _oda.ConfiguredTenantId;
+                string sourceDir = _user.PsgdUserDataDir.ExpandPathWithoutBackslash + "\\Workspaces\\" + account.ConfiguredTenantId;
                 if (System.IO.Directory.Exists(sourceDir))
                 {
-                    XDir XdirWorkspaceFolder = new XDir(_oda.UserFolder.ExpandPathWithoutBackslash + "\\" + Env.WORKSPACE_ROOT_FOLDERNAME);
+                    XDir XdirWorkspaceFolder = new XDir(account.UserFolder.ExpandPathWithoutBackslash + "\\" + Env.WORKSPACE_ROOT_FOLDERNAME);
                     // The result of Create is not checked. Files are copied only when the later
                     // Exists check reports the folder, and 0 is returned either way.
                     if (XdirWorkspaceFolder.Exists == false)
@@ -159,7 +159,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                             try
                             {
-                                Log.Write(LogLevels.Debug, LogTypes.Information, ret, "RestoreToMovedOD RemoteStorageAccount[" + _oda.DisplayName + "] src[" + file + "]" + " dest[" + dest + "]", nameof(RestoreToMovedOD));
+                                Log.Write(LogLevels.Debug, LogTypes.Information, ret, "RestoreToMovedOD RemoteStorageAccount[" + account.DisplayName + "] src[" + file + "]" + " dest[" + dest + "]", nameof(RestoreToMovedOD));
                                 System.IO.File.Copy(file, dest, true);
                             }
                             catch (Exception ex)
