@@ -116,13 +116,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             try
             {
                 // Check Duplicate
-                IEnumerable<WorkspaceInfo> query1 = from w in this
+                IEnumerable<WorkspaceInfo> matches = from w in this
                                                     where string.Compare(w.Id, workspaceInfo.Id, true) == 0
                                                     || string.Compare(w.FolderName, workspaceInfo.FolderName, true) == 0
                                                     select w;
-                if (query1 != null)
+                if (matches != null)
                 {
-                    if (query1.Count() > 0)
+                    if (matches.Count() > 0)
                     {
                         return;
                     }
@@ -146,15 +146,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             WorkspaceInfo retObj = null;
             try
             {
-                IEnumerable<WorkspaceInfo> query1 = from w in this
+                IEnumerable<WorkspaceInfo> matches = from w in this
                                                     where string.Compare(w.Id, id, true) == 0
                                                     select w;
-                if (query1 != null)
+                if (matches != null)
                 {
                     // First throws when nothing matches, and the catch turns that into a null
                     // return, so a miss also writes an exception log entry. Matching ignores case
                     // and returns the earliest entry.
-                    retObj = query1.First();
+                    retObj = matches.First();
                 }
             }
             catch (Exception ex)
@@ -175,14 +175,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             WorkspaceInfo retObj = null;
             try
             {
-                IEnumerable<WorkspaceInfo> query1 = from w in this
+                IEnumerable<WorkspaceInfo> matches = from w in this
                                                     where string.Compare(w.FolderName, folderName, true) == 0
                                                     select w;
-                if (query1 != null)
+                if (matches != null)
                 {
                     // Same rule as FindId: a miss returns null through the caught exception from
                     // First.
-                    retObj = query1.First();
+                    retObj = matches.First();
                 }
             }
             catch (Exception ex)
@@ -203,14 +203,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             WorkspaceInfo retObj = null;
             try
             {
-                IEnumerable<WorkspaceInfo> query1 = from w in this
+                IEnumerable<WorkspaceInfo> matches = from w in this
                                                     where string.Compare(w.DisplayName, displayName, true) == 0
                                                     select w;
-                if (query1 != null)
+                if (matches != null)
                 {
                     // Same rule as FindId: a miss returns null through the caught exception from
                     // First.
-                    retObj = query1.First();
+                    retObj = matches.First();
                 }
             }
             catch (Exception ex)
