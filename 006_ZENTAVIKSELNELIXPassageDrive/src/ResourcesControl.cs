@@ -34,38 +34,38 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         public string GetWorkspacetypename()
         {
             Log.Write(LogLevels.Debug, LogTypes.Enter, 0, null, System.Reflection.MethodBase.GetCurrentMethod().Name);
-            string _WorkspaceType = string.Empty;
+            string typeName = string.Empty;
             try
             {
                 switch (Env.WorkspaceType)
                 {
                     case WorkspaceType.Workfolder:
-                        _WorkspaceType = "STR_WORKFOLDER";
+                        typeName = "STR_WORKFOLDER";
                         break;
                     case WorkspaceType.BoxDrive:
-                        _WorkspaceType = "STR_BOXDRIVE";
+                        typeName = "STR_BOXDRIVE";
                         break;
                     // Every workspace type other than Workfolder and BoxDrive is labelled as
                     // OneDrive.
                     default:
-                        _WorkspaceType = "STR_ONEDRIVE";
+                        typeName = "STR_ONEDRIVE";
                         break;
                 }
                 var res = GetResource();
-                PropertyInfo propertyInfo = res.GetType().GetProperty(_WorkspaceType);
+                PropertyInfo propertyInfo = res.GetType().GetProperty(typeName);
                 // If the resource class has no such property, the key itself (e.g. "STR_BOXDRIVE")
                 // is returned as the label.
                 if (propertyInfo != null)
                 {
-                    _WorkspaceType = (string)propertyInfo.GetValue(res, null);
+                    typeName = (string)propertyInfo.GetValue(res, null);
                 }
             }
             catch (Exception e)
             {
                 Log.WriteException(e.HResult, e, System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
-            Log.Write(LogLevels.Debug, LogTypes.Exit, 0, _WorkspaceType, System.Reflection.MethodBase.GetCurrentMethod().Name);
-            return _WorkspaceType;
+            Log.Write(LogLevels.Debug, LogTypes.Exit, 0, typeName, System.Reflection.MethodBase.GetCurrentMethod().Name);
+            return typeName;
         }
 
         public string GetResourcesText(string keyWord)
