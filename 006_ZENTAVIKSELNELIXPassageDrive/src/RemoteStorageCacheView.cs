@@ -402,15 +402,15 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     if (User != null)
                         dir = User.PsgdUserDataDir.ExpandPathWithoutBackslash;
                     //// 表示しないファイルが削除されていた場合は配列から除去
-                    bool chk_plate_file_exits = false;
-                    List<RemoteStorageCacheViewInfo> plate_file_not_exits = null;
+                    bool checkFileExists = false;
+                    List<RemoteStorageCacheViewInfo> missingFiles = null;
                     // Checking whether files exist is limited to once per
                     // PlateFileExistsCheckInterval seconds since LastSaveTime. With 60, saves
                     // within a minute of the last one that wrote data skip File.Exists.
                     if ((DateTime.Now - LastSaveTime) >= TimeSpan.FromSeconds(Settings.PlateFileExistsCheckInterval))
                     {
-                        chk_plate_file_exits = true; //存在チェックする
-                        plate_file_not_exits = new List<RemoteStorageCacheViewInfo>();
+                        checkFileExists = true; //存在チェックする
+                        missingFiles = new List<RemoteStorageCacheViewInfo>();
                     }
 
                     foreach (WorkspaceInfo workspace in Workspaces)
@@ -436,14 +436,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     if (Settings.PlateItemMaxDisplay > 0 && written < Settings.PlateItemMaxDisplay)
                                     {
                                         //存在チェック
-                                        if (chk_plate_file_exits == true && File.Exists(i.FilePath) == false)
+                                        if (checkFileExists == true && File.Exists(i.FilePath) == false)
                                         {
                                             // A missing file is marked Saved so the ancestor pass
                                             // skips it. It is only collected here and removed
                                             // after both loops, because removing from this list
                                             // while it is being enumerated throws.
                                             i.Saved = true;
-                                            plate_file_not_exits.Add(i);
+                                            missingFiles.Add(i);
                                             // Skipping the line also skips written++, so missing files
                                             // do not use up the display quota.
                                             continue;
@@ -498,10 +498,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 if (Settings.PlateItemMaxDisplay > 0 && written < Settings.PlateItemMaxDisplay)
                                 {
                                     //存在チェック
-                                    if (chk_plate_file_exits == true && File.Exists(i.FilePath) == false)
+                                    if (checkFileExists == true && File.Exists(i.FilePath) == false)
                                     {
                                         i.Saved = true;
-                                        plate_file_not_exits.Add(i);
+                                        missingFiles.Add(i);
                                         continue;
                                     }
 
@@ -528,13 +528,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     // 表示しないファイルがあったら削除
                     try
                     {
-                        if (chk_plate_file_exits == true)
+                        if (checkFileExists == true)
                         {
-                            if(plate_file_not_exits != null)
+                            if(missingFiles != null)
                             {
-                                if (plate_file_not_exits.Count > 0)
+                                if (missingFiles.Count > 0)
                                 {
-                                    foreach (RemoteStorageCacheViewInfo r in plate_file_not_exits)
+                                    foreach (RemoteStorageCacheViewInfo r in missingFiles)
                                     {
                                         this.Remove(r);
                                     }
