@@ -2774,7 +2774,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                 using (RegistryKey rk_personal = Registry.CurrentUser.CreateSubKey("Volatile PassageDrive InitResult", true)) {
                     if (rk_personal != null) {
                         rk_personal.SetValue("InitResult", (int)InitResult, RegistryValueKind.DWord);
-                        rk_personal.SetValue("OnetimeErrorPage", (int)OnetimeErrorPage, RegistryValueKind.DWord);
+                        rk_personal.SetValue("OnetimeErrorPage", OnetimeErrorPage, RegistryValueKind.DWord);
                     }
                 }
             } catch (Exception e) {
