@@ -2474,7 +2474,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             int rtn = 0;
             Log.Write(LogLevels.Level2, LogTypes.Start, 0, null, "RefreshExplorerPolicy");
             try {
-                SHChangeNotify((int)(0x08000000), 0x0000 | 0x1000, IntPtr.Zero, IntPtr.Zero);
+                SHChangeNotify((int)Win32API.HChangeNotifyEventID.SHCNE_ASSOCCHANGED, (int)Win32API.HChangeNotifyFlags.SHCNF_IDLIST | (int)Win32API.HChangeNotifyFlags.SHCNF_FLUSH, IntPtr.Zero, IntPtr.Zero);
             } catch (Exception e) {
                 Log.WriteException(e.HResult, e, "RefreshExplorerPolicy");
                 rtn = 10000;
