@@ -640,7 +640,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         } else if (StatusPage0 == PsgdErr.EPSGD_CFWP_4) {
                             SelectedRemoteStorageAccount = RemoteStorage[0];
                         } else {
-                            SetInitResult(StatusPage0, 0);
+                            SetInitResult(StatusPage0, (int)PsgdInitPageNo.Title);
                         }
                         // CFWP_4 is packed into LastStatus like a failure, even though an account
                         // was selected above.
@@ -648,7 +648,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             && StatusPage0 >= PsgdErr.EPSGD_INTERNAL_0A
                             || perr != PsgdErr.EPSGD_SUCCESS
                             || StatusPage0 == PsgdErr.EPSGD_CFWP_4) {
-                            LastStatus = CreateLastStatusNum(0, perr, StatusPage0);
+                            LastStatus = CreateLastStatusNum((int)PsgdInitPageNo.Title, perr, StatusPage0);
                             // After a failure, the control result is added above bit 8. For
                             // example, page status 0x22 with control result 0x03 becomes 0x322.
                             // The field then never equals the -1 sentinel again.
@@ -780,10 +780,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         if (StatusPage1 == PsgdErr.EPSGD_SUCCESS) {
                             CheckInitResult();
                         } else {
-                            SetInitResult(StatusPage1, 1);
+                            SetInitResult(StatusPage1, (int)PsgdInitPageNo.InputWS);
                         }
                         if (StatusPage1 != PsgdErr.EPSGD_SUCCESS || perr != PsgdErr.EPSGD_SUCCESS) {
-                            LastStatus = CreateLastStatusNum(1, perr, StatusPage1);
+                            LastStatus = CreateLastStatusNum((int)PsgdInitPageNo.InputWS, perr, StatusPage1);
                             StatusPage1 = StatusPage1 + ((int)perr << 8);
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
@@ -812,10 +812,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         if (StatusPage2 == PsgdErr.EPSGD_SUCCESS) {
                             CheckInitResult();
                         } else {
-                            SetInitResult(StatusPage2, 2);
+                            SetInitResult(StatusPage2, (int)PsgdInitPageNo.CreateWS);
                         }
                         if (StatusPage2 != PsgdErr.EPSGD_SUCCESS || perr != PsgdErr.EPSGD_SUCCESS) {
-                            LastStatus = CreateLastStatusNum(2, perr, StatusPage2);
+                            LastStatus = CreateLastStatusNum((int)PsgdInitPageNo.CreateWS, perr, StatusPage2);
                             StatusPage2 = StatusPage2 + ((int)perr << 8);
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
@@ -912,10 +912,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         if (StatusPage3 == PsgdErr.EPSGD_SUCCESS) {
                             CheckInitResult();
                         } else {
-                            SetInitResult(StatusPage3, 3);
+                            SetInitResult(StatusPage3, (int)PsgdInitPageNo.SelectWS);
                         }
                         if (StatusPage3 != PsgdErr.EPSGD_SUCCESS || perr != PsgdErr.EPSGD_SUCCESS) {
-                            LastStatus = CreateLastStatusNum(3, perr, StatusPage3);
+                            LastStatus = CreateLastStatusNum((int)PsgdInitPageNo.SelectWS, perr, StatusPage3);
                             StatusPage3 = StatusPage3 + ((int)perr << 8);
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
@@ -949,10 +949,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         if (StatusPage4 == PsgdErr.EPSGD_SUCCESS) {
                             CheckInitResult();
                         } else {
-                            SetInitResult(StatusPage4, 4);
+                            SetInitResult(StatusPage4, (int)PsgdInitPageNo.ChangeWS);
                         }
                         if (StatusPage4 != PsgdErr.EPSGD_SUCCESS || perr != PsgdErr.EPSGD_SUCCESS) {
-                            LastStatus = CreateLastStatusNum(4, perr, StatusPage4);
+                            LastStatus = CreateLastStatusNum((int)PsgdInitPageNo.ChangeWS, perr, StatusPage4);
                             StatusPage4 = StatusPage4 + ((int)perr << 8);
                         }
                         // Only a clean switch ends the app; a failure plays the page-exit
@@ -975,7 +975,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             Wait(100);
                         }
                         if (StatusPage100 != PsgdErr.EPSGD_SUCCESS) {
-                            SetInitResult(StatusPage100, 100);
+                            SetInitResult(StatusPage100, (int)PsgdInitPageNo.ChangeOnetimeEnv);
                         }
                         // The one-time path always flags LstEnv_OneTime and ends the app, whether
                         // or not it succeeded.
