@@ -191,7 +191,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (StatusError || init.StatusPage0 > PsgdErr.None || init.StatusPage1 > PsgdErr.None || init.StatusPage2 > PsgdErr.None || init.StatusPage3 > PsgdErr.None || init.StatusPage4 > PsgdErr.None)
                     {
-                        init.SetPage(100);
+                        init.SetPage((int)PsgdInitPageNo.ChangeOnetimeEnv);
                         if (StatusError) Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Status Error(1)]");
                         else if (init.StatusPage0 > PsgdErr.None) Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Page(0)]");
                         else if (init.StatusPage1 > PsgdErr.None) Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Page(1)]");
@@ -199,20 +199,20 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         else if (init.StatusPage3 > PsgdErr.None) Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Page(3)]");
                         else if (init.StatusPage4 > PsgdErr.None) Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Page(4)]");
                     }
-                    else if (init.PageIndex == 0 && init.Migrated)
+                    else if (init.PageIndex == (int)PsgdInitPageNo.Title && init.Migrated)
                     {
                         //ＡＤ移行時に移行元でオフラインのファイルは暗号化待機分割ファイルから回復処理したまま次ページに進められるので再度確認する
-                        if (init.SetPage(3) != PsgdErr.None)
+                        if (init.SetPage((int)PsgdInitPageNo.SelectWS) != PsgdErr.None)
                         {
                             StatusError = true;
-                            init.SetPage(100);
+                            init.SetPage((int)PsgdInitPageNo.ChangeOnetimeEnv);
                             Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Status Error(2)]");
                         }
                     }
                     else if (init.NextPage() != PsgdErr.None)
                     {
                         StatusError = true;
-                        init.SetPage(100);
+                        init.SetPage((int)PsgdInitPageNo.ChangeOnetimeEnv);
                         Log.Write(LogLevels.Information, LogTypes.Error, iErrNo, $"Set Onetime Workspace - Reason[Status Error(3)]");
                     }
                     Storyboard PageEnter = FindResource("Storyboard_PageEnter") as Storyboard;
