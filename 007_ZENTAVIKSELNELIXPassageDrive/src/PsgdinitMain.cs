@@ -658,13 +658,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         // title.
                         if (AdminUser || ControlUserMode == ControlUserMode.DISABLE) {
                             parent.Dispatcher.BeginInvoke(new Action(() => {
-                                Storyboard a = parent.FindResource("Storyboard_EndApp") as Storyboard;
-                                parent.BeginStoryboard(a);
+                                Storyboard storyboard = parent.FindResource("Storyboard_EndApp") as Storyboard;
+                                parent.BeginStoryboard(storyboard);
                             }));
                         } else {
                             parent.Dispatcher.BeginInvoke(new Action(() => {
-                                Storyboard a = parent.FindResource("Storyboard_PageExit") as Storyboard;
-                                parent.BeginStoryboard(a);
+                                Storyboard storyboard = parent.FindResource("Storyboard_PageExit") as Storyboard;
+                                parent.BeginStoryboard(storyboard);
                             }));
                         }
                         break;
@@ -787,8 +787,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             StatusPage1 = StatusPage1 + ((int)perr << 8);
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
-                            Storyboard a = parent.FindResource("Storyboard_PageExit") as Storyboard;
-                            parent.BeginStoryboard(a);
+                            Storyboard storyboard = parent.FindResource("Storyboard_PageExit") as Storyboard;
+                            parent.BeginStoryboard(storyboard);
                         }));
                         break;
                     case (int)PsgdInitPageNo.CreateWS:
@@ -819,8 +819,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             StatusPage2 = StatusPage2 + ((int)perr << 8);
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
-                            Storyboard a = parent.FindResource("Storyboard_PageExit") as Storyboard;
-                            parent.BeginStoryboard(a);
+                            Storyboard storyboard = parent.FindResource("Storyboard_PageExit") as Storyboard;
+                            parent.BeginStoryboard(storyboard);
                         }));
                         break;
                     case (int)PsgdInitPageNo.SelectWS:
@@ -919,8 +919,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             StatusPage3 = StatusPage3 + ((int)perr << 8);
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
-                            Storyboard a = parent.FindResource("Storyboard_PageExit") as Storyboard;
-                            parent.BeginStoryboard(a);
+                            Storyboard storyboard = parent.FindResource("Storyboard_PageExit") as Storyboard;
+                            parent.BeginStoryboard(storyboard);
                         }));
                         break;
                     case (int)PsgdInitPageNo.ChangeWS:
@@ -959,13 +959,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         // storyboard instead.
                         if (StatusPage4 == PsgdErr.EPSGD_SUCCESS && perr == PsgdErr.EPSGD_SUCCESS) {
                             parent.Dispatcher.BeginInvoke(new Action(() => {
-                                Storyboard a = parent.FindResource("Storyboard_EndApp") as Storyboard;
-                                parent.BeginStoryboard(a);
+                                Storyboard storyboard = parent.FindResource("Storyboard_EndApp") as Storyboard;
+                                parent.BeginStoryboard(storyboard);
                             }));
                         } else {
                             parent.Dispatcher.BeginInvoke(new Action(() => {
-                                Storyboard a = parent.FindResource("Storyboard_PageExit") as Storyboard;
-                                parent.BeginStoryboard(a);
+                                Storyboard storyboard = parent.FindResource("Storyboard_PageExit") as Storyboard;
+                                parent.BeginStoryboard(storyboard);
                             }));
                         }
                         break;
@@ -987,8 +987,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                             Status_OneTime = PsgdErr.EPSGD_SUCCESS;
                         }
                         parent.Dispatcher.BeginInvoke(new Action(() => {
-                            Storyboard a = parent.FindResource("Storyboard_EndApp") as Storyboard;
-                            parent.BeginStoryboard(a);
+                            Storyboard storyboard = parent.FindResource("Storyboard_EndApp") as Storyboard;
+                            parent.BeginStoryboard(storyboard);
                         }));
                         break;
                 }
