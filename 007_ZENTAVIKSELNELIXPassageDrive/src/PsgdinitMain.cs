@@ -2065,9 +2065,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
             Log.Write(LogLevels.Level2, LogTypes.Start, 0, null, "CheckWorkspaceDir");
             try {
                 string wsroot = _od.UserFolder.ExpandPath + Env.WORKSPACE_ROOT_FOLDERNAME + "\\" + _wsdirname;
-                string _wsdirname2 = Utility.RemoveInvalidFileNameChars(_wsdirname);
+                string sanitizedDirName = Utility.RemoveInvalidFileNameChars(_wsdirname);
                 // Invalid characters are detected by a length change after sanitizing.
-                if (_wsdirname.Length != _wsdirname2.Length) {
+                if (_wsdirname.Length != sanitizedDirName.Length) {
                     perr = PsgdErr.EPSGD_CFWP_A0;
                 }
                 if (perr == PsgdErr.EPSGD_SUCCESS && System.IO.Directory.Exists(wsroot)) {
