@@ -1548,9 +1548,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                     perr = PDUsers.Me.Workspace.CreateWorkspace(PDUsers.Me);
                 }
                 // Applied even after an earlier failure, and its own failure replaces perr.
-                PsgdErr v_perr2 = SetWarkspace(PDUsers.Me, false);
-                if (v_perr2 != PsgdErr.EPSGD_SUCCESS) {
-                    perr = v_perr2;
+                PsgdErr v_perr = SetWarkspace(PDUsers.Me, false);
+                if (v_perr != PsgdErr.EPSGD_SUCCESS) {
+                    perr = v_perr;
                 }
 
                 bool delRSACache = false;
