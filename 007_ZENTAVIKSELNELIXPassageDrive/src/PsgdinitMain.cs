@@ -1497,9 +1497,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive {
                         && selected_rsa.UserFolder.ExpandPathWithoutBackslash.StartsWith(EphemeralDrive.DriveLetter, StringComparison.CurrentCultureIgnoreCase) == true
                         && String.Compare(selected_rsa.OriginalUserFolder.ExpandPathWithoutBackslash, selected_rsa.UserFolder.ExpandPathWithoutBackslash, true) != 0
                         && selected_rsa.UserFolder.Exists) {
-                        XDir pasccount_rsa = new XDir(PDUsers.Me.SyncDriveUserRootPath + "\\" + selected_rsa.SyncFolderRootName);
-                        if (string.Compare(selected_rsa.UserFolder.ExpandPathWithoutBackslash, pasccount_rsa.ExpandPathWithoutBackslash, true) != 0) {
-                            Log.Write(LogLevels.Level1, LogTypes.Message, 0, string.Format("Sync:{0}. Change user folder.", pasccount_rsa), "Page4");
+                        XDir syncUserFolder = new XDir(PDUsers.Me.SyncDriveUserRootPath + "\\" + selected_rsa.SyncFolderRootName);
+                        if (string.Compare(selected_rsa.UserFolder.ExpandPathWithoutBackslash, syncUserFolder.ExpandPathWithoutBackslash, true) != 0) {
+                            Log.Write(LogLevels.Level1, LogTypes.Message, 0, string.Format("Sync:{0}. Change user folder.", syncUserFolder), "Page4");
                             changepath = true;
                         } else {
                             changepath = false;
