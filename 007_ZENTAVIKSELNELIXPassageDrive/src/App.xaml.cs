@@ -459,10 +459,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         // quotes after them, so only spaces outside quotes split the command. For
                         // `"C:\A B\x.exe" /q "p r"` the first piece is `"C:\A B\x.exe"` with its
                         // quotes kept, and the rest is ` /q "p r"` with its leading space.
-                        string replace = @" +(?=(?:[^""]*""[^""]*"")*[^""]*$)";
+                        string splitPattern = @" +(?=(?:[^""]*""[^""]*"")*[^""]*$)";
                         // If the split takes longer than 500 ms it throws. The outer catch then
                         // ends the loop, and the remaining scripts in the dictionary are not run.
-                        string[] tmp = Regex.Split(cmd.Trim(), replace, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
+                        string[] tmp = Regex.Split(cmd.Trim(), splitPattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
                         filePath = tmp[0];
                         // The arguments are cut from the trimmed command by length instead of
                         // being rejoined from the split pieces, so quoting and spacing inside them
