@@ -462,8 +462,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         string splitPattern = @" +(?=(?:[^""]*""[^""]*"")*[^""]*$)";
                         // If the split takes longer than 500 ms it throws. The outer catch then
                         // ends the loop, and the remaining scripts in the dictionary are not run.
-                        string[] tmp = Regex.Split(cmd.Trim(), splitPattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
-                        filePath = tmp[0];
+                        string[] pieces = Regex.Split(cmd.Trim(), splitPattern, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(500));
+                        filePath = pieces[0];
                         // The arguments are cut from the trimmed command by length instead of
                         // being rejoined from the split pieces, so quoting and spacing inside them
                         // stay exactly as stored.
