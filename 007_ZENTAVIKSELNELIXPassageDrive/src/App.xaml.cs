@@ -412,12 +412,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // The lParam "Environment" asks top-level windows such as Explorer to reload the
                 // environment from the registry. Processes they start afterwards then see the new
                 // values.
-                IntPtr result = Marshal.StringToHGlobalAuto("Environment");
+                IntPtr environmentParam = Marshal.StringToHGlobalAuto("Environment");
                 //タイムアウト：5秒
                 IntPtr result2 = Win32API.SendMessageTimeout( Win32API.HWND_BROADCAST
                                                             , Win32API.WM_SETTINGCHANGE
                                                             , IntPtr.Zero
-                                                            , result
+                                                            , environmentParam
                                                             , Win32API.SendMessageTimeoutFlags.SMTO_NORMAL
                                                             , 5000
                                                             , out lpdwResult);
