@@ -414,16 +414,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 // values.
                 IntPtr environmentParam = Marshal.StringToHGlobalAuto("Environment");
                 //タイムアウト：5秒
-                IntPtr result2 = Win32API.SendMessageTimeout( Win32API.HWND_BROADCAST
+                IntPtr sendResult = Win32API.SendMessageTimeout( Win32API.HWND_BROADCAST
                                                             , Win32API.WM_SETTINGCHANGE
                                                             , IntPtr.Zero
                                                             , environmentParam
                                                             , Win32API.SendMessageTimeoutFlags.SMTO_NORMAL
                                                             , 5000
                                                             , out lpdwResult);
-                // SendMessageTimeout waits up to 5000 ms for each window. result2 is zero on
+                // SendMessageTimeout waits up to 5000 ms for each window. sendResult is zero on
                 // failure or timeout, and both values are only logged.
-                Log.Write(LogLevels.ForTroubleInvestigation, LogTypes.ReturnValue, 0, $"result={lpdwResult.ToString()},result2={result2.ToString()}", "SetEnvironmentVariableAndExecuteLogonScript");
+                Log.Write(LogLevels.ForTroubleInvestigation, LogTypes.ReturnValue, 0, $"result={lpdwResult.ToString()},result2={sendResult.ToString()}", "SetEnvironmentVariableAndExecuteLogonScript");
             }
             catch (Exception exp)
             {
