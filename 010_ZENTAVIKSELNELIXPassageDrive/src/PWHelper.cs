@@ -68,7 +68,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // back into SetPassword. It is re-added whatever Attach holds.
             passwordBox.PasswordChanged -= PasswordChanged;
 
-            if (!(bool)GetIsUpdating(passwordBox))
+            if (!GetIsUpdating(passwordBox))
             {
                 passwordBox.Password = (string)e.NewValue;
             }
