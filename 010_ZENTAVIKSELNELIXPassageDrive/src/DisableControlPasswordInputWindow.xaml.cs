@@ -171,7 +171,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 			}
 			catch (Exception e)
 			{
-				Log.WriteException((int)e.HResult, e, "ButtonClick");
+				Log.WriteException(e.HResult, e, "ButtonClick");
 			}
 		}
 
