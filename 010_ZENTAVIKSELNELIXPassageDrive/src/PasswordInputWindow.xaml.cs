@@ -132,7 +132,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 				}
 				catch (Exception e)
 				{
-					Log.WriteException((int)e.HResult, e, "ButtonClick");
+					Log.WriteException(e.HResult, e, "ButtonClick");
 				}
 
 				return;
