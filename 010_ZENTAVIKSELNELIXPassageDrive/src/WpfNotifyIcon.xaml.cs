@@ -211,7 +211,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // the current mode.
             if (e.Button == MouseButtons.Left)
             {
-                //When it is admin mode, want to improved setting.(CT#AC-041,CT#AC-060)
+                //When it is admin mode, want to improved setting.
                 if (mainWindow != null && App.IsAdminControl == false && App.IsOnetimeMode == false)
                 {
                     // Any state other than Hidden, including Collapsed, becomes Hidden.
@@ -251,7 +251,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             t.MenuItems.Add(mi_Option);
 
             //In the admin mode, It does not display the admin mode switching item.
-            //When the admin passwd is not set, the management switching item is not displayed. (CT#AC-287)
+            //When the admin passwd is not set, the management switching item is not displayed.
             if (App.IsAdminControl == false)
             {
                 // The admin mode item needs both an activation mode and a stored admin password
@@ -1145,7 +1145,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         private void RestoreDesktopIcon_Click(object sender, EventArgs e)
         {
-            //(SNo.42)(CT#AC-039) Restore processing of desktop icon position
+            //Restore processing of desktop icon position
             if (mainWindow.RestoreDesktopIcon(true) == 0)
             {
                 // Update the menu.
