@@ -237,18 +237,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
             Log.Write(LogLevels.LOG_DETAIL, LogTypes.IN);
 
-            System.Windows.Forms.ContextMenu t = notifyIcon.ContextMenu;
-            if (t == null)
+            System.Windows.Forms.ContextMenu contextMenu = notifyIcon.ContextMenu;
+            if (contextMenu == null)
             {
-                t = new System.Windows.Forms.ContextMenu();
+                contextMenu = new System.Windows.Forms.ContextMenu();
             }
 
             // The existing menu is reused and emptied, so items are not added twice across clicks.
-            t.MenuItems.Clear();
+            contextMenu.MenuItems.Clear();
 
             string strOption = StrLang("オプション", "Option", "Option");
             System.Windows.Forms.MenuItem mi_Option = new System.Windows.Forms.MenuItem(strOption, LicenseActivationItem_Click);
-            t.MenuItems.Add(mi_Option);
+            contextMenu.MenuItems.Add(mi_Option);
 
             //In the admin mode, It does not display the admin mode switching item.
             //When the admin passwd is not set, the management switching item is not displayed.
@@ -260,7 +260,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     string strDisableControl = StrLang("管理モードに切り替える", "Switch to admin mode", "禁用开关工作区");
                     System.Windows.Forms.MenuItem itemDisableControl = new System.Windows.Forms.MenuItem(strDisableControl, DisableControlItem_Click);
-                    t.MenuItems.Add(itemDisableControl);
+                    contextMenu.MenuItems.Add(itemDisableControl);
                 }
             }
 
@@ -275,18 +275,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     string strSaveIconPos = StrLang("アイコンの位置を保存する", "Save icon position", "保存图标位置");
                     System.Windows.Forms.MenuItem itemSaveIconPos = new System.Windows.Forms.MenuItem(strSaveIconPos, BackupDesktopIcon_Click);
-                    t.MenuItems.Add(itemSaveIconPos);
+                    contextMenu.MenuItems.Add(itemSaveIconPos);
 
                     string strRestoreIconPos = StrLang("アイコンの位置を復元する", "Restore icon position", "恢复图标位置");
                     System.Windows.Forms.MenuItem itemRestoreIconPos = new System.Windows.Forms.MenuItem(strRestoreIconPos, RestoreDesktopIcon_Click);
                     // The restore item is disabled in YRLDASKTOP mode and enabled only in
                     // NCDESKTOP mode.
                     itemRestoreIconPos.Enabled = mainWindow.CurrentDesktopIconSaveMode == DesktopIcon.DesktopIconSaveMode.YRLDASKTOP ? false: true;
-                    t.MenuItems.Add(itemRestoreIconPos);
+                    contextMenu.MenuItems.Add(itemRestoreIconPos);
                 }
             }
  
-            notifyIcon.ContextMenu = t;
+            notifyIcon.ContextMenu = contextMenu;
 
             Log.Write(LogLevels.LOG_DETAIL, LogTypes.OUT);
         }
