@@ -246,10 +246,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 int secondTime = 0;
 
-                TimeSpan remainTime = DateTime.Now - this.startTimer;
+                TimeSpan elapsedTime = DateTime.Now - this.startTimer;
                 // Uses wall-clock time, not a tick count, so late or skipped ticks cause no drift.
                 // Example: timeLeft 60 and 12.7 s elapsed gives (int)12.7 = 12, so 48 is shown.
-                secondTime = this.timeLeft - (int)remainTime.TotalSeconds;
+                secondTime = this.timeLeft - (int)elapsedTime.TotalSeconds;
 
                 Log.Write(LogLevels.InnerStartAndFinish, LogTypes.MethodArguments, String.Format("Now:{0} Remain:{1}", DateTime.Now, secondTime));
 
