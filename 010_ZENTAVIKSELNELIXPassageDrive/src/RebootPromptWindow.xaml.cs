@@ -244,23 +244,23 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             try
             {
-                int secondTime = 0;
+                int remainingSeconds = 0;
 
                 TimeSpan elapsedTime = DateTime.Now - this.startTimer;
                 // Uses wall-clock time, not a tick count, so late or skipped ticks cause no drift.
                 // Example: timeLeft 60 and 12.7 s elapsed gives (int)12.7 = 12, so 48 is shown.
-                secondTime = this.timeLeft - (int)elapsedTime.TotalSeconds;
+                remainingSeconds = this.timeLeft - (int)elapsedTime.TotalSeconds;
 
-                Log.Write(LogLevels.InnerStartAndFinish, LogTypes.MethodArguments, String.Format("Now:{0} Remain:{1}", DateTime.Now, secondTime));
+                Log.Write(LogLevels.InnerStartAndFinish, LogTypes.MethodArguments, String.Format("Now:{0} Remain:{1}", DateTime.Now, remainingSeconds));
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     // Negative remaining time is shown as 0.
                     this.DisplayMessage =
-                        this._countdownMessage.Replace("%Time%", ((secondTime >= 0) ? secondTime.ToString() : "0"));
+                        this._countdownMessage.Replace("%Time%", ((remainingSeconds >= 0) ? remainingSeconds.ToString() : "0"));
                 }));
 
-                if (secondTime <= 0)
+                if (remainingSeconds <= 0)
                 {
                     Log.Write(LogLevels.Information, LogTypes.MethodArguments, "Shutdown started because it timed out.");
                     ExecuteReboot();
