@@ -527,10 +527,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
       try
       {
         var ps = new ProcessStartInfo("explorer.exe");
-        var o = (CachedFile)listbox_CachedFiles.SelectedValue;
+        var selectedFile = (CachedFile)listbox_CachedFiles.SelectedValue;
         // Opens Explorer with the file selected. SelectedValue is the item itself because no
         // SelectedValuePath is set.
-        ps.Arguments = @"/select," + o.FilePath;
+        ps.Arguments = @"/select," + selectedFile.FilePath;
         ps.UseShellExecute = false;
         Process.Start(ps);
         // Marks the double-click handled so the ListBox does not process it further.
