@@ -778,8 +778,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             // the list.
             if (CachedFiles.FirstOrDefault(a => { return String.Compare(a.Id, info.Id, true) == 0; }) == null)
             { //あらたにキャッシぃされたファイルなど
-              var rs = new CachedFile(info, this.AvailabilityStatusColId);
-              CachedFiles.Insert(0, rs);
+              CachedFiles.Insert(0, new CachedFile(info, this.AvailabilityStatusColId));
             }
           }
         }
