@@ -983,8 +983,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         // Changes are reported only after the first fill, so the initial load stays silent.
         if(!fEmpty && fUpdate)
         {
-          var ev = new EventArgs();
-          this.OnShowBalloonTip(ev, StrLang("ワークスペースに変更がありました。", "There was a change in the Workspace.", "工作区已变更。"));
+          this.OnShowBalloonTip(new EventArgs(), StrLang("ワークスペースに変更がありました。", "There was a change in the Workspace.", "工作区已变更。"));
         }
       }
       catch (Exception ex)
