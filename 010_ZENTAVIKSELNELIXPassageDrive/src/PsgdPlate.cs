@@ -292,12 +292,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             // Settings are in seconds and clamped to at least one second. For example, 0 or a
             // negative value gives 1000 ms, and 5 gives 5000 ms.
-            var ms = Settings.PlateViewInterval * 1000;
-            if (ms < 1000)
+            var viewIntervalMs = Settings.PlateViewInterval * 1000;
+            if (viewIntervalMs < 1000)
             {
-              ms = 1000;
+              viewIntervalMs = 1000;
             }
-            this.CachedFilesWatchTimer = new System.Timers.Timer(ms);
+            this.CachedFilesWatchTimer = new System.Timers.Timer(viewIntervalMs);
             this.CachedFilesWatchTimer.AutoReset = true;
             this.CachedFilesWatchTimer.Elapsed += this.CachedFilesWatchTimer_Elapsed;
             this.CachedFilesWatchTimer.Start();
@@ -306,12 +306,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             this.WorkSpaceInfosView = CollectionViewSource.GetDefaultView(WSInfos);
             this.WorkspaceSelector.DataContext = WorkSpaceInfosView;
 
-            var ms2 = Settings.PlateWorkspaceInterval * 1000;
-            if (ms2 < 1000)
+            var workspaceIntervalMs = Settings.PlateWorkspaceInterval * 1000;
+            if (workspaceIntervalMs < 1000)
             {
-              ms2 = 1000;
+              workspaceIntervalMs = 1000;
             }
-            this.WorkspaceInfoWatchTimer = new System.Timers.Timer(ms2);
+            this.WorkspaceInfoWatchTimer = new System.Timers.Timer(workspaceIntervalMs);
             this.WorkspaceInfoWatchTimer.AutoReset = true;
             this.WorkspaceInfoWatchTimer.Elapsed += this.WorkspaceInfoWatchTimer_Elapsed;
             this.WorkspaceInfoWatchTimer.Start();
