@@ -1293,8 +1293,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             bool? result = false;
             if (displayUI)
             {
-              String s = StrLang("アイコンの位置を保存しますか？", "Save icon position?", "保存图标位置？");
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, s, MessageBoxButton.YesNo, false, false, Colors.Blue, "");
+              String message = StrLang("アイコンの位置を保存しますか？", "Save icon position?", "保存图标位置？");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.YesNo, false, false, Colors.Blue, "");
               result = msg.ShowDialog();
               // The user's answer comes from msg.Result, not from ShowDialog's return value.
               result = msg.Result;
@@ -1327,21 +1327,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
               if (displayUI)
               {
-                String s = "";
+                String message = "";
                 Color c = Colors.Blue;
                  bool f = false;
                 if (r == 0)
                 {
-                  s = StrLang("アイコンの位置を保存しました", "Saved icon position", "保存的图标位置");
+                  message = StrLang("アイコンの位置を保存しました", "Saved icon position", "保存的图标位置");
                 }
                 else
                 {
                   c = Colors.Orange;
                   f = true;
-                  s = StrLang("アイコンの位置の保存に失敗しました", "Failed to save icon position", "保存图标位置失败");
+                  message = StrLang("アイコンの位置の保存に失敗しました", "Failed to save icon position", "保存图标位置失败");
                 }
 
-                MessageWindow msg = new MessageWindow(Env.ProductFullName, s, MessageBoxButton.OK, false, f, c, "");
+                MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, c, "");
                 result = msg.ShowDialog();
               }
             }
@@ -1388,8 +1388,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           bool? result = false;
           if (displayUI)
           {
-            String s = StrLang("アイコンの位置を復元しますか？", "Restore icon position?", "恢复图标位置？");
-            MessageWindow msg = new MessageWindow(Env.ProductFullName, s, MessageBoxButton.YesNo, false, false, Colors.Blue, "");
+            String message = StrLang("アイコンの位置を復元しますか？", "Restore icon position?", "恢复图标位置？");
+            MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.YesNo, false, false, Colors.Blue, "");
             result = msg.ShowDialog();
             result = msg.Result;
           }
@@ -1419,21 +1419,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             if (displayUI)
             {
-              String s = "";
+              String message = "";
               Color c = Colors.Blue;
               bool f = false;
               if (r == 0)
               {
-                s = StrLang("アイコンの位置を復元しました", "Restored icon position", "恢复图标位置");
+                message = StrLang("アイコンの位置を復元しました", "Restored icon position", "恢复图标位置");
               }
               else
               {
                 c = Colors.Orange;
                 f = true;
-                s = StrLang("アイコンの位置の復元に失敗しました", "Failed to restore icon position", "无法恢复图标位置");
+                message = StrLang("アイコンの位置の復元に失敗しました", "Failed to restore icon position", "无法恢复图标位置");
               }
 
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, s, MessageBoxButton.OK, false, f, c, "");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, c, "");
               result = msg.ShowDialog();
             }
           }
@@ -1479,8 +1479,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           bool? result = false;
           if (displayUI)
           {
-            String s = StrLang("アイコン位置情報をクリアしますか？", "Clear icon position information?", "清除图标位置信息？");
-            MessageWindow msg = new MessageWindow(Env.ProductFullName, s, MessageBoxButton.YesNo, false, false, Colors.Blue, "");
+            String message = StrLang("アイコン位置情報をクリアしますか？", "Clear icon position information?", "清除图标位置信息？");
+            MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.YesNo, false, false, Colors.Blue, "");
             result = msg.ShowDialog();
             result = msg.Result;
           }
@@ -1512,21 +1512,21 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
             if (displayUI)
             {
-              String s = "";
+              String message = "";
               Color c = Colors.Blue;
               bool f = false;
               if (r == 0)
               {
-                s = StrLang("アイコン位置情報をクリアしました", "Cleared the icon position information", "清除图标位置信息");
+                message = StrLang("アイコン位置情報をクリアしました", "Cleared the icon position information", "清除图标位置信息");
               }
               else
               {
                 c = Colors.Orange;
                 f = true;
-                s = StrLang("アイコンの位置情報をクリアできませんでした", "Failed to clear icon position information", "清除图标位置信息失败");
+                message = StrLang("アイコンの位置情報をクリアできませんでした", "Failed to clear icon position information", "清除图标位置信息失败");
               }
 
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, s, MessageBoxButton.OK, false, f, c, "");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, c, "");
               result = msg.ShowDialog();
             }
           }
