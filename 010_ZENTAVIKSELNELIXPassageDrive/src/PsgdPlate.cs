@@ -1328,7 +1328,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               if (displayUI)
               {
                 String message = "";
-                Color c = Colors.Blue;
+                Color color = Colors.Blue;
                  bool f = false;
                 if (r == 0)
                 {
@@ -1336,12 +1336,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
                 else
                 {
-                  c = Colors.Orange;
+                  color = Colors.Orange;
                   f = true;
                   message = StrLang("アイコンの位置の保存に失敗しました", "Failed to save icon position", "保存图标位置失败");
                 }
 
-                MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, c, "");
+                MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, color, "");
                 result = msg.ShowDialog();
               }
             }
@@ -1420,7 +1420,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             if (displayUI)
             {
               String message = "";
-              Color c = Colors.Blue;
+              Color color = Colors.Blue;
               bool f = false;
               if (r == 0)
               {
@@ -1428,12 +1428,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               }
               else
               {
-                c = Colors.Orange;
+                color = Colors.Orange;
                 f = true;
                 message = StrLang("アイコンの位置の復元に失敗しました", "Failed to restore icon position", "无法恢复图标位置");
               }
 
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, c, "");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, color, "");
               result = msg.ShowDialog();
             }
           }
@@ -1513,7 +1513,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             if (displayUI)
             {
               String message = "";
-              Color c = Colors.Blue;
+              Color color = Colors.Blue;
               bool f = false;
               if (r == 0)
               {
@@ -1521,12 +1521,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               }
               else
               {
-                c = Colors.Orange;
+                color = Colors.Orange;
                 f = true;
                 message = StrLang("アイコンの位置情報をクリアできませんでした", "Failed to clear icon position information", "清除图标位置信息失败");
               }
 
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, c, "");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, color, "");
               result = msg.ShowDialog();
             }
           }
