@@ -1329,7 +1329,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               {
                 String message = "";
                 Color color = Colors.Blue;
-                 bool f = false;
+                 bool isWarning = false;
                 if (r == 0)
                 {
                   message = StrLang("アイコンの位置を保存しました", "Saved icon position", "保存的图标位置");
@@ -1337,11 +1337,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 else
                 {
                   color = Colors.Orange;
-                  f = true;
+                  isWarning = true;
                   message = StrLang("アイコンの位置の保存に失敗しました", "Failed to save icon position", "保存图标位置失败");
                 }
 
-                MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, color, "");
+                MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, isWarning, color, "");
                 result = msg.ShowDialog();
               }
             }
@@ -1421,7 +1421,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
               String message = "";
               Color color = Colors.Blue;
-              bool f = false;
+              bool isWarning = false;
               if (r == 0)
               {
                 message = StrLang("アイコンの位置を復元しました", "Restored icon position", "恢复图标位置");
@@ -1429,11 +1429,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               else
               {
                 color = Colors.Orange;
-                f = true;
+                isWarning = true;
                 message = StrLang("アイコンの位置の復元に失敗しました", "Failed to restore icon position", "无法恢复图标位置");
               }
 
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, color, "");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, isWarning, color, "");
               result = msg.ShowDialog();
             }
           }
@@ -1514,7 +1514,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
               String message = "";
               Color color = Colors.Blue;
-              bool f = false;
+              bool isWarning = false;
               if (r == 0)
               {
                 message = StrLang("アイコン位置情報をクリアしました", "Cleared the icon position information", "清除图标位置信息");
@@ -1522,11 +1522,11 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               else
               {
                 color = Colors.Orange;
-                f = true;
+                isWarning = true;
                 message = StrLang("アイコンの位置情報をクリアできませんでした", "Failed to clear icon position information", "清除图标位置信息失败");
               }
 
-              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, f, color, "");
+              MessageWindow msg = new MessageWindow(Env.ProductFullName, message, MessageBoxButton.OK, false, isWarning, color, "");
               result = msg.ShowDialog();
             }
           }
