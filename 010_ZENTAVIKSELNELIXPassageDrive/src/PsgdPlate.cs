@@ -913,10 +913,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               }
 
               // A workspace is enabled only when every user shell folder exists under its folder.
-              bool f = CheckWSShellFolder(ExpandPath + wi.FolderName + @"\");
-              if (f != ws.Enabled)
+              bool shellFoldersExist = CheckWSShellFolder(ExpandPath + wi.FolderName + @"\");
+              if (shellFoldersExist != ws.Enabled)
               { //Enable状態に変更あり
-                ws.Enabled = f;
+                ws.Enabled = shellFoldersExist;
                 fUpdate = true;
 
                 if (String.Compare(this.SelectedWorkspaceId, wi.Id, true) == 0)
@@ -951,8 +951,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         {
           if (WSInfos.FirstOrDefault(a => string.Compare(a.Id, wi.Id) == 0) == null)
           {
-            var f = CheckWSShellFolder(ExpandPath + @wi.FolderName + @"\");
-            if (f)
+            var shellFoldersExist = CheckWSShellFolder(ExpandPath + @wi.FolderName + @"\");
+            if (shellFoldersExist)
             {
               var ws = new WSInfo(wi, this.SelectedWorkspaceId);
               if (fEmpty)
