@@ -885,10 +885,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               { // SelectdWorkspaceに設定しているWorkspace情報が削除されたケース
                 ws.CheckVisibility = System.Windows.Visibility.Hidden;
 
-                WSInfo wso = this.WSInfos.FirstOrDefault(a => String.Compare(a.Id, "00000000") == 0);
-                if (wso != null)
+                WSInfo outsideInfo = this.WSInfos.FirstOrDefault(a => String.Compare(a.Id, "00000000") == 0);
+                if (outsideInfo != null)
                 {
-                  wso.CheckVisibility = System.Windows.Visibility.Visible;
+                  outsideInfo.CheckVisibility = System.Windows.Visibility.Visible;
 
                   this.SelectedWorkspace = null;
                   foreach (var w in this.WSInfos)
@@ -923,10 +923,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                   ws.CheckVisibility = System.Windows.Visibility.Hidden;
 
-                  WSInfo wso = this.WSInfos.FirstOrDefault(a => String.Compare(a.Id, "00000000") == 0);
-                  if (wso != null)
+                  WSInfo outsideInfo = this.WSInfos.FirstOrDefault(a => String.Compare(a.Id, "00000000") == 0);
+                  if (outsideInfo != null)
                   {
-                    wso.CheckVisibility = System.Windows.Visibility.Visible;
+                    outsideInfo.CheckVisibility = System.Windows.Visibility.Visible;
 
                     this.SelectedWorkspace = null;
                     foreach (var w in this.WSInfos)
