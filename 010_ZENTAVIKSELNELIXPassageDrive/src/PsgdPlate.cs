@@ -972,10 +972,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         // so it stays at the end of the list.
         if (WSInfos.FirstOrDefault(a => string.Compare(a.Id, "00000000") == 0) == null)
         {
-          WorkspaceInfo wsio = new WorkspaceInfo(OUTSIDE_WORKSPACE_NAME, "", "");
-          wsio.Id = "00000000";
+          WorkspaceInfo outsideWorkspace = new WorkspaceInfo(OUTSIDE_WORKSPACE_NAME, "", "");
+          outsideWorkspace.Id = "00000000";
 
-          WSInfo newws = new WSInfo(wsio, this.SelectedWorkspaceId);
+          WSInfo newws = new WSInfo(outsideWorkspace, this.SelectedWorkspaceId);
 
           WSInfos.Add(newws);
         }
