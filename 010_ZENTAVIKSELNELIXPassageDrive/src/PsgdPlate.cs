@@ -1224,12 +1224,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
       {
         if (Env.IsUsingEphemeralDrive)
         {
-          var val = EphemeralDrive.GetDriveProperties();
+          var driveProperties = EphemeralDrive.GetDriveProperties();
           // The text is Item1/Item2. A zero Item2 blanks it, as does not using the temporary drive
           // or any exception.
-          if (val.Item2 != 0)
+          if (driveProperties.Item2 != 0)
           {
-            this.AvailableSpaceStatus = StrLang("空き容量", "Free space", "自由空间") + " " + Utility.FormatDataUnit(val.Item1) + "/" + Utility.FormatDataUnit(val.Item2);
+            this.AvailableSpaceStatus = StrLang("空き容量", "Free space", "自由空间") + " " + Utility.FormatDataUnit(driveProperties.Item1) + "/" + Utility.FormatDataUnit(driveProperties.Item2);
           }
           else
           {
