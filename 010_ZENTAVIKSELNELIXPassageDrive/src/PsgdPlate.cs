@@ -479,7 +479,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           }
           else
           {
-            WorkspaceInfo wi = this.Workspaces.FirstOrDefault((a) => { return String.Compare(a.Id, winfo.Id, true) == 0; });
+            WorkspaceInfo wi = this.Workspaces.FirstOrDefault((workspace) => { return String.Compare(workspace.Id, winfo.Id, true) == 0; });
             if (wi != null)
             {
               this.SelectedWorkspace = wi;
@@ -604,7 +604,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           if (rc == 0)
           {
             // Ids are matched ignoring case. Any failure returns null, and rc is logged.
-            ors = this.RemoteStorage.Where(o => String.Compare(o.Id, remoteStorageId, true) == 0)?.FirstOrDefault();
+            ors = this.RemoteStorage.Where(account => String.Compare(account.Id, remoteStorageId, true) == 0)?.FirstOrDefault();
             if (ors == null)
             {
               rc = 3;
@@ -732,7 +732,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
         foreach (var cf in cfl)
         {
           // When lci is null, nothing matches, so every listed entry is removed.
-          var cfCompare = lci?.Where(a => { return String.Compare(a.Id, cf.Id, true) == 0; })?.FirstOrDefault();
+          var cfCompare = lci?.Where(entry => { return String.Compare(entry.Id, cf.Id, true) == 0; })?.FirstOrDefault();
 
           if (cfCompare == null)
           {
@@ -776,7 +776,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           {
             // Ids are matched ignoring case. New ones go to index 0, so they appear at the top of
             // the list.
-            if (CachedFiles.FirstOrDefault(a => { return String.Compare(a.Id, info.Id, true) == 0; }) == null)
+            if (CachedFiles.FirstOrDefault(file => { return String.Compare(file.Id, info.Id, true) == 0; }) == null)
             { //あらたにキャッシぃされたファイルなど
               CachedFiles.Insert(0, new CachedFile(info, this.AvailabilityStatusColId));
             }
@@ -872,7 +872,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
           }
           else
           {
-            var wi = this.Workspaces.FirstOrDefault(a => { return String.Compare(a.Id, ws.Id, true) == 0; });
+            var wi = this.Workspaces.FirstOrDefault(workspace => { return String.Compare(workspace.Id, ws.Id, true) == 0; });
 
             if (wi == null)
             { //リストに見つからない ＝ WorkspaceInfoがない
@@ -885,7 +885,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
               { // SelectdWorkspaceに設定しているWorkspace情報が削除されたケース
                 ws.CheckVisibility = System.Windows.Visibility.Hidden;
 
-                WSInfo outsideInfo = this.WSInfos.FirstOrDefault(a => String.Compare(a.Id, "00000000") == 0);
+                WSInfo outsideInfo = this.WSInfos.FirstOrDefault(info => String.Compare(info.Id, "00000000") == 0);
                 if (outsideInfo != null)
                 {
                   outsideInfo.CheckVisibility = System.Windows.Visibility.Visible;
@@ -923,7 +923,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                   ws.CheckVisibility = System.Windows.Visibility.Hidden;
 
-                  WSInfo outsideInfo = this.WSInfos.FirstOrDefault(a => String.Compare(a.Id, "00000000") == 0);
+                  WSInfo outsideInfo = this.WSInfos.FirstOrDefault(info => String.Compare(info.Id, "00000000") == 0);
                   if (outsideInfo != null)
                   {
                     outsideInfo.CheckVisibility = System.Windows.Visibility.Visible;
@@ -949,7 +949,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         foreach (var wi in this.Workspaces)
         {
-          if (WSInfos.FirstOrDefault(a => string.Compare(a.Id, wi.Id) == 0) == null)
+          if (WSInfos.FirstOrDefault(info => string.Compare(info.Id, wi.Id) == 0) == null)
           {
             var shellFoldersExist = CheckWSShellFolder(ExpandPath + @wi.FolderName + @"\");
             if (shellFoldersExist)
@@ -970,7 +970,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
         // The outside entry is added only when missing. Later additions are inserted at index 0,
         // so it stays at the end of the list.
-        if (WSInfos.FirstOrDefault(a => string.Compare(a.Id, "00000000") == 0) == null)
+        if (WSInfos.FirstOrDefault(info => string.Compare(info.Id, "00000000") == 0) == null)
         {
           WorkspaceInfo outsideWorkspace = new WorkspaceInfo(OUTSIDE_WORKSPACE_NAME, "", "");
           outsideWorkspace.Id = "00000000";
