@@ -2205,24 +2205,24 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         {
                                             string date = Path.GetFileNameWithoutExtension(userlogfilepath).Substring(2, 8);
 
-                                            string countryDirPath = logDirPath + @"\" + date;
+                                            string dateDirPath = logDirPath + @"\" + date;
 
                                             // Create LogUploadDir
                                             if (Directory.Exists(logDirPath))
                                             {
                                                 // --- create LogUploadDir ---
-                                                if (!Directory.Exists(countryDirPath))
+                                                if (!Directory.Exists(dateDirPath))
                                                 {
                                                     try
                                                     {
-                                                        Directory.CreateDirectory(countryDirPath);
+                                                        Directory.CreateDirectory(dateDirPath);
                                                     }
                                                     catch (Exception e2)
                                                     {
                                                         Log.WriteException(e2.HResult, e2, "LogUploader_Elapsed");
                                                         result = 2;
                                                     }
-                                                    if (Directory.Exists(countryDirPath))
+                                                    if (Directory.Exists(dateDirPath))
                                                     {
                                                         result = 0;
                                                     }
@@ -2237,7 +2237,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                             if (result == 0)
                                             {
                                                 var safePcname = Utility.RemoveInvalidFileNameChars(Env.Computer.Name + "@" + user.Name);
-                                                uploadLogFilePath = countryDirPath + @"\" + safePcname + ".txt";
+                                                uploadLogFilePath = dateDirPath + @"\" + safePcname + ".txt";
                                             }
 
                                             // --- Copy UserLog ---
@@ -2284,17 +2284,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         {
                                             string date = Path.GetFileNameWithoutExtension(userlogfilepath).Substring(5, 8);
 
-                                            string countryDirPath = logDirPath + @"\" + date;
+                                            string dateDirPath = logDirPath + @"\" + date;
 
                                             // Create LogUploadDir
                                             if (Directory.Exists(logDirPath))
                                             {
                                                 // --- create LogUploadDir ---
-                                                if (!Directory.Exists(countryDirPath))
+                                                if (!Directory.Exists(dateDirPath))
                                                 {
                                                     try
                                                     {
-                                                        Directory.CreateDirectory(countryDirPath);
+                                                        Directory.CreateDirectory(dateDirPath);
                                                     }
                                                     catch (Exception e2)
                                                     {
@@ -2302,7 +2302,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                         result = 2;
                                                     }
 
-                                                    if (Directory.Exists(countryDirPath))
+                                                    if (Directory.Exists(dateDirPath))
                                                     {
                                                         result = 0;
                                                     }
@@ -2317,7 +2317,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                             if (result == 0)
                                             {
                                                 var safePcname = Utility.RemoveInvalidFileNameChars(Env.Computer.Name + "@" + user.Name);
-                                                uploadLogFilePath = countryDirPath + @"\" + safePcname + "_Debug.txt";
+                                                uploadLogFilePath = dateDirPath + @"\" + safePcname + "_Debug.txt";
 
                                             }
                                             // --- Copy UserLog ---
@@ -2369,16 +2369,16 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                 {
                                     string date = Path.GetFileNameWithoutExtension(systemlogfilepath).Substring(2, 8);
 
-                                    string countryDirPath = logDirPath + @"\" + date;
+                                    string dateDirPath = logDirPath + @"\" + date;
                                     // Create LogUploadDir
                                     if (Directory.Exists(logDirPath))
                                     {
                                         // --- create LogUploadDir ---
-                                        if (!Directory.Exists(countryDirPath))
+                                        if (!Directory.Exists(dateDirPath))
                                         {
                                             try
                                             {
-                                                Directory.CreateDirectory(countryDirPath);
+                                                Directory.CreateDirectory(dateDirPath);
                                             }
                                             catch (Exception e2)
                                             {
@@ -2386,7 +2386,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                 result = 2;
                                             }
 
-                                            if (Directory.Exists(countryDirPath))
+                                            if (Directory.Exists(dateDirPath))
                                             {
                                                 result = 0;
                                             }
@@ -2401,7 +2401,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     if (result == 0)
                                     {
                                         var safePcname = Utility.RemoveInvalidFileNameChars(Env.Computer.Name);
-                                        uploadLogFilePath = countryDirPath + @"\" + safePcname + "@LocalSystem.txt";
+                                        uploadLogFilePath = dateDirPath + @"\" + safePcname + "@LocalSystem.txt";
                                     }
                                     // --- Copy SystemLog ---
                                     if (result == 0)
@@ -2444,17 +2444,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     {
                                         string date = Path.GetFileNameWithoutExtension(systemlogfilepath).Substring(5, 8);
 
-                                        string countryDirPath = logDirPath + @"\" + date;
+                                        string dateDirPath = logDirPath + @"\" + date;
 
                                         // Create LogUploadDir
                                         if (Directory.Exists(logDirPath))
                                         {
                                             // --- create LogUploadDir ---
-                                            if (!Directory.Exists(countryDirPath))
+                                            if (!Directory.Exists(dateDirPath))
                                             {
                                                 try
                                                 {
-                                                    Directory.CreateDirectory(countryDirPath);
+                                                    Directory.CreateDirectory(dateDirPath);
                                                 }
                                                 catch (Exception e2)
                                                 {
@@ -2462,7 +2462,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                                     result = 2;
                                                 }
 
-                                                if (Directory.Exists(countryDirPath))
+                                                if (Directory.Exists(dateDirPath))
                                                 {
                                                     result = 0;
                                                 }
@@ -2477,7 +2477,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         if (result == 0)
                                         {
                                             var safePcname = Utility.RemoveInvalidFileNameChars(Env.Computer.Name);
-                                            uploadLogFilePath = countryDirPath + @"\" + safePcname + "@LocalSystem_Debug.txt";
+                                            uploadLogFilePath = dateDirPath + @"\" + safePcname + "@LocalSystem_Debug.txt";
 
                                         }
                                         // --- Copy SystemLog ---
