@@ -4243,27 +4243,27 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 lock (FWPFUtil.Lockfwpfctrl)
                 {
                     FWPFControl fwpfc = null;
-                    SELNELIXFramework.Interface.IProcessCtrl dataless = null;
+                    SELNELIXFramework.Interface.IProcessCtrl processCtrl = null;
                     try
                     {
                         //--- Create FWPF tranzaction.
-                        (fwpfc, dataless, txId) = FWPFUtil.GetProcessTransatcion(FwpfAppId_ProcCtrl);
+                        (fwpfc, processCtrl, txId) = FWPFUtil.GetProcessTransatcion(FwpfAppId_ProcCtrl);
 
                         if (ret == 0)
                         {
                             //--- execute SetNoStartProcess
-                            dataless.SetNoStartProcess(processName);
+                            processCtrl.SetNoStartProcess(processName);
                         }
 
                         if (ret == 0)
                         {
                             // Commit
-                            dataless.TransactionCommit(txId);
+                            processCtrl.TransactionCommit(txId);
                         }
                     }
                     catch
                     {
-                        dataless?.TransactionAbort(txId);
+                        processCtrl?.TransactionAbort(txId);
                     }
 
                     // Close FWPF session.
@@ -4301,19 +4301,19 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 lock (FWPFUtil.Lockfwpfctrl)
                 {
                     FWPFControl fwpfc = null;
-                    SELNELIXFramework.Interface.IProcessCtrl dataless = null;
+                    SELNELIXFramework.Interface.IProcessCtrl processCtrl = null;
 
                     try
                     {
                         //--- Create FWPF tranzaction.
-                        (fwpfc, dataless, txId) = FWPFUtil.GetProcessTransatcion(FwpfAppId_ProcCtrl);
+                        (fwpfc, processCtrl, txId) = FWPFUtil.GetProcessTransatcion(FwpfAppId_ProcCtrl);
 
                         if (ret == 0)
                         {
                             //--- execute DeleteNoStartProcess
                             try
                             {
-                                dataless.DeleteNoStartProcess(processName);
+                                processCtrl.DeleteNoStartProcess(processName);
                             }
                             catch
                             {
@@ -4324,12 +4324,12 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         if (ret == 0)
                         {
                             // Commit
-                            dataless.TransactionCommit(txId);
+                            processCtrl.TransactionCommit(txId);
                         }
                     }
                     catch
                     {
-                        dataless?.TransactionAbort(txId);
+                        processCtrl?.TransactionAbort(txId);
                     }
                     // Close FWPF session.
                     try
