@@ -5031,10 +5031,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 if (key != null)
                 {
-                    RegistryKey Key = GetRootKey(key);
-                    if (Key != null)
+                    RegistryKey rootKey = GetRootKey(key);
+                    if (rootKey != null)
                     {
-                        using (RegistryKey RKSection = Key.OpenSubKey(subkey, true))
+                        using (RegistryKey RKSection = rootKey.OpenSubKey(subkey, true))
                         {
                             if (RKSection != null && subkey != null)
                             {
@@ -5065,10 +5065,10 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
             {
                 if (key != null)
                 {
-                    RegistryKey Key = GetRootKey(key);
-                    if (Key != null)
+                    RegistryKey rootKey = GetRootKey(key);
+                    if (rootKey != null)
                     {
-                        using (RegistryKey RKSection = Key.OpenSubKey(subkey, true))
+                        using (RegistryKey RKSection = rootKey.OpenSubKey(subkey, true))
                         {
                             if (RKSection != null && subkey != null)
                             {
