@@ -4014,14 +4014,14 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                         var drives = list.Where(l => l.Drive == driveBit);
                         if (drives != null)
                         {
-                            string sip = drives.First().Device;
+                            string devicePath = drives.First().Device;
                             if (dosPath.Length <= 2)
                             {
-                                ntpath = sip.TrimEnd('\\');
+                                ntpath = devicePath.TrimEnd('\\');
                             }
                             else
                             {
-                                ntpath = sip + dosPath.Substring(2).TrimEnd('\\');
+                                ntpath = devicePath + dosPath.Substring(2).TrimEnd('\\');
                             }
                         }
                     }
