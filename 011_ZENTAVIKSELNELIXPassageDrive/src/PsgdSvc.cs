@@ -4878,9 +4878,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 //　ユーザーデータ移行ツール　shortcut create
                 try
                 {
-                    XFile execcverFile = new XFile(Env.InstallDir.ExpandPathWithoutBackslash + @"\" + psgduserdataExecFileName);
+                    XFile installedConvFile = new XFile(Env.InstallDir.ExpandPathWithoutBackslash + @"\" + psgduserdataExecFileName);
 
-                    if (execcverFile.Exists && !targetLink.Exists)
+                    if (installedConvFile.Exists && !targetLink.Exists)
                     {
                         if (!exDir.Exists)
                         {
