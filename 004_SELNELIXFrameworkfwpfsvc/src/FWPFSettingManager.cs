@@ -824,7 +824,7 @@ namespace SELNELIXFramework.fwpfsvc
 							{
 								lock (this.runningProcList)
 								{
-									this.runningProcList?
+									this.runningProcList
 										.Where(x => x.Value.UserSid == this.UserSid)?
 										.ToList().ForEach(y =>
 										{
