@@ -71,9 +71,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                         if (str.Length > 0)
                                         {
                                             // A header after the sought section ends the search.
-                                            // The whole trimmed line must
-                                            // equal "[" + lpAppName + "]", so "[Main] ;note" does
-                                            // not match section Main.
+                                            // The whole trimmed line must equal "[" + lpAppName +
+                                            // "]", so "[Main] ;note" does not match section Main.
                                             if (Regex.Match(str, "^\\[.+\\]").Success)
                                             {
                                                 if (!lookingForSection) break;
