@@ -4427,7 +4427,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                                     {
                                         var userShellFolder = u.MigrateUserShellFolders.Where(a => a.Key == target);
                                         KeyValuePair<UserShellFolder, MigrateUserShellFolder>? folder = userShellFolder?.FirstOrDefault();
-                                        if (folder != null)
+                                        // A folder without an entry (FirstOrDefault's default pair) or without a source path is skipped.
+                                        if (!string.IsNullOrEmpty(folder?.Value?.From?.ExpandPathWithoutBackslash))
                                         {
                                             var profile = "";
                                             var sourceDir = folder.Value.Value.From.ExpandPathWithoutBackslash;

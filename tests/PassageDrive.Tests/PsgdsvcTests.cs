@@ -74,6 +74,33 @@ namespace PassageDrive.Tests
 
             Assert.Equal(0, ctrl.Deactivation());
             Assert.Equal(ActivateMode.Deactivate, Env.ActivateMode);
+
+            // The next start puts every user's shell folders back, also for a user whose users.xml
+            // entry lacks a folder (Saved Games) or its source (Contacts).
+            string sid = "S-1-5-21-2000-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string profile = TestEnvironment.NewFolder();
+            var user = new UserInfo(true) { Sid = sid };
+            user.MigrateUserShellFolders = new System.Collections.Generic.Dictionary<UserShellFolder, MigrateUserShellFolder>();
+            foreach (UserShellFolder folder in Enum.GetValues(typeof(UserShellFolder)))
+            {
+                if (folder == UserShellFolder.SavedGames) continue;
+                string from = folder == UserShellFolder.Contacts ? null : Path.Combine(profile, folder.ToString());
+                user.MigrateUserShellFolders.Add(folder, new MigrateUserShellFolder { From = new XDir(from), To = null });
+            }
+            var users = new Users(false);
+            users.Add(user);
+            Assert.Equal(PsgdErr.Success, users.Save());
+            string userShellFolders = sid + @"\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
+            Registry.Users.CreateSubKey(userShellFolders).Close();
+
+            // In the Deactivate mode that Deactivation left, OnStart deactivates before it returns.
+            typeof(PsgdSvc).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new PsgdSvc(), new object[] { null });
+            Assert.Equal(ActivateMode.DeactivateReReg, Env.ActivateMode);
+            using (var key = Registry.Users.OpenSubKey(userShellFolders))
+            {
+                Assert.Equal(@"%USERPROFILE%\Desktop", key.GetValue("Desktop"));
+                Assert.Equal(@"%USERPROFILE%\Documents", key.GetValue("Personal"));
+            }
         }
 
         [Fact]
