@@ -848,10 +848,18 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (Directory.Exists(pfDest))
                     {
-                        // delete folder
+                        // delete folder; one that stays is only queued for deletion at the next
+                        // restart, which would take the new files with it
                         PassageDriveSetup.DeleteDirectory(pfDest);
+                        if (Directory.Exists(pfDest))
+                        {
+                            ret = 1;
+                        }
                     }
-                    PassageDriveSetup.CopyDirectory(pfSrc, pfDest);
+                    if (ret == 0)
+                    {
+                        ret = PassageDriveSetup.CopyDirectory(pfSrc, pfDest);
+                    }
                 }
 
                 // copy the x64 or x86 psgdfltu.dll to the install root
@@ -878,10 +886,17 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (Directory.Exists(pdDest))
                     {
-                        // delete folder
+                        // delete folder (as above, one that stays fails the deployment)
                         PassageDriveSetup.DeleteDirectory(pdDest);
+                        if (Directory.Exists(pdDest))
+                        {
+                            ret = 1;
+                        }
                     }
-                    PassageDriveSetup.CopyDirectory(pdSrc, pdDest);
+                    if (ret == 0)
+                    {
+                        ret = PassageDriveSetup.CopyDirectory(pdSrc, pdDest);
+                    }
                 }
 
                 if (ret == 0)
@@ -1727,8 +1742,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 
                         foreach (UserShellFolder target in Enum.GetValues(typeof(UserShellFolder)))
                         {
-                            KeyValuePair<UserShellFolder, MigrateUserShellFolder>? migUserShellFolder = user.MigrateUserShellFolders.Where(pair => pair.Key == target)?.FirstOrDefault();
-                            if (migUserShellFolder.HasValue)
+                            KeyValuePair<UserShellFolder, MigrateUserShellFolder>? migUserShellFolder = user.MigrateUserShellFolders?.Where(pair => pair.Key == target)?.FirstOrDefault();
+                            // A folder without an entry (FirstOrDefault's default pair) or without a source path is skipped.
+                            if (!string.IsNullOrEmpty(migUserShellFolder?.Value?.From?.ExpandPathWithoutBackslash))
                             {
                                 string RegistryKeyRead = "";
                                 string RegistryKeyWrite = migUserShellFolder.Value.Value.From.ExpandPathWithoutBackslash;

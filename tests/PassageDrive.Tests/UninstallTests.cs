@@ -139,9 +139,11 @@ namespace PassageDrive.Tests
             user.MigrateUserShellFolders = new Dictionary<UserShellFolder, MigrateUserShellFolder>();
             foreach (UserShellFolder folder in Enum.GetValues(typeof(UserShellFolder)))
             {
+                // Saved Games has no entry and Contacts no source (as users.xml gives it): the others are still put back.
+                if (folder == UserShellFolder.SavedGames) continue;
                 string from = Path.Combine(profile, folder.ToString());
                 Directory.CreateDirectory(from);
-                user.MigrateUserShellFolders.Add(folder, new MigrateUserShellFolder { From = new XDir(from), To = null });
+                user.MigrateUserShellFolders.Add(folder, new MigrateUserShellFolder { From = new XDir(folder == UserShellFolder.Contacts ? "" : from), To = null });
             }
             Users users = new Users(false);
             users.Add(user);
