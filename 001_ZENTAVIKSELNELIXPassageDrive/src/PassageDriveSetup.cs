@@ -995,7 +995,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					{
 						ret = Utilities.DeleteDirectory(installDir, RetryDelete, RetryDeleteWait);
 					}
-					ret = CopyDirectory(mediaProgramFilesDir, installDir);
+					result = CopyDirectory(mediaProgramFilesDir, installDir);
 				}
 				string otherBitDir = PathInstallDir + "\\";
 				// BitNum is 86 only in a 32-bit process, so this picks the other architecture's
@@ -1011,7 +1011,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
 					{
 						ret = Utilities.DeleteDirectory(programDataDir, RetryDelete, RetryDeleteWait);
 					}
-					ret = CopyDirectory(mediaProgramDataDir, programDataDir);
+					result = CopyDirectory(mediaProgramDataDir, programDataDir);
 				}
 				if (result == 0)
 				{

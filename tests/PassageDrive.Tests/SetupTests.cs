@@ -194,6 +194,30 @@ namespace PassageDrive.Tests
         }
 
         [Fact]
+        public void SilentInstall_StopsAtTheDeployStep_WhenTheFilesCannotBeCopied()
+        {
+            // A file stands where the install folder's parent belongs, so no file can be copied.
+            string savedProgramFiles = Environment.GetEnvironmentVariable("ProgramFiles");
+            string programFiles = TestEnvironment.NewFolder();
+            File.WriteAllText(Path.Combine(programFiles, "ZENTAVIK"), "");
+            Environment.SetEnvironmentVariable("ProgramFiles", programFiles);
+            App.Params.Silent = 1;
+            App.Params.CorpId = "ABC123";
+            App.Params.ManagementFolderEnable = false;
+            App.Params.WorkspaceLocation = App.DeployType_LocalHDD;
+            try
+            {
+                Assert.Equal(6, new PassageDriveSetup().PassageDriveInstall());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ProgramFiles", savedProgramFiles);
+                App.Params.Silent = 0;
+                App.Params.CorpId = "";
+            }
+        }
+
+        [Fact]
         public void InstallFWPF_WithoutADriveLetter_TakesTheLastFreeOne()
         {
             Assert.Equal("Z:", Utilities.GetLastUnuseDriveLetter());
