@@ -2249,6 +2249,13 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                             }
                             ShowMessage(strResource, System.Windows.Media.Colors.Tomato, System.Windows.Media.Color.FromRgb(255, 245, 238), true);
                         }
+                        // A virtual disk (items 2 and 3) also needs its destination drive, which
+                        // ConfirmParameter reads as P3_DestinationDrvLetterListItem.Value.
+                        else if ((P3_WorkspaceLocationItem == 2 || P3_WorkspaceLocationItem == 3) && P3_DestinationDrvLetterListItem == null)
+                        {
+                            string strResource = (Lang == App.Language.Japanese) ? "「" + P3_DestinationDrive + "」は入力必須項目です。" : "'" + P3_DestinationDrive + "' is a required.";
+                            ShowMessage(strResource, System.Windows.Media.Colors.Tomato, System.Windows.Media.Color.FromRgb(255, 245, 238), true);
+                        }
                         else
                         {
                             // The size is clamped to the range of the current location before
@@ -3385,8 +3392,8 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 }
 
                 // Reads P3_RAMDiskLetterListItem, and for a virtual disk also
-                // P3_DestinationDrvLetterListItem. A null selection throws, is logged, and leaves
-                // the fields after it unwritten.
+                // P3_DestinationDrvLetterListItem; the P3NEXT handler has checked that both are
+                // selected.
                 if (App.Params.WorkspaceLocation != App.DeployType_LocalHDD)
                 {
                     App.Params.RAMDiskSize = P3_RAMDiskSize_Value;
