@@ -71,8 +71,9 @@ namespace SELNELIXFramework.InterProcess
 		{
 			Log.Write(LogLevels.DeepDebug, LogTypes.Enter, 0, null);
 			// Up to 60 attempts, one second apart, so about a minute in all. If every attempt
-			// fails, the loop ends without throwing and all handles are left null.
+			// fails, all handles are left null and the last failure is thrown to the caller.
 			int count = 60;
+			Exception connectError = null;
 			while (count > 0)
 			{
 				if (this.svcCtrlChannel == null)
@@ -160,6 +161,7 @@ namespace SELNELIXFramework.InterProcess
 					if (count == 0)
 					{
 						Log.Write(LogLevels.DeepDebug, LogTypes.Exception, exception.HResult, exception.ToString());
+						connectError = exception;
 					}
 				}
 				// Clearing the references and factories makes the next pass build fresh factories
@@ -174,6 +176,10 @@ namespace SELNELIXFramework.InterProcess
 				this.accessCtrlChannel = null;
 				this.processCtrlChannel = null;
 				Thread.Sleep(1000);
+			}
+			if (connectError != null)
+			{
+				throw connectError;
 			}
 			Log.Write(LogLevels.DeepDebug, LogTypes.Exit, 0, null);
 		}
