@@ -848,10 +848,9 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                 {
                     if (Directory.Exists(pfDest))
                     {
-                        // delete folder; one that stays is only queued for deletion at the next
-                        // restart, which would take the new files with it
-                        PassageDriveSetup.DeleteDirectory(pfDest);
-                        if (Directory.Exists(pfDest))
+                        // delete folder; one that stays fails the deployment (not queued for
+                        // deletion at the next restart, which would take the new files with it)
+                        if (Utilities.DeleteDirectory(pfDest, RetryDelete, RetryDeleteWait) != 0)
                         {
                             ret = 1;
                         }
@@ -887,8 +886,7 @@ namespace ZENTAVIK.SELNELIX.PassageDrive
                     if (Directory.Exists(pdDest))
                     {
                         // delete folder (as above, one that stays fails the deployment)
-                        PassageDriveSetup.DeleteDirectory(pdDest);
-                        if (Directory.Exists(pdDest))
+                        if (Utilities.DeleteDirectory(pdDest, RetryDelete, RetryDeleteWait) != 0)
                         {
                             ret = 1;
                         }
